@@ -8,6 +8,9 @@ using System.Windows.Forms;
 /// Win32 entry points used for window dragging, rounded window regions and DPI awareness.
 /// </summary>
 internal static class NativeMethods {
+    internal const int WM_NCLBUTTONDOWN = 0x00A1;
+    internal const int HTCAPTION = 2;
+
     [DllImport("user32.dll")]
     internal static extern bool ReleaseCapture();
 
