@@ -502,7 +502,16 @@ internal sealed class UpdateProgressForm : Form
             return false;
         }
 
-        return fileVersion.StartsWith(_targetVersion, StringComparison.OrdinalIgnoreCase);
+        // Numeric parts are compared, so "1.4.1" does not match "1.4.10.0" and a prerelease
+        // target such as "1.5.0-beta.1" matches the file version 1.5.0.0.
+        Version file;
+        Version target;
+        if (!Version.TryParse(fileVersion.Split(' ')[0], out file) || !Version.TryParse(_targetVersion.Split('-', '+')[0], out target))
+        {
+            return false;
+        }
+
+        return file.Major == target.Major && file.Minor == target.Minor && Math.Max(file.Build, 0) == Math.Max(target.Build, 0);
     }
 
     private static bool IsProcessAlive(int processId)

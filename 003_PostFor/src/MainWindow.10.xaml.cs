@@ -19,7 +19,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using PostFor.Models;
-using PostFor.RescueMode;
 using Velopack;
 using Forms = System.Windows.Forms;
 using DrawingColor = System.Drawing.Color;
@@ -299,7 +298,7 @@ public partial class MainWindow : Window
     /// UseShellExecute lets fileName be a registered tool or document name rather than a full
     /// executable path. Start errors are only logged.
     /// </summary>
-    private void StartShell(string fileName, string arguments)
+    private void StartShell(string fileName, string arguments = "")
     {
         try { Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = true }); WriteLog($"Herramienta abierta: {fileName} {arguments}"); }
         catch (Exception ex) { WriteLog($"ERROR abriendo herramienta {fileName}: {ex}"); }

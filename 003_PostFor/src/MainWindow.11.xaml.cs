@@ -53,9 +53,9 @@ public partial class MainWindow : Window
         }
         if (category.Equals("RAM", StringComparison.OrdinalIgnoreCase))
         {
-            // RAM has no driver page, so it opens the health tab filtered to hardware
-            // recommendations instead.
-            NavigateToTab("Salud"); ApplyHealthRecommendationFilter("Hardware"); return;
+            // RAM has no driver page, so it opens the health tab on the technical detail, which
+            // shows the measured memory use.
+            NavigateToTab("Salud"); ApplyHealthRecommendationFilter("DetalleTecnico"); return;
         }
         NavigateToTab("Controladores");
         // The keys in this switch are matched by exact case, unlike the GPU, "Placa" and RAM

@@ -188,9 +188,8 @@ public partial class MainWindow : Window
                 PostForDialog.Show(result, "Inicio con Windows", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             // After a change, rescan and rebuild the table so the shown state comes from the
-            // system, not from the item in memory.
-            StartupScan(true);
-            RefreshStartupTable();
+            // system, not from the item in memory. The scan runs off the UI thread.
+            await LoadStartupAppsAsync();
             SyncStartupToggles();
             WriteActivity("Se actualizó el inicio de " + item.Name + ".");
         });

@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using System.Windows.Data;
 using System.Windows.Automation;
 using System.Runtime.InteropServices;
-using PostFor.Effects;
 using PostFor.Services;
 using PostFor.Models;
 

@@ -19,7 +19,7 @@ namespace PostFor
 {
     public partial class MainWindow : Window
     {
-        private async void CompleteConfiguration_Click(object sender, RoutedEventArgs e)
+        private async void CompleteConfiguration_Click(object? sender, RoutedEventArgs e)
         {
             if (!RequireFeature(PostForFeature.InstallRecommended)) return;
             // Re-entry guard for the async void handler. A second click while a run is in progress
@@ -501,98 +501,6 @@ namespace PostFor
                 || item.ActionType is "OpenDrivers" or "OpenComponents" or "OpenControlPanel" or "OpenWindowsUpdate" or "OpenAdvancedDisplay" or "OpenTaskManager";
         }
 
-        private async void HealthRecommendationAction_Click(object sender, RoutedEventArgs e)
-        {
-            if (sender is not Button { Tag: HealthRecommendationItem item })
-            {
-                return;
-            }
-
-            // This checks "NvidiaControlPanel", which is a different value from the
-            // "OpenNvidiaControlPanel" case in the switch. When the panel is missing, the hardware
-            // is re-detected and health is refreshed before the user is told, so the
-            // recommendation list no longer offers it.
-            if (item.ActionType.Equals("NvidiaControlPanel", StringComparison.OrdinalIgnoreCase)
-                && !_hardwareExpertService.IsNvidiaControlPanelAvailable())
-            {
-                _currentProfile = DetectPcProfile();
-                UpdateProfileUi();
-                RefreshHardwareExpertPanels(_currentProfile);
-                await RefreshHealthAsync(showErrors: false);
-                WriteHistory("Salud", "Abrir Panel de Control NVIDIA", "No disponible", "PostFor detectó una GPU NVIDIA, pero Windows no tiene el Panel de Control NVIDIA disponible.");
-                PostForDialog.Show("PostFor detectó una GPU NVIDIA, pero Windows no tiene el Panel de Control NVIDIA disponible. No se abrirá ninguna opción falsa.", "Panel de Control NVIDIA", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-
-            // Unknown action types are ignored without notice.
-            switch (item.ActionType)
-            {
-                case "OpenComponents":
-                    ComponentsNavButton.IsChecked = true;
-                    ShowView("Componentes");
-                    break;
-                case "OpenDrivers":
-                    DriversNavButton.IsChecked = true;
-                    ShowView("Drivers");
-                    break;
-                case "OpenApps":
-                    AppsNavButton.IsChecked = true;
-                    ShowView("Apps");
-                    break;
-                case "OpenDiagnostic":
-                case "PsWarning":
-                    DiagnosticNavButton.IsChecked = true;
-                    ShowView("Diagnostico");
-                    break;
-                case "OpenStartup":
-                    StartupNavButton.IsChecked = true;
-                    ShowView("Inicio");
-                    break;
-                case "OpenMemoryReview":
-                    ShowMemoryPressureReview();
-                    break;
-                case "OpenStorageReview":
-                    ShowStoragePressureReview(item);
-                    break;
-                case "OpenWindowsUpdate":
-                    StartShell("ms-settings:windowsupdate", $"Actualización comprobada en: {item.Evidence}");
-                    break;
-                case "OpenAdvancedDisplay":
-                    StartShell("ms-settings:display-advanced", $"Velocidad comprobada en: {item.Evidence}");
-                    break;
-                case "OpenOfficialUrl":
-                case "OpenSensorProvider":
-                    OpenOfficialUrl(item.OfficialUrl, item.Title);
-                    break;
-                case "OpenTaskManager":
-                    StartProcessFromPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "taskmgr.exe"), item.Evidence, requiresAdmin: false);
-                    break;
-                case "ManualReview":
-                    PostForDialog.Show(item.Evidence, item.Title, MessageBoxButton.OK, MessageBoxImage.Information);
-                    break;
-                case "OpenNvidiaControlPanel":
-                    StartProcessFromPath(_hardwareExpertService.GetNvidiaControlPanelPath(), "No se encontró el Panel de Control NVIDIA. Actualiza el controlador NVIDIA desde nvidia.com.", requiresAdmin: false);
-                    break;
-                case "OpenWindowsUpdateDrivers":
-                    StartShell("ms-settings:windowsupdate-options", "Busca controladores opcionales disponibles.");
-                    break;
-                case "EnableHags":
-                    await ApplyWindowsHealthActionAsync(
-                        item,
-                        "Activar programación acelerada por GPU",
-                        "PostFor activará Hardware-Accelerated GPU Scheduling en Windows.",
-                        token => _windowsHealthActionService.EnableHardwareAcceleratedGpuSchedulingAsync(token));
-                    break;
-                case "DisableStorageCompression":
-                    await ApplyWindowsHealthActionAsync(
-                        item,
-                        "Dejar de comprimir unidades",
-                        "PostFor dejará de comprimir unidades de almacenamiento.\n\nWindows comprimirá los archivos nuevos que se escriban a partir de este cambio. PostFor no descomprimirá los archivos existentes automáticamente, porque ese proceso puede ser largo y requerir energía conectada.",
-                        token => _windowsHealthActionService.DisableStorageCompressionAsync(token));
-                    break;
-            }
-        }
-
         private void ShowMemoryPressureReview()
         {
             HealthReport? report = _currentHealthReport;
@@ -706,46 +614,6 @@ namespace PostFor
             // After a successful change, health is refreshed so the applied recommendation is
             // re-evaluated. If a refresh is already running, this call returns without refreshing.
             await RefreshHealthAsync(showErrors: false);
-        }
-
-        private async void HealthReadinessAction_Click(object sender, RoutedEventArgs e)
-        {
-            if (sender is not Button { Tag: PostFormatReadinessCheck check }) return;
-            // Check ids that are not listed here do nothing.
-            switch (check.Id)
-            {
-                case "windows-activation":
-                    StartShell("ms-settings:activation", "Activación comprobada por Windows para esta copia instalada.");
-                    break;
-                case "microsoft-apps":
-                    StartShell("ms-windows-store://home", "Activa o revisa tus aplicaciones desde tu cuenta Microsoft.");
-                    break;
-                case "windows-update":
-                    StartShell("ms-settings:windowsupdate", "PostFor no puede confirmar automáticamente actualizaciones pendientes; revisa el estado real en Windows.");
-                    break;
-                case "network-drivers":
-                case "gpu-readback":
-                case "gpu-drivers":
-                    DriversNavButton.IsChecked = true;
-                    ShowView("Drivers");
-                    break;
-                case "gpu-render-probe":
-                    RunGpuRenderProbe();
-                    break;
-                case "root-certificates":
-                    StartShell("ms-settings:windowsupdate", "Actualiza Windows para obtener los certificados raíz recomendados por Microsoft.");
-                    break;
-                case "remote-management":
-                    StartShell("ms-settings:about", "Revisa la administración remota y Escritorio remoto desde la configuración de Windows.");
-                    break;
-                case "startup-optimization":
-                    StartupNavButton.IsChecked = true;
-                    ShowView("Inicio");
-                    break;
-            }
-
-            // This await only satisfies the async signature; every action above is synchronous.
-            await Task.CompletedTask;
         }
     }
 }

@@ -702,7 +702,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void PrepareDriverRecovery_Click(object sender, RoutedEventArgs e)
+    private async void PrepareDriverRecovery_Click(object? sender, RoutedEventArgs e)
     {
         var confirmation = PostForDialog.Show(
             "PostFor guardará la lista actual de controladores, versiones, proveedores e INF del Driver Store. No desinstalará ni cambiará nada.\n\n¿Crear el respaldo técnico ahora?",

@@ -129,11 +129,6 @@ public partial class MainWindow : Window
     }
 
     private readonly LocalPreferencesService _localPreferencesService;
-    private readonly ObservableCollection<AppCatalogItem> _apps;
-    private readonly ObservableCollection<AppCatalogItem> _components;
-    private PcProfile _currentProfile;
-    private readonly ComponentProfileService _componentProfileService;
-    private readonly ComponentCompatibilityPolicy _componentCompatibilityPolicy;
 
     private async Task RescanCatalogItemAsync(AppCatalogItem item, bool verifyWithWinget)
     {
@@ -175,7 +170,7 @@ public partial class MainWindow : Window
                 // unconfirmed.
                 if (exitCode == 0 && output.Contains(item.WingetId, StringComparison.OrdinalIgnoreCase))
                 {
-                    refreshed = new InstalledAppInfo(item.Name, "Detectado por Winget", "Microsoft", "", "", "", "Winget oficial");
+                    refreshed = new InstalledAppInfo(item.Name, "Detectado por Winget", "", "", "", "", "Winget oficial");
                 }
             }
         }

@@ -13,8 +13,6 @@ using System.Windows.Threading;
 using Velopack;
 using Velopack.Locators;
 using Velopack.Sources;
-using PostFor.Components;
-using PostFor.Dialogs;
 using PostFor.Models;
 using PostFor.Services;
 
@@ -162,7 +160,7 @@ namespace PostFor
             else
             {
                 foreach (AppCatalogItem item in _apps) ApplyCompatibility(item);
-                ApplyComponentProfile(logResults: false);
+                ApplyComponentProfile(false);
                 QueueCatalogStateRefresh();
             }
             RefreshModuleViews();
@@ -239,9 +237,8 @@ namespace PostFor
                 // ignoring case. Values from the mode win; otherwise width, height and refresh
                 // rate are parsed from the detail text.
                 DisplayModeInfo? mode = displayModes.FirstOrDefault(item => item.DeviceName.Equals(monitor.InstanceId, StringComparison.OrdinalIgnoreCase));
-                // The primary flag comes from the Spanish detail string, so that wording must stay
-                // in step with BuildMonitorDetails.
-                pc.Monitors.Add(new MonitorInfo { Name = monitor.Name, Manufacturer = monitor.Manufacturer, DeviceName = monitor.InstanceId, Width = mode?.Width ?? ExtractFirstNumber(monitor.Detail), Height = mode?.Height ?? ExtractSecondNumber(monitor.Detail), RefreshRate = mode?.CurrentRefreshRate ?? ExtractRefreshRate(monitor.Detail), MaxRefreshRateAtCurrentResolution = mode?.MaxRefreshRateAtCurrentResolution ?? 0, IsPrimary = monitor.Detail.Contains("Principal: Sí", StringComparison.OrdinalIgnoreCase) });
+                // The primary flag is the one BuildMonitorDetails resolved for the monitor.
+                pc.Monitors.Add(new MonitorInfo { Name = monitor.Name, Manufacturer = monitor.Manufacturer, DeviceName = monitor.InstanceId, Width = mode?.Width ?? ExtractFirstNumber(monitor.Detail), Height = mode?.Height ?? ExtractSecondNumber(monitor.Detail), RefreshRate = mode?.CurrentRefreshRate ?? ExtractRefreshRate(monitor.Detail), MaxRefreshRateAtCurrentResolution = mode?.MaxRefreshRateAtCurrentResolution ?? 0, IsPrimary = monitor.IsPrimaryDisplay });
             }
             foreach (JsonElement item in peripherals)
             {

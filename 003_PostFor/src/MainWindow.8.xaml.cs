@@ -25,14 +25,6 @@ namespace PostFor;
 
 public partial class MainWindow : Window
 {
-    private readonly ObservableCollection<AppCatalogItem> _apps = new();
-    private readonly ObservableCollection<DriverReviewItem> _drivers = new();
-    private readonly List<AppCatalogItem> _manualCatalogApps = new();
-    private readonly ObservableCollection<PeripheralSummaryItem> _peripheralCards = new();
-    private readonly ObservableCollection<PeripheralDetailItem> _peripheralDetails = new();
-
-    private string _lastPeripheralDetails = "";
-
     private void PopulatePeripheralCards(IReadOnlyCollection<JsonElement> pnpItems, JsonElement monitor, JsonElement displayConfig, IReadOnlyCollection<JsonElement> monitorsDetailed)
     {
         _peripheralCards.Clear();
@@ -324,11 +316,13 @@ public partial class MainWindow : Window
             }
 
             // Fallback order for the type: the matched detail, then the first item with a problem,
-            // then the first detail, then empty. Empty ends in the generic dialog.
-            var type = detailByName?.Category
-                ?? _peripheralDetails.FirstOrDefault(entry => entry.Status.Equals("Con problema", StringComparison.OrdinalIgnoreCase))?.Category
-                ?? _peripheralDetails.FirstOrDefault()?.Category
-                ?? "";
+            // then the first detail, then empty. Empty ends in the generic dialog. The group
+            // ("Entrada") does not tell a mouse from a keyboard, so the device's own category is
+            // added to it.
+            var typeDetail = detailByName
+                ?? _peripheralDetails.FirstOrDefault(entry => entry.Status.Equals("Requiere atención", StringComparison.OrdinalIgnoreCase))
+                ?? _peripheralDetails.FirstOrDefault();
+            var type = typeDetail is null ? "" : typeDetail.Category + " " + GuessCategory(typeDetail.Name + " " + typeDetail.RawCategory);
 
             // Mouse and keyboard both lead to the same catalog app. Only the shown name differs.
             if (type.Contains("Mouse", StringComparison.OrdinalIgnoreCase))
@@ -364,8 +358,8 @@ public partial class MainWindow : Window
                 await ExecutePeripheralActionAsync(new PeripheralSummaryItem
                 {
                     Name = detailByName?.Name ?? "Pantalla",
-                    SoftwareName = "NVIDIA GeForce Experience",
-                    AppId = "nvidia-geforce-experience",
+                    SoftwareName = "NVIDIA App",
+                    AppId = "nvidia-app",
                     ActionKind = "CatalogApp",
                     ActionLabel = "",
                     ActionDescription = ""

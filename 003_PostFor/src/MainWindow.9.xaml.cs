@@ -128,7 +128,7 @@ public partial class MainWindow : Window
         // These run after the collection is rebuilt because they read from _startupApps.
         UpdateOneDriveStartupStatus();
         UpdateStartupControlSummary();
-        RefreshStartupView(forceLog: true);
+        RefreshStartupView();
     }
 
     private void UpdateStartupControlSummary()

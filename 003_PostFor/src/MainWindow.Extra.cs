@@ -262,8 +262,7 @@ public partial class MainWindow
 
     private void OpenLogs_Click(object sender, RoutedEventArgs e)
     {
-        Directory.CreateDirectory(_logDir);
-        Process.Start(new ProcessStartInfo("explorer.exe", _logDir) { UseShellExecute = true });
+        OpenManagedFolder(_logDir);
         WriteHistory("Panel de Control", "Abrir logs", "Completado", "Se abrió la carpeta de logs.");
     }
 

@@ -176,7 +176,7 @@ $installedApps = @($installedAppIndex.Values | Sort-Object Name)
   Computer = Safe { Get-CimInstance Win32_ComputerSystem -ErrorAction Stop | Select-Object -First 1 Name, Manufacturer, Model, SystemType, PCSystemType, PCSystemTypeEx, TotalPhysicalMemory }
   CPU = $cpuAll
   CpuFallback = $cpu
-  GPU = Safe { Get-CimInstance Win32_VideoController -ErrorAction Stop | Select-Object Name, DriverVersion, DriverDate, AdapterRAM }
+  GPU = Safe { Get-CimInstance Win32_VideoController -ErrorAction Stop | Select-Object Name, AdapterCompatibility, DriverVersion, DriverDate, AdapterRAM }
   BaseBoard = Safe { Get-CimInstance Win32_BaseBoard -ErrorAction Stop | Select-Object -First 1 Manufacturer, Product, Version, SerialNumber }
   BIOS = Safe { Get-CimInstance Win32_BIOS -ErrorAction Stop | Select-Object -First 1 Manufacturer, SMBIOSBIOSVersion, ReleaseDate }
   RAM = Safe { Get-CimInstance Win32_PhysicalMemory -ErrorAction Stop | Select-Object Manufacturer, PartNumber, Capacity, Speed, ConfiguredClockSpeed, BankLabel, DeviceLocator, MemoryType, SMBIOSMemoryType }
@@ -300,10 +300,11 @@ $errorsWithoutDriver = Get-CimInstance Win32_PnPEntity |
 
         await RunUiAction("Creando punto de restauración...", async () =>
         {
-            var script = "Checkpoint-Computer -Description 'PostFor pre cambios' -RestorePointType 'MODIFY_SETTINGS'";
-            // The second argument is true for this call only. The raw PowerShell output is shown
-            // to the user because success depends on System Restore and on permissions.
-            ControlOutput.Text = await RunPowerShellAsync(script, true);
+            var script = "Checkpoint-Computer -Description 'PostFor pre cambios' -RestorePointType 'MODIFY_SETTINGS' -ErrorAction Stop; 'Windows aceptó la solicitud del punto de restauración.'";
+            // Checkpoint-Computer needs administrator rights, so it runs through the UAC prompt. A
+            // failure (System Restore off, prompt declined) ends in RunUiAction's warning.
+            var (exitCode, output) = await Services.ElevatedPowerShell.RunAsync(script, 300);
+            ControlOutput.Text = exitCode == 0 ? output.Trim() : throw new InvalidOperationException("Windows no pudo crear el punto de restauración. Comprueba que Restaurar sistema esté activo.");
             WriteLog("Solicitud de punto de restauración ejecutada.");
         });
     }

@@ -156,7 +156,7 @@ public partial class MainWindow
             text.Contains("Realtek", StringComparison.OrdinalIgnoreCase) ? "Realtek" : string.Empty;
     }
 
-    private void ShowSafeMonitoringSources_Click(object sender, RoutedEventArgs e)
+    private void ShowSafeMonitoringSources_Click(object? sender, RoutedEventArgs e)
     {
         PostForDialog.Show(
             "PostFor obtiene los datos directamente desde Windows y las herramientas oficiales ya instaladas. No necesitas instalar otra aplicación para usar la sección Salud.\n\nSe revisan el rendimiento, los discos, la tarjeta gráfica, la red y los errores registrados por Windows. Si un fabricante no permite leer un dato, PostFor lo muestra como no disponible en lugar de inventar una estimación.",

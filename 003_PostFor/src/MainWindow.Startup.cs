@@ -16,7 +16,6 @@ using System.IO;
 using System.Security.Principal;
 using PostFor.Services;
 using PostFor.Models;
-using PostFor.Banco;
 using Microsoft.Win32;
 using System.Net.NetworkInformation;
 using System.Net.Http;

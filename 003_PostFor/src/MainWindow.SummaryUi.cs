@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using PostForLite.Services;
-using PostForLite.Services.MaintenanceTasks;
 using Forms = System.Windows.Forms;
 
 namespace PostFor;

@@ -212,6 +212,7 @@ public partial class MainWindow : Window
         _secureDownloadService = new Services.SecureDownloadService(_downloadWorkspaceService);
         _downloadQueueService = new Services.DownloadQueueService(_secureDownloadService);
         _downloadQueueService.Changed += DownloadQueueService_Changed;
+        _downloadWorkspaceService.HistoryChanged += DownloadQueueService_Changed;
         _changeTimelineService = new Services.ChangeTimelineService(_appData);
         _systemEvidenceService = new Services.SystemEvidenceService(_driverRecoveryService);
         _evidenceConfidenceService = new Services.EvidenceConfidenceService();
@@ -447,6 +448,7 @@ public partial class MainWindow : Window
         // Steps run in sequence; the start-up toggles and summary read state prepared by loading
         // the catalogs.
         await RunPostShowStartupStepAsync("Cargar catálogos", LoadCatalog);
+        await RunPostShowStartupStepAsync("Cargar perfiles de instalación", LoadInstallProfiles);
         await RunPostShowStartupStepAsync("Sincronizar inicio con Windows", SyncStartupToggles);
         await RunPostShowStartupStepAsync("Actualizar inicio con Windows", UpdateStartupControlSummary);
         await RunPostShowStartupStepAsync("Registrar inicio", () => WriteLog("PostFor iniciado."));
@@ -577,7 +579,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        await RefreshHealthAsync(background: false);
+        await RefreshHealthAsync(showErrors: false);
     }
 
     private async Task RunPostShowStartupStepAsync(string step, Action action)

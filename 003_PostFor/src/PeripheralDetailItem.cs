@@ -35,9 +35,10 @@ namespace PostFor
 
         public string ToDetailText()
         {
-            // The display block is added only when Category is exactly "Pantalla" in any case; a
-            // zero or negative refresh rate prints as not reported instead of "0 Hz".
-            var refreshText = Category.Equals("Pantalla", System.StringComparison.OrdinalIgnoreCase)
+            // The display block is added only when Category starts with "Pantalla" in any case
+            // (monitors are "Pantallas"); a zero or negative refresh rate prints as not reported
+            // instead of "0 Hz".
+            var refreshText = Category.StartsWith("Pantalla", System.StringComparison.OrdinalIgnoreCase)
                 ? $"\nResolución: {DisplayResolution}\nFrecuencia actual: {(CurrentRefreshRate > 0 ? $"{CurrentRefreshRate} Hz" : "No informada")}\nFrecuencia máxima informada: {(MaxRefreshRate > 0 ? $"{MaxRefreshRate} Hz" : "No informada")}"
                 : "";
 

@@ -58,6 +58,7 @@ public partial class UpdateAvailableWindow : Window
         if (!_updateService.ApplyNow()) return;
         // The pause gives the apply step time to start before the application shuts down.
         await Task.Delay(1100);
+        (Owner as MainWindow)?.PrepareForSystemExit();
         Application.Current.Shutdown();
     }
 

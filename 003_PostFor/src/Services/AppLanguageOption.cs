@@ -1,10 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using PostFor.Controls;
-using PostFor.Interop;
 using PostFor.Models;
-using PostFor.Windows;
 
 namespace PostFor.Services;
 

@@ -168,7 +168,7 @@ public sealed class ComponentProfileService
         return "Recomendado";
     }
 
-    private static string ResolveFamily(string id)
+    internal static string ResolveFamily(string id)
     {
         // The checks run in order, so vcredist-2010 lands in the Visual C++ family even though
         // IsLegacy also matches it.
@@ -203,7 +203,7 @@ public sealed class ComponentProfileService
         return "Dependencia";
     }
 
-    private static string ResolveUseCases(string id)
+    internal static string ResolveUseCases(string id)
     {
         if (id.Contains("vcredist")) return "Juegos y programas";
         if (id.Contains("dotnet-desktop")) return "Apps modernas";

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using PostFor.Models;
 
@@ -6,6 +7,8 @@ namespace PostFor.Services;
 public sealed class DriverRecoveryService
 {
     private readonly string _snapshotDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PostFor", "driver-snapshots");
+
+    public string SnapshotDirectory => _snapshotDirectory;
 
     public async Task<string> CaptureSnapshotAsync()
     {

@@ -109,7 +109,8 @@ public sealed class GameCrashIntelligenceService
         {
             // Overlay names are normalized to friendly names and deduplicated, so several crashed
             // hooks from one product appear once.
-            var knownOverlays = overlayCrashes.Select(item => FriendlyOverlayName(item.AppName))
+            var knownOverlays = overlayCrashes.Select(item => FriendlyOverlayName(new[] { item.AppName, item.ModuleName, item.ModulePath }.FirstOrDefault(IsOverlayModule) ??
+                    OverlayTerms.FirstOrDefault(term => item.Raw.Contains(term, StringComparison.OrdinalIgnoreCase)) ?? ""))
                 .Concat(isOverlayModule ? new[] { FriendlyOverlayName(crash.ModuleName) } : Array.Empty<string>())
                 .Where(item => !string.IsNullOrWhiteSpace(item))
                 .Distinct(StringComparer.CurrentCultureIgnoreCase)
@@ -491,12 +492,13 @@ $overlayCrashes = @()
 Get-WinEvent -FilterHashtable @{ LogName='Application'; StartTime=$since; Id=1000,1001,1002 } -MaxEvents 800 | ForEach-Object {
     $values = @($_.Properties | ForEach-Object { [string]$_.Value })
     $fields = EventFields $_
-    $app = FirstValue $fields @('AppName','FaultingApplicationName','P1') $values 0
-    $path = FirstValue $fields @('AppPath','FaultingApplicationPath','P2') $values 1
-    $module = FirstValue $fields @('ModuleName','FaultingModuleName','P4') $values 3
-    $modulePath = FirstValue $fields @('ModulePath','FaultingModulePath','P5') $values 4
-    $eventName = if($_.Id -eq 1002) { 'Application Hang' } else { FirstValue $fields @('EventName') $values 2 }
-    $exception = FirstValue $fields @('ExceptionCode','P7') $values 6
+    $ix = if($_.Id -eq 1001) { @(5,-1,8,-1,2,11) } elseif($_.Id -eq 1002) { @(0,5,-1,-1,-1,-1) } else { @(0,1,3,4,2,6) }
+    $app = FirstValue $fields @('AppName','FaultingApplicationName','P1') $values $ix[0]
+    $path = FirstValue $fields @('AppPath','FaultingApplicationPath','P2') $values $ix[1]
+    $module = FirstValue $fields @('ModuleName','FaultingModuleName','P4') $values $ix[2]
+    $modulePath = FirstValue $fields @('ModulePath','FaultingModulePath','P5') $values $ix[3]
+    $eventName = if($_.Id -eq 1002) { 'Application Hang' } else { FirstValue $fields @('EventName') $values $ix[4] }
+    $exception = FirstValue $fields @('ExceptionCode','P7') $values $ix[5]
     $raw = ($values -join ' | ')
     if($raw.Length -gt 1400) { $raw = $raw.Substring(0,1400) }
     $entry = [pscustomobject]@{ Time=$_.TimeCreated.ToString('o'); AppName=$app; AppPath=$path; ModuleName=$module; ModulePath=$modulePath; EventName=$eventName; ExceptionCode=$exception; EventId=[int]$_.Id; Raw=$raw }
@@ -699,7 +701,7 @@ foreach($entry in @(
     /// The first matching rule wins. Anything unrecognized falls back to the file name without its
     /// extension.
     /// </summary>
-    private static string FriendlyOverlayName(string value)
+    internal static string FriendlyOverlayName(string value)
         => value.Contains("Razer", StringComparison.OrdinalIgnoreCase) || value.Contains("FPSRunner", StringComparison.OrdinalIgnoreCase) ? "Razer Cortex" :
            value.Contains("Discord", StringComparison.OrdinalIgnoreCase) ? "Discord" :
            value.Contains("Overwolf", StringComparison.OrdinalIgnoreCase) ? "Overwolf" :
@@ -729,7 +731,7 @@ foreach($entry in @(
     /// The shipping suffix is stripped from engine executables. For example,
     /// VALORANT-Win64-Shipping becomes VALORANT.
     /// </summary>
-    private static string FriendlyProcessName(string? value)
+    internal static string FriendlyProcessName(string? value)
         => string.IsNullOrWhiteSpace(value) ? "Juego no identificado" : value.Replace("-Win64-Shipping", "", StringComparison.OrdinalIgnoreCase).Replace("_Win64_Shipping", "", StringComparison.OrdinalIgnoreCase);
     private static string FirstUseful(params string[] values) => values.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value)) ?? "";
     private readonly string _monitoringDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PostFor", "monitoring");

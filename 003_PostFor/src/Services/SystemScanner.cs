@@ -10,9 +10,9 @@ namespace PostFor.Services;
 public sealed class SystemScanner
 {
     private readonly AppLogger _logger;
-    private readonly IReadOnlyList<DriverSource> _driverSources;
+    private readonly IReadOnlyList<DriverSourceItem> _driverSources;
 
-    public SystemScanner(AppLogger logger, IReadOnlyList<DriverSource> driverSources)
+    public SystemScanner(AppLogger logger, IReadOnlyList<DriverSourceItem> driverSources)
     {
         _logger = logger;
         _driverSources = driverSources;
@@ -116,7 +116,7 @@ Get-CimInstance Win32_PnPSignedDriver |
     /// Maps each module's SMBIOS memory type code to a name, falling back to MemoryType when the
     /// SMBIOS value is zero or absent; unknown codes are dropped.
     /// </summary>
-    private static string? ResolveRamMemoryType(IEnumerable<JsonElement> modules)
+    internal static string? ResolveRamMemoryType(IEnumerable<JsonElement> modules)
     {
         var values = modules
             .Select(module =>
@@ -231,7 +231,7 @@ Get-CimInstance Win32_PnPSignedDriver |
     /// Cuts the text from the first '{' or '[', whichever comes first, to the last matching closer;
     /// for "WARN x\n[{...}]" this returns "[{...}]".
     /// </summary>
-    private static string ExtractJsonPayload(string value, string fallback = "{}")
+    internal static string ExtractJsonPayload(string value, string fallback = "{}")
     {
         if (string.IsNullOrWhiteSpace(value))
         {
@@ -265,7 +265,7 @@ Get-CimInstance Win32_PnPSignedDriver |
     /// Returns a default (Undefined) element when the property is missing, which every helper
     /// treats as empty.
     /// </summary>
-    private static JsonElement Child(JsonElement element, string property)
+    internal static JsonElement Child(JsonElement element, string property)
     {
         return element.ValueKind == JsonValueKind.Object && element.TryGetProperty(property, out var value)
             ? value
@@ -275,7 +275,7 @@ Get-CimInstance Win32_PnPSignedDriver |
     /// <summary>
     /// Default element when there are no items, so later Text and Number calls return fallbacks.
     /// </summary>
-    private static JsonElement First(JsonElement element)
+    internal static JsonElement First(JsonElement element)
     {
         return Items(element).FirstOrDefault();
     }
@@ -283,7 +283,7 @@ Get-CimInstance Win32_PnPSignedDriver |
     /// <summary>
     /// Treats a lone object as a one-item sequence; null, Undefined and scalars yield nothing.
     /// </summary>
-    private static IEnumerable<JsonElement> Items(JsonElement element)
+    internal static IEnumerable<JsonElement> Items(JsonElement element)
     {
         if (element.ValueKind == JsonValueKind.Array)
         {
@@ -295,7 +295,7 @@ Get-CimInstance Win32_PnPSignedDriver |
         }
     }
 
-    private static string Text(JsonElement element, string property, string fallback)
+    internal static string Text(JsonElement element, string property, string fallback = "")
     {
         // JSON null values fall to the default branch and return the fallback.
         if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty(property, out var value)) return fallback;
@@ -309,18 +309,27 @@ Get-CimInstance Win32_PnPSignedDriver |
         };
     }
 
-    private static double Number(JsonElement element, string property)
+    internal static double Number(JsonElement element, string property)
     {
         if (element.ValueKind == JsonValueKind.Object && element.TryGetProperty(property, out var value))
         {
             if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var d)) return d;
-            // Covers numbers sent as strings; parsing uses the current culture.
-            if (double.TryParse(value.ToString(), out var parsed)) return parsed;
+            // Covers numbers sent as strings; PowerShell prints them with a dot, so parsing uses
+            // the invariant culture.
+            if (double.TryParse(value.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var parsed)) return parsed;
         }
         return 0;
     }
 
-    private static string CleanName(string value)
+    /// <summary>
+    /// Number cut to an int and clamped to the int range.
+    /// </summary>
+    internal static int IntValue(JsonElement element, string property)
+    {
+        return (int)Math.Clamp(Number(element, property), int.MinValue, int.MaxValue);
+    }
+
+    internal static string CleanName(string value)
     {
         // Collapses runs of spaces that WMI names often carry, e.g. "Intel(R)   Core" becomes
         // "Intel(R) Core".

@@ -55,6 +55,75 @@ internal static class WindowsPdhProbe
         }
     }
 
+    /// <summary>
+    /// Reads \Process(*)\Working Set - Private for every process instance ("chrome#1"), without
+    /// opening process handles. Null off Windows or on any failure.
+    /// </summary>
+    public static List<(string Instance, long Bytes)>? TryReadProcessPrivateWorkingSets()
+    {
+        if (!OperatingSystem.IsWindows()) return null;
+
+        var query = IntPtr.Zero;
+        try
+        {
+            if (PdhOpenQuery(null, IntPtr.Zero, out query) != ErrorSuccess || query == IntPtr.Zero) return null;
+            if (PdhAddEnglishCounter(query, @"\Process(*)\Working Set - Private", IntPtr.Zero, out var counter) != ErrorSuccess) return null;
+            // A raw byte counter: one sample is enough.
+            if (PdhCollectQueryData(query) != ErrorSuccess) return null;
+
+            uint bufferSize = 0;
+            uint itemCount = 0;
+            if (PdhGetFormattedCounterArray(counter, PdhFmtLarge, ref bufferSize, ref itemCount, IntPtr.Zero) != PdhMoreData || bufferSize == 0) return null;
+            var buffer = Marshal.AllocHGlobal((int)bufferSize);
+            try
+            {
+                if (PdhGetFormattedCounterArray(counter, PdhFmtLarge, ref bufferSize, ref itemCount, buffer) != ErrorSuccess) return null;
+                var itemSize = Marshal.SizeOf<PdhFormattedCounterItem>();
+                var result = new List<(string Instance, long Bytes)>((int)itemCount);
+                for (var index = 0; index < itemCount; index++)
+                {
+                    var item = Marshal.PtrToStructure<PdhFormattedCounterItem>(buffer + index * itemSize);
+                    if (item.Value.Status != ErrorSuccess) continue;
+                    result.Add((Marshal.PtrToStringUni(item.Name) ?? "", item.Value.LargeValue));
+                }
+                return result;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+        }
+        catch
+        {
+            return null;
+        }
+        finally
+        {
+            if (query != IntPtr.Zero) PdhCloseQuery(query);
+        }
+    }
+
+    private const uint PdhFmtLarge = 0x00000400;
+    private const uint PdhMoreData = 0x800007D2;
+
+    [DllImport("pdh.dll", EntryPoint = "PdhGetFormattedCounterArrayW", CharSet = CharSet.Unicode)]
+    private static extern uint PdhGetFormattedCounterArray(IntPtr counter, uint format, ref uint bufferSize, ref uint itemCount, IntPtr itemBuffer);
+
+    /// <summary>
+    /// PDH_FMT_COUNTERVALUE_ITEM_W with the 64-bit value of the union.
+    /// </summary>
+    private struct PdhFormattedCounterItem
+    {
+        public IntPtr Name;
+        public PdhFormattedLargeValue Value;
+    }
+
+    private struct PdhFormattedLargeValue
+    {
+        public uint Status;
+        public long LargeValue;
+    }
+
     [DllImport("pdh.dll", EntryPoint = "PdhOpenQueryW", CharSet = CharSet.Unicode)]
     private static extern uint PdhOpenQuery(string? dataSource, IntPtr userData, out IntPtr query);
 

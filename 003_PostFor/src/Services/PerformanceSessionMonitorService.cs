@@ -9,14 +9,112 @@ namespace PostFor.Services;
 /// <summary>
 /// Keeps a rolling window of load samples, one per CaptureAsync call, and turns three consecutive
 /// over-threshold samples into an incident. Nothing here is synchronized, so calls must not
-/// overlap.
+/// overlap. Start/StopAsync mark a recorded session inside the same sample stream.
 /// </summary>
-internal sealed class LegacyPerformanceSessionMonitorService
+public sealed class PerformanceSessionMonitorService
 {
     private readonly Queue<RuntimeSample> _samples = new();
     private readonly List<PerformanceIncident> _incidents = [];
     private readonly Dictionary<string, DateTimeOffset> _lastIncidentByType = new(StringComparer.OrdinalIgnoreCase);
     private readonly string _monitoringDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PostFor", "monitoring");
+    private ChangeTimelineService? _timeline;
+    private int _lastCrashReporterProcessId;
+    private string _sessionId = "";
+    private DateTimeOffset _sessionStartedAt = DateTimeOffset.Now;
+    private string _sessionReason = "";
+    private int _sessionSampleCount;
+    private int _sessionIncidentCount;
+
+    public PerformanceSessionMonitorService()
+    {
+    }
+
+    internal PerformanceSessionMonitorService(string monitoringDirectory)
+    {
+        _monitoringDirectory = monitoringDirectory;
+    }
+
+    public bool IsRecording { get; private set; }
+
+    public void AttachTimeline(ChangeTimelineService timeline) => _timeline = timeline;
+
+    /// <summary>
+    /// Starts a recorded session (a restart when one is already running). Samples still arrive
+    /// only through CaptureAsync ticks; incidents recorded meanwhile carry the session id.
+    /// </summary>
+    public void Start(string reason)
+    {
+        _sessionId = Guid.NewGuid().ToString("N");
+        _sessionStartedAt = DateTimeOffset.Now;
+        _sessionReason = reason ?? "";
+        _sessionSampleCount = 0;
+        _sessionIncidentCount = 0;
+        IsRecording = true;
+        _ = AppendTimelineAsync(TimelineEventKind.Analysis, "Registro de sesión iniciado", "Motivo: " + _sessionReason + ".", "Alta");
+    }
+
+    /// <summary>
+    /// Ends the recorded session and returns its own counts. Incident lines are written as they
+    /// happen, so nothing is pending. With no session running, the current summary is returned.
+    /// </summary>
+    public async Task<PerformanceSessionSummary> StopAsync()
+    {
+        if (!IsRecording) return BuildSummary(_samples.Count, _incidents.Count, false);
+        IsRecording = false;
+        var summary = BuildSummary(_sessionSampleCount, _sessionIncidentCount, false);
+        summary.Status = "Registro detenido";
+        summary.Summary = $"Sesión registrada ({_sessionReason}) desde {_sessionStartedAt:HH:mm}.";
+        await AppendTimelineAsync(TimelineEventKind.Analysis, "Registro de sesión detenido", $"{summary.SampleCount} muestras y {summary.IncidentCount} evento(s) durante el registro.", "Alta");
+        return summary;
+    }
+
+    /// <summary>
+    /// Used while PostFor is hidden: no sample and no foreground probe, only the current counts.
+    /// IncidentCount stays the real count because it is the notification baseline.
+    /// </summary>
+    public PerformanceSessionSummary BuildBackgroundSafeSummary()
+    {
+        var summary = BuildSummary(_samples.Count, _incidents.Count, true);
+        summary.Status = "Monitoreo pasivo";
+        summary.Summary = "PostFor está en segundo plano: pausó la medición detallada y conserva los eventos ya registrados.";
+        return summary;
+    }
+
+    private PerformanceSessionSummary BuildSummary(int sampleCount, int incidentCount, bool safetyPaused)
+    {
+        var latest = _incidents.LastOrDefault();
+        return new PerformanceSessionSummary
+        {
+            Monitoring = true,
+            SessionId = _sessionId,
+            StartedAt = _sessionStartedAt,
+            SafetyPaused = safetyPaused,
+            SampleCount = sampleCount,
+            IncidentCount = incidentCount,
+            Status = incidentCount > 0 ? "Eventos para revisar" : "Recopilando datos",
+            LastIncident = latest is null ? "Sin incidentes confirmados" : $"{latest.Type}: {latest.ProcessName} ({latest.Timestamp:HH:mm:ss})"
+        };
+    }
+
+    private async Task AppendTimelineAsync(TimelineEventKind kind, string title, string summary, string confidence, DateTimeOffset? timestamp = null)
+    {
+        if (_timeline is null) return;
+        try
+        {
+            await _timeline.AppendAsync(new TimelineEntry
+            {
+                Timestamp = timestamp ?? DateTimeOffset.Now,
+                Kind = kind,
+                Title = title,
+                Summary = summary,
+                Confidence = confidence
+            });
+        }
+        catch
+        {
+            // The monitor and its incident files do not depend on the timeline file.
+        }
+    }
 
     [DllImport("user32.dll")]
     private static extern nint GetForegroundWindow();
@@ -28,9 +126,10 @@ internal sealed class LegacyPerformanceSessionMonitorService
     {
         var foreground = GetForegroundProcessInfo();
         var processName = foreground.ProcessName;
-        // A crash reporter in the foreground is logged on its own. It can still be dropped by the
-        // two-minute throttle in RecordIncidentAsync.
-        if (GameStabilityDiagnosticService.IsCrashReporter(processName, foreground.WindowTitle))
+        // A crash reporter in the foreground is logged on its own, once per reporter process. It can
+        // still be dropped by the two-minute throttle in RecordIncidentAsync.
+        var isCrashReporter = GameStabilityDiagnosticService.IsCrashReporter(processName, foreground.WindowTitle);
+        if (isCrashReporter && foreground.ProcessId != _lastCrashReporterProcessId)
         {
             await RecordIncidentAsync(new PerformanceIncident
             {
@@ -41,9 +140,11 @@ internal sealed class LegacyPerformanceSessionMonitorService
                 Evidence = string.IsNullOrWhiteSpace(foreground.WindowTitle) ? processName : foreground.WindowTitle
             });
         }
+        if (isCrashReporter) _lastCrashReporterProcessId = foreground.ProcessId;
 
         var sample = new RuntimeSample(DateTimeOffset.Now, processName, runtime.CpuUsagePercent, runtime.GpuUsagePercent, runtime.RamUsagePercent, runtime.DiskUsagePercent);
         _samples.Enqueue(sample);
+        if (IsRecording) _sessionSampleCount++;
         // Caps history at 180 samples so memory stays bounded; only the last three feed detection,
         // while the count drives the status text.
         while (_samples.Count > 180)
@@ -66,9 +167,15 @@ internal sealed class LegacyPerformanceSessionMonitorService
         }
 
         var latest = _incidents.LastOrDefault();
+        // The latest three samples still over a threshold (the same rules as the incidents).
+        var hasSignal = recent.Count == 3 && (recent.All(item => item.Ram >= 90) || recent.All(item => item.Disk >= 95) ||
+            recent.All(item => item.Cpu >= 95 && item.Gpu is null or < 80) || recent.All(item => item.Cpu >= 92 && item.Gpu >= 95));
         return new PerformanceSessionSummary
         {
             Monitoring = true,
+            SessionId = _sessionId,
+            StartedAt = _sessionStartedAt,
+            HasPerformanceSignal = hasSignal,
             SampleCount = _samples.Count,
             IncidentCount = _incidents.Count,
             ForegroundProcess = processName,
@@ -132,13 +239,14 @@ internal sealed class LegacyPerformanceSessionMonitorService
             return;
         }
 
-        _incidents.Add(incident);
-        // Keeps at most 50 incidents in memory by dropping the oldest; the daily file keeps every
-        // recorded one.
-        if (_incidents.Count > 50)
+        if (IsRecording)
         {
-            _incidents.RemoveAt(0);
+            incident.SessionId = _sessionId;
+            _sessionIncidentCount++;
         }
+        // Every incident since Reset is kept: IncidentCount and GetIncidents().Skip(n) are the
+        // notification baseline, so dropping the oldest would stall or shift the notifications.
+        _incidents.Add(incident);
         _lastIncidentByType[incident.Type] = incident.Timestamp;
 
         Directory.CreateDirectory(_monitoringDirectory);
@@ -146,6 +254,9 @@ internal sealed class LegacyPerformanceSessionMonitorService
         // crosses midnight is split across two files.
         var path = Path.Combine(_monitoringDirectory, $"incidents-{DateTime.Now:yyyy-MM-dd}.jsonl");
         await File.AppendAllTextAsync(path, JsonSerializer.Serialize(incident) + Environment.NewLine);
+        await AppendTimelineAsync(
+            incident.Type.Contains("cerr", StringComparison.OrdinalIgnoreCase) ? TimelineEventKind.ApplicationCrash : TimelineEventKind.PerformanceIncident,
+            incident.Type + ": " + incident.ProcessName, incident.Summary + " " + incident.Evidence, incident.Confidence, incident.Timestamp);
     }
 
     private static string AverageText(IEnumerable<double?> values)
@@ -174,7 +285,7 @@ internal sealed class LegacyPerformanceSessionMonitorService
             }
 
             using var process = Process.GetProcessById((int)processId);
-            return new ForegroundProcessInfo(process.ProcessName, process.MainWindowTitle ?? "");
+            return new ForegroundProcessInfo(process.ProcessName, process.MainWindowTitle ?? "", process.Id);
         }
         catch
         {
@@ -183,5 +294,5 @@ internal sealed class LegacyPerformanceSessionMonitorService
     }
 
     private sealed record RuntimeSample(DateTimeOffset Timestamp, string ProcessName, double? Cpu, double? Gpu, double? Ram, double? Disk);
-    private sealed record ForegroundProcessInfo(string ProcessName, string WindowTitle);
+    private sealed record ForegroundProcessInfo(string ProcessName, string WindowTitle, int ProcessId = 0);
 }

@@ -1,0 +1,20 @@
+using PostFor.Services;
+using Xunit;
+
+namespace PostFor.Tests;
+
+public sealed class BenchmarkServiceTests
+{
+    [Fact]
+    public async Task QuickCpuTestReturnsAScoreWithinAboutASecond()
+    {
+        var started = DateTimeOffset.Now;
+
+        var result = await new BenchmarkService().RunCpuQuickTestAsync();
+
+        Assert.True(result.ScoreValue > 0);
+        Assert.EndsWith(" puntos", result.Score);
+        Assert.Contains($"{Environment.ProcessorCount} hilos", result.Detail);
+        Assert.True(DateTimeOffset.Now - started < TimeSpan.FromSeconds(3));
+    }
+}
