@@ -47,7 +47,7 @@ public sealed class UpdateProgressFormTests : IDisposable {
     [Fact]
     public void FilesOfAnotherVersionDoNotCount() {
         File.Copy(typeof(UpdateProgressFormTests).Assembly.Location, Path.Combine(_installRoot, "PostFor.exe"));
-        using (UpdateProgressForm form = new UpdateProgressForm(0, "99.9", _installRoot)) {
+        using (UpdateProgressForm form = new UpdateProgressForm(0, "1.0.1", _installRoot)) {
             Tick(form);
             Assert.Equal(35, ControlHarness.Field<int>(form, "_milestone"));
         }
