@@ -422,6 +422,8 @@ public partial class MainWindow : Window
             .ThenByDescending(item => Text(item, "IsSigned", "False").Equals("True", StringComparison.OrdinalIgnoreCase))
             .ThenByDescending(item => Text(item, "DriverVersion", "-"), StringComparer.OrdinalIgnoreCase)
             .ToList();
+        // The profile keeps every driver row, including those the view filters out below.
+        _currentProfile.Drivers = rows.Select(item => new Models.DriverInfo { DeviceName = Text(item, "DeviceName"), Provider = Text(item, "DriverProviderName"), Version = Text(item, "DriverVersion") }).ToList();
 
         foreach (var item in rows)
         {
