@@ -48,6 +48,11 @@ public sealed class SafeChangeTransactionService
 
     public async Task<SafeChangeTransaction> BeginAsync(SafeChangeRequest request, CancellationToken ct = default)
     {
+        // A game started after the caller's own check still defers the change, before any
+        // transaction exists.
+        var gameSafeMode = GameSafeModeService.Shared.Refresh();
+        if (gameSafeMode.IsActive)
+            throw new GameSafeModeOperationBlockedException(gameSafeMode, request.Action);
         var now = DateTimeOffset.Now;
         var tx = new SafeChangeTransaction
         {
