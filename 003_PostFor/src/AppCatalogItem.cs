@@ -50,7 +50,6 @@ public sealed class AppCatalogItem : INotifyPropertyChanged
     private string _executablePath = "";
     private string _launchArguments = "";
     private string _detectionSource = "";
-    private IReadOnlyList<string> _checkedPaths = [];
     private bool _selected;
     private bool _recommended;
     private bool _optional;
@@ -100,7 +99,6 @@ public sealed class AppCatalogItem : INotifyPropertyChanged
     public string ExecutablePath { get => _executablePath; set => Set(ref _executablePath, value); }
     public string LaunchArguments { get => _launchArguments; set => Set(ref _launchArguments, value); }
     public string DetectionSource { get => _detectionSource; set => Set(ref _detectionSource, value); }
-    public IReadOnlyList<string> CheckedPaths { get => _checkedPaths; set => Set(ref _checkedPaths, value ?? []); }
 
     public bool Selected { get => _selected; set => Set(ref _selected, value); }
     public bool Recommended { get => _recommended; set => Set(ref _recommended, value); }
@@ -174,7 +172,6 @@ public sealed class AppCatalogItem : INotifyPropertyChanged
             LaunchArguments = "";
             InstallLocation = "";
             DetectionSource = "";
-            CheckedPaths = [];
             Status = IsComponentCatalog ? "No instalado" : "No instalada";
             return;
         }
@@ -184,7 +181,6 @@ public sealed class AppCatalogItem : INotifyPropertyChanged
         LaunchArguments = installed.LaunchArguments;
         InstallLocation = installed.InstallLocation;
         DetectionSource = installed.DetectionSource;
-        CheckedPaths = installed.CheckedPaths ?? [];
         // A publisher supplied by the catalog is kept.
         if (string.IsNullOrWhiteSpace(Publisher)) Publisher = installed.Publisher;
         Status = IsComponentCatalog ? "Instalado" : "Instalada";

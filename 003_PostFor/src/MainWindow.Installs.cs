@@ -145,10 +145,10 @@ public partial class MainWindow : Window
             var arguments = $"install --id {item.WingetId} --exact --source winget --accept-source-agreements --accept-package-agreements --disable-interactivity --silent";
             var preferences = _localPreferencesService.Preferences;
             preferences.ApplicationInstallPreferences.TryGetValue(item.Id, out var preference);
-            // An app's own folder wins; otherwise apps go under the default root when one is set,
-            // and with neither the installer decides.
-            var location = !string.IsNullOrWhiteSpace(preference?.InstallLocation)
-                ? preference!.InstallLocation
+            // The folder chosen for the app wins, also when it was left blank so the installer
+            // decides; an app never configured goes under the default root when one is set.
+            var location = preference is not null
+                ? preference.InstallLocation
                 : !isComponent && !string.IsNullOrWhiteSpace(preferences.DefaultApplicationInstallRoot)
                     ? Path.Combine(preferences.DefaultApplicationInstallRoot, string.Concat(item.Name.Split(Path.GetInvalidFileNameChars())).Trim())
                     : "";

@@ -245,32 +245,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Runs a PowerShell script hidden and returns its output. With requireSuccess a non-zero exit
-    /// code throws InvalidOperationException with what the script reported; without it the exit
-    /// code is ignored so partial output can still be parsed.
+    /// Runs a PowerShell script hidden and returns its output. The exit code is not checked, so
+    /// partial output can still be parsed; every caller passes requireSuccess false or leaves it out.
     /// </summary>
-    private static async Task<string> RunPowerShellAsync(string script, bool requireSuccess = false)
+    private static Task<string> RunPowerShellAsync(string script, bool requireSuccess = false)
     {
         // The hardware inventory is a long script, hence the generous limit.
-        const int timeoutSeconds = 120;
-        if (!requireSuccess)
-        {
-            return await Services.ProcessService.RunPowerShellAsync(script, false, timeoutSeconds).ConfigureAwait(false);
-        }
-
-        var encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
-        var (exitCode, output) = await Services.ProcessService.RunWithExitCodeAsync(
-            "powershell.exe",
-            $"-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand {encoded}",
-            timeoutSeconds).ConfigureAwait(false);
-        if (exitCode != 0)
-        {
-            throw new InvalidOperationException(string.IsNullOrWhiteSpace(output)
-                ? $"PowerShell terminó con el código {exitCode}."
-                : output.Trim());
-        }
-
-        return output;
+        return Services.ProcessService.RunPowerShellAsync(script, false, 120);
     }
 
     /// <summary>

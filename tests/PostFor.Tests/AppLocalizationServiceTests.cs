@@ -72,9 +72,10 @@ public sealed class AppLocalizationServiceTests : IDisposable
         // ComboBoxItem contents are logic keys and TextBox texts are input: both stay as written.
         var windowTexts = Directory.GetFiles(source, "*.xaml")
             .SelectMany(file => XDocument.Load(file).Descendants())
-            .Where(element => element.Name.LocalName is not ("ComboBoxItem" or "TextBox"))
+            .Where(element => element.Name.LocalName != "ComboBoxItem")
             .SelectMany(element => element.Attributes())
-            .Where(attribute => attribute.Name.LocalName is "Title" or "Text" or "Content" or "Header" or "ToolTip")
+            .Where(attribute => attribute.Name.LocalName is "Title" or "Content" or "Header" or "ToolTip" ||
+                                attribute.Name.LocalName == "Text" && attribute.Parent!.Name.LocalName != "TextBox")
             .Select(attribute => attribute.Value)
             .Where(value => !value.StartsWith('{') && value.Any(char.IsLetter) && value.Length > 1);
         var codeTexts = Directory.GetFiles(source, "*.cs", SearchOption.AllDirectories)

@@ -12,8 +12,8 @@ public sealed class BenchmarkServiceTests
 
         var result = await new BenchmarkService().RunCpuQuickTestAsync();
 
-        Assert.True(result.ScoreValue > 0);
         Assert.EndsWith(" puntos", result.Score);
+        Assert.NotEqual("0 puntos", result.Score);
         Assert.Contains($"{Environment.ProcessorCount} hilos", result.Detail);
         Assert.True(DateTimeOffset.Now - started < TimeSpan.FromSeconds(3));
     }

@@ -52,8 +52,7 @@ public class HardwareHealthProbeServiceTests
             {"Memory":[{"DeviceLocator":"DIMM_A1","BankLabel":"BANK 0","Capacity":17179869184,"Speed":6000,"ConfiguredClockSpeed":4800,"Manufacturer":"Kingston","PartNumber":"KF560C36-16 ","InterleaveDataDepth":2,"InterleavePosition":1},
                        {"DeviceLocator":"DIMM_B1","BankLabel":"BANK 1","Capacity":17179869184,"Speed":6000,"ConfiguredClockSpeed":4800,"Manufacturer":"Unknown","PartNumber":"","InterleaveDataDepth":2,"InterleavePosition":2}],
              "MemoryArrays":{"Use":3,"MemoryDevices":4},
-             "Disks":[{"Name":"Samsung SSD 980","MediaType":"SSD","BusType":"NVMe","Size":1000204886016,"HealthStatus":"Healthy","OperationalStatus":"OK","Temperature":41,"Wear":2},
-                      {"Name":"WDC WD10EZEX","MediaType":"3","BusType":"11","Size":1000204886016,"HealthStatus":"1","OperationalStatus":"OK","Temperature":null,"Wear":null}],
+             "Disks":[{"HealthStatus":"Healthy","Temperature":41,"Wear":2},{"HealthStatus":"1","Temperature":null,"Wear":null}],
              "Predict":[{"InstanceName":"x","PredictFailure":false}],
              "Errors":[]}
             """;
@@ -65,8 +64,8 @@ public class HardwareHealthProbeServiceTests
         Assert.Equal(4, snapshot.RamSlotsTotal);
         Assert.Equal(("KF560C36-16", "No disponible", 4800), (snapshot.RamSlots[0].PartNumber, snapshot.RamSlots[1].Manufacturer, snapshot.RamSlots[0].ConfiguredClockSpeedMhz));
         Assert.Equal("Dual channel activo confirmado", HardwareHealthProbeService.ClassifyRamChannels(modules).Status);
-        Assert.Equal(("HDD", "SATA", "Advertencia"), (snapshot.DiskStates[1].MediaType, snapshot.DiskStates[1].BusType, snapshot.DiskStates[1].StatusText));
-        Assert.Equal((41d, 2), (snapshot.DiskStates[0].TemperatureCelsius, snapshot.DiskStates[0].WearPercent));
+        Assert.Equal(("Healthy", 41d, 2), (snapshot.DiskStates[0].HealthStatus, snapshot.DiskStates[0].TemperatureCelsius, snapshot.DiskStates[0].WearPercent));
+        Assert.Equal(("Warning", null, null), (snapshot.DiskStates[1].HealthStatus, snapshot.DiskStates[1].TemperatureCelsius, snapshot.DiskStates[1].WearPercent));
         Assert.False(snapshot.SmartPredictFailure);
         Assert.Equal("Windows advierte sobre un disco", snapshot.StorageHealthSummary);
         Assert.Contains("Win32_PhysicalMemory", snapshot.Sources);

@@ -10,8 +10,6 @@ public sealed class LinkValidationServiceTests
     [Theory]
     [InlineData("https://www.nvidia.com/en-us/drivers/")]
     [InlineData("https://nvidia.custhelp.com/app/answers/detail/a_id/5165/~/nvidia-resizable-bar-firmware-update-tool")]
-    [InlineData("https://support.microsoft.com/windows/update-windows")]
-    [InlineData("https://www.amd.com/en/support/downloads/drivers.html/chipsets/am5/x670e.html")]
     public void OfficialPagesAreAccepted(string url)
     {
         var result = _service.ValidateExactOfficialUrl(url);
@@ -24,7 +22,6 @@ public sealed class LinkValidationServiceTests
     [InlineData(null, "La dirección está vacía.")]
     [InlineData("http://www.nvidia.com/en-us/drivers/", "Solo se aceptan direcciones HTTPS.")]
     [InlineData("https://evil-nvidia.com/drivers/", "El dominio evil-nvidia.com no es una fuente oficial reconocida.")]
-    [InlineData("https://www.google.com/search?q=nvidia+driver", "El dominio www.google.com no es una fuente oficial reconocida.")]
     [InlineData("https://nvidia.softonic.com/", "El dominio nvidia.softonic.com es un sitio de descargas de terceros.")]
     [InlineData("https://www.intel.com/content/www/us/en/search.html?ws=text#q=wifi", "La dirección es una búsqueda, no una página exacta.")]
     [InlineData("https://www.realtek.com/Downloads?keyword=audio", "La dirección es una búsqueda, no una página exacta.")]

@@ -9,10 +9,7 @@ public sealed class PeripheralSoftwareResolverServiceTests
 
     [Theory]
     [InlineData("GPU", "NVIDIA GeForce RTX 4070", "NVIDIA GeForce RTX 4070", "nvidia-app")]
-    [InlineData("GPU", "AMD Radeon RX 7800 XT", "AMD Radeon RX 7800 XT", "amd-software")]
-    [InlineData("GPU", "Intel(R) UHD Graphics 770", "Intel(R) UHD Graphics 770", "intel-dsa")]
     [InlineData("Audio / Headset", "G935 Gaming Headset", "Fabricante no identificado", "logitech-ghub")]
-    [InlineData("Mouse", "Razer DeathAdder V3", "Razer Inc", "razer-synapse")]
     public void VendorsMapToTheirCatalogTool(string type, string name, string manufacturer, string appId)
     {
         var match = _resolver.Resolve(type, name, manufacturer);

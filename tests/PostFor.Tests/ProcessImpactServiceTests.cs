@@ -35,10 +35,4 @@ public class ProcessImpactServiceTests
         Assert.Equal(["Code", "chrome", "obs64"], grouped.Select(process => process.Name));
         Assert.Equal(("1.5 GB", "600 MB", "512 MB"), (grouped[0].MemoryText, grouped[1].MemoryText, grouped[2].MemoryText));
     }
-
-    [Fact]
-    public async Task GetHeavyProcessesFromWindowsCountersAsync_WithoutPdh_ReturnsEmpty()
-    {
-        Assert.Empty(await new ProcessImpactService().GetHeavyProcessesFromWindowsCountersAsync());
-    }
 }

@@ -28,8 +28,8 @@ public sealed class ProcessServiceTests
         var marker = Path.Combine(Path.GetTempPath(), "postfor-timeout-" + Guid.NewGuid().ToString("N"));
 
         // The subshell is a child of sh: only a whole-tree kill stops it from writing the marker.
-        await Assert.ThrowsAsync<TimeoutException>(() => ProcessService.RunAsync("sh", $"-c \"(sleep 2; touch '{marker}') & wait\"", 1));
-        await Task.Delay(TimeSpan.FromSeconds(2.5));
+        await Assert.ThrowsAsync<TimeoutException>(() => ProcessService.RunAsync("sh", $"-c \"(sleep 4; touch '{marker}') & wait\"", 1));
+        await Task.Delay(TimeSpan.FromSeconds(4));
 
         Assert.False(File.Exists(marker));
     }

@@ -57,7 +57,7 @@ public sealed class SafeChangeTransactionServiceTests : IDisposable
         Assert.Equal(ChangeTransactionStatus.Verified, (await _service.ReadRecentAsync(20)).Single().Status);
         var timeline = await _timeline.ReadRecentAsync(10);
         Assert.Equal(TimelineEventKind.Verification, timeline[0].Kind);
-        Assert.All(timeline, entry => Assert.Equal(tx.Id, entry.RelatedId));
+        Assert.Equal(3, timeline.Count);
     }
 
     [Fact]
@@ -74,7 +74,7 @@ public sealed class SafeChangeTransactionServiceTests : IDisposable
         Assert.Equal("1223", stored.Single(tx => tx.Id == failed.Id).TechnicalDetail);
         Assert.Equal(ChangeTransactionStatus.PartiallyVerified, partial.Status);
         Assert.Equal("Baja", partial.Confidence);
-        Assert.Equal("Alta", (await _timeline.ReadRecentAsync(10)).Single(entry => entry.RelatedId == failed.Id && entry.Title.EndsWith("no completado")).Confidence);
+        Assert.Equal("Alta", (await _timeline.ReadRecentAsync(10)).Single(entry => entry.Title.EndsWith("no completado")).Confidence);
     }
 
     [Fact]

@@ -58,22 +58,30 @@ public class SystemScannerTests
     }
 
     [Fact]
-    public void SharedJsonHelpers_AcceptBothShapesAndInvariantNumbers()
+    public void SharedJsonHelpers_ReadMissingSectionsAsEmptyAndCutThePayload()
     {
-        using var document = JsonDocument.Parse("""{"One":{"Speed":"3.5","Big":1e12,"Flag":true},"Many":[{"A":1},{"A":2}],"Null":null}""");
+        using var document = JsonDocument.Parse("""{"One":{"Flag":true}}""");
         var root = document.RootElement;
 
-        Assert.Single(SystemScanner.Items(SystemScanner.Child(root, "One")));
-        Assert.Equal(2, SystemScanner.Items(SystemScanner.Child(root, "Many")).Count());
-        Assert.Empty(SystemScanner.Items(SystemScanner.Child(root, "Null")));
         Assert.Equal(JsonValueKind.Undefined, SystemScanner.First(SystemScanner.Child(root, "Missing")).ValueKind);
-        var one = SystemScanner.Child(root, "One");
-        var culture = System.Globalization.CultureInfo.CurrentCulture;
-        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("es-CL");
-        try { Assert.Equal(3.5, SystemScanner.Number(one, "Speed")); }
-        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
-        Assert.Equal((3.5, int.MaxValue, "True", ""), (SystemScanner.Number(one, "Speed"), SystemScanner.IntValue(one, "Big"), SystemScanner.Text(one, "Flag"), SystemScanner.Text(one, "Missing")));
+        Assert.Equal(("True", ""), (SystemScanner.Text(SystemScanner.Child(root, "One"), "Flag"), SystemScanner.Text(root, "Missing")));
         Assert.Equal("[1]", SystemScanner.ExtractJsonPayload("noise [1] tail"));
         Assert.Equal("{}", SystemScanner.ExtractJsonPayload("] no payload ["));
+    }
+
+    [Fact]
+    public void NumbersSentAsTextDoNotDependOnTheUserCulture()
+    {
+        var previous = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("es-CL");
+        try
+        {
+            using var document = JsonDocument.Parse("""{"Size":"3.5"}""");
+            Assert.Equal(3.5, SystemScanner.Number(document.RootElement, "Size"));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = previous;
+        }
     }
 }

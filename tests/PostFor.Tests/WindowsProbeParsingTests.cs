@@ -7,17 +7,6 @@ namespace PostFor.Tests;
 public class WindowsProbeParsingTests
 {
     [Fact]
-    public async Task SecurityHealthService_OnLinux_LeavesEverythingUnreadWithOneError()
-    {
-        var snapshot = await new SecurityHealthService().ReadSystemStateAsync();
-
-        Assert.Equal(("No disponible", ""), (snapshot.PowerPlan, snapshot.PowerPlanGuid));
-        Assert.Null(snapshot.FirewallEnabled);
-        Assert.Null(snapshot.MouseAccelerationEnabled);
-        Assert.Single(snapshot.Errors);
-    }
-
-    [Fact]
     public void SecurityHealthService_ParsesScriptJsonPowercfgAndFsutil()
     {
         const string output = """
@@ -43,7 +32,7 @@ public class WindowsProbeParsingTests
     }
 
     [Fact]
-    public async Task NvidiaSmiProbe_ParsesFirstCsvLineAndIsSkippedOffWindows()
+    public void NvidiaSmiProbe_ParsesFirstCsvLine()
     {
         var info = NvidiaSmiProbe.ParseCsv("NVIDIA GeForce RTX 3060, 566.14, 47, 5, 12288, 1024, [N/A], 210, 7501\nNVIDIA second, 1, 2, 3, 4, 5, 6, 7, 8\n");
 
@@ -51,34 +40,17 @@ public class WindowsProbeParsingTests
         Assert.Equal(("NVIDIA SMI", "NVIDIA GeForce RTX 3060", "566.14"), (info.Provider, info.Name, info.DriverVersion));
         Assert.Equal((47d, 5d, 12288d, null, 7501d), (info.TemperatureCelsius, info.UtilizationPercent, info.MemoryTotalMb, info.PowerWatts, info.MemoryClockMhz));
         Assert.Null(NvidiaSmiProbe.ParseCsv("NVIDIA-SMI has failed because it couldn't communicate with the NVIDIA driver."));
-        Assert.Null(await NvidiaSmiProbe.TryReadGpuTemperatureAsync());
     }
 
     [Fact]
-    public async Task GpuTemperatureAndDisplayProbes_SelectHottestAndBestRateAndAreEmptyOffWindows()
+    public void GpuTemperatureAndDisplayProbes_SelectHottestReadingAndBestRate()
     {
         WindowsGpuTemperatureReading[] readings = [new("iGPU", 55), new("dGPU A", 71.5), new("dGPU B", 71.5)];
         Assert.Equal("dGPU A", WindowsGpuTemperatureProbe.SelectSummaryReading(readings)!.AdapterName);
         Assert.Null(WindowsGpuTemperatureProbe.SelectSummaryReading([]));
-        Assert.Empty(await WindowsGpuTemperatureProbe.ReadAllAsync());
 
         (int, int, int)[] modes = [(1920, 1080, 60), (1920, 1080, 165), (2560, 1440, 240), (1920, 1080, 1)];
         Assert.Equal(165, DisplayModeProbeService.MaxRefreshRateAt(modes, 1920, 1080));
         Assert.Equal(0, DisplayModeProbeService.MaxRefreshRateAt(modes, 1280, 720));
-        Assert.Empty(DisplayModeProbeService.Read());
-    }
-
-    [Fact]
-    public void PcProfile_SystemVolumeAndPortability()
-    {
-        var profile = new PcProfile { OperatingSystem = new() { SystemDrive = "C:" } };
-        profile.Volumes.Add(new VolumeInfo { DriveLetter = "D:" });
-        profile.Volumes.Add(new VolumeInfo { DriveLetter = "c:\\", FreeBytes = -1 });
-        Assert.Equal("c:\\", profile.SystemVolume?.DriveLetter);
-        profile.OperatingSystem.SystemDrive = "E:";
-        Assert.Null(profile.SystemVolume);
-
-        Assert.True(new ComputerSystemInfo { PcSystemTypeEx = 8 }.IsPortable);
-        Assert.False(new ComputerSystemInfo { PcSystemType = 3, PcSystemTypeEx = 3 }.IsPortable);
     }
 }

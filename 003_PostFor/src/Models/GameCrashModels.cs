@@ -73,8 +73,6 @@ public sealed class GameApplicationCrashEvidence
 public sealed class GameSystemEventEvidence
 {
     public DateTimeOffset Time { get; set; }
-    public string Provider { get; set => field = value ?? ""; } = "";
-    public int EventId { get; set; }
     public string Detail { get; set => field = value ?? ""; } = "";
 }
 

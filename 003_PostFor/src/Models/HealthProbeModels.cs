@@ -40,21 +40,12 @@ public sealed class HealthProbeSnapshot
 /// </summary>
 public sealed class HealthDiskStateInfo
 {
-    public string Name { get; set; } = "";
-    public string MediaType { get; set; } = "No disponible";
-    public string BusType { get; set; } = "";
-    public long SizeBytes { get; set; }
     /// <summary>
     /// As Windows publishes it: "Healthy", "Warning", "Unhealthy" or "Unknown".
     /// </summary>
     public string HealthStatus { get; set; } = "Unknown";
-    public string OperationalStatus { get; set; } = "";
-    public bool? PredictFailure { get; set; }
     public double? TemperatureCelsius { get; set; }
     public int? WearPercent { get; set; }
-    public string StatusText { get; set; } = "No disponible";
-    public string StatusColor => StatusText switch { "Correcto" => "#35D884", "Advertencia" => "#FFB84D", "Revisar" => "#FF5D73", _ => "#8FA3BF" };
-    public string SizeText => SizeBytes <= 0 ? "No disponible" : $"{SizeBytes / 1024d / 1024d / 1024d:0} GB";
 }
 
 public sealed class HeavyProcessInfo

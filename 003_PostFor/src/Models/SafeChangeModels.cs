@@ -14,8 +14,6 @@ public sealed class TimelineEntry
     public string Title { get; set; } = "";
     public string Summary { get; set; } = "";
     public string Confidence { get; set; } = "Sin datos";
-    public string Source { get; set; } = "";
-    public string RelatedId { get; set; } = "";
 
     [JsonIgnore]
     public string TimeDisplay => Timestamp.ToLocalTime().ToString("dd/MM HH:mm:ss");
@@ -71,7 +69,6 @@ public sealed class SafeChangeTransaction
     public string Module { get; set; } = "";
     public string Action { get; set; } = "";
     public string Description { get; set; } = "";
-    public string RiskLevel { get; set; } = "";
     public ChangeTransactionStatus Status { get; set; }
     public List<SafeChangeItem> Items { get; set; } = [];
     public SystemEvidenceSnapshot? Before { get; set; }
@@ -83,11 +80,7 @@ public sealed class SafeChangeTransaction
 
 public sealed class SystemEvidenceSnapshot
 {
-    public DateTimeOffset CapturedAt { get; set; }
     public string DriverSnapshotPath { get; set; } = "";
-    public bool RestorePointRequested { get; set; }
-    public bool RestorePointCreated { get; set; }
-    public string RestorePointDetail { get; set; } = "";
     public SystemBaseline? Baseline { get; set; }
     public List<string> Errors { get; set; } = [];
 }
@@ -98,7 +91,6 @@ public sealed class SystemEvidenceSnapshot
 /// </summary>
 public sealed class SystemBaseline
 {
-    public DateTimeOffset CapturedAt { get; set; }
     public int DeviceIssueCount { get; set; }
     public int DisplayRecoveryCount24Hours { get; set; }
     public int UnexpectedShutdownCount24Hours { get; set; }

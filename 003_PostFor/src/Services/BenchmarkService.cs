@@ -12,20 +12,19 @@ public sealed class BenchmarkService
     private static readonly TimeSpan Budget = TimeSpan.FromMilliseconds(750);
     private const int BlockSize = 2_000;
 
-    public Task<BenchmarkResult> RunCpuQuickTestAsync(CancellationToken ct = default)
+    public Task<BenchmarkResult> RunCpuQuickTestAsync()
     {
         return Task.Run(() =>
         {
             var threads = Environment.ProcessorCount;
             var blocks = new long[threads];
             var stopwatch = Stopwatch.StartNew();
-            Parallel.For(0, threads, new ParallelOptions { MaxDegreeOfParallelism = threads, CancellationToken = ct }, worker =>
+            Parallel.For(0, threads, new ParallelOptions { MaxDegreeOfParallelism = threads }, worker =>
             {
                 var seed = (uint)(worker + 1);
                 long done = 0;
                 while (stopwatch.Elapsed < Budget)
                 {
-                    ct.ThrowIfCancellationRequested();
                     seed = Workload(seed);
                     done++;
                 }
@@ -42,11 +41,10 @@ public sealed class BenchmarkService
             {
                 Test = "Procesador · prueba rápida",
                 Score = score.ToString("#,0", grouping) + " puntos",
-                ScoreValue = score,
                 Detail = $"{threads} hilos · {elapsed.TotalMilliseconds:0} ms · solo comparable en este equipo",
                 CreatedAt = DateTimeOffset.Now
             };
-        }, ct);
+        });
     }
 
     /// <summary>

@@ -79,8 +79,7 @@ public sealed class EmergencyRecoveryService
                 Kind = TimelineEventKind.System,
                 Title = "Comprobación de Windows",
                 Summary = summary,
-                Confidence = baseline.IsComplete ? "Alta" : "Media",
-                Source = "Registros de eventos y dispositivos de Windows"
+                Confidence = baseline.IsComplete ? "Alta" : "Media"
             });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

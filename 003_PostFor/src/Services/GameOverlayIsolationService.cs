@@ -108,7 +108,7 @@ public sealed class GameOverlayIsolationService
     }
 
     /// <summary>
-    /// An overlay name, never a game, a crash reporter or an anti-cheat process.
+    /// An overlay name, never a game or an anti-cheat process.
     /// </summary>
     internal static bool IsOverlayProcess(string processName)
         => !string.IsNullOrWhiteSpace(processName) &&

@@ -32,12 +32,7 @@ try {
     $reliability = $null
     try { $reliability = $disk | Get-StorageReliabilityCounter -ErrorAction Stop } catch {}
     $disks += [ordered]@{
-      Name = [string]$disk.FriendlyName
-      MediaType = [string]$disk.MediaType
-      BusType = [string]$disk.BusType
-      Size = $disk.Size
       HealthStatus = [string]$disk.HealthStatus
-      OperationalStatus = (@($disk.OperationalStatus) | ForEach-Object { [string]$_ }) -join ', '
       Temperature = if ($reliability) { $reliability.Temperature } else { $null }
       Wear = if ($reliability) { $reliability.Wear } else { $null }
     }
@@ -159,19 +154,12 @@ $result | ConvertTo-Json -Depth 5 -Compress
             var disksElement = SystemScanner.Child(root, "Disks");
             foreach (var row in SystemScanner.Items(disksElement))
             {
-                var health = DiskHealthName(SystemScanner.Text(row, "HealthStatus"));
                 var temperature = SystemScanner.Child(row, "Temperature").ValueKind == JsonValueKind.Number ? SystemScanner.Number(row, "Temperature") : (double?)null;
                 snapshot.DiskStates.Add(new HealthDiskStateInfo
                 {
-                    Name = KnownText(SystemScanner.Text(row, "Name")),
-                    MediaType = DiskMediaName(SystemScanner.Text(row, "MediaType")),
-                    BusType = DiskBusName(SystemScanner.Text(row, "BusType")),
-                    SizeBytes = (long)SystemScanner.Number(row, "Size"),
-                    HealthStatus = health,
-                    OperationalStatus = SystemScanner.Text(row, "OperationalStatus"),
+                    HealthStatus = DiskHealthName(SystemScanner.Text(row, "HealthStatus")),
                     TemperatureCelsius = temperature is > 0 and < 125 ? temperature : null,
-                    WearPercent = SystemScanner.Child(row, "Wear").ValueKind == JsonValueKind.Number ? SystemScanner.IntValue(row, "Wear") : null,
-                    StatusText = health switch { "Healthy" => "Correcto", "Warning" => "Advertencia", "Unhealthy" => "Revisar", _ => "No disponible" }
+                    WearPercent = SystemScanner.Child(row, "Wear").ValueKind == JsonValueKind.Number ? SystemScanner.IntValue(row, "Wear") : null
                 });
             }
             if (disksElement.ValueKind is JsonValueKind.Array or JsonValueKind.Object) snapshot.Sources.Add("Get-PhysicalDisk");
@@ -326,26 +314,6 @@ $result | ConvertTo-Json -Depth 5 -Compress
         "1" => "Warning",
         "2" => "Unhealthy",
         "" or "5" => "Unknown",
-        var text => text
-    };
-
-    private static string DiskMediaName(string value) => value.Trim() switch
-    {
-        "SSD" or "4" => "SSD",
-        "HDD" or "3" => "HDD",
-        "SCM" or "5" => "SCM",
-        _ => "No disponible"
-    };
-
-    private static string DiskBusName(string value) => value.Trim() switch
-    {
-        "17" => "NVMe",
-        "11" => "SATA",
-        "7" => "USB",
-        "10" => "SAS",
-        "8" => "RAID",
-        "3" => "ATA",
-        "" => "No disponible",
         var text => text
     };
 

@@ -11,9 +11,9 @@ namespace PostFor.Services;
 /// <summary>
 /// The WPF side of AppLocalizationService: it records each element's Spanish text and writes the
 /// translation. Covered: Window.Title, TextBlock and Run text, string Content, string Header
-/// (tabs, group boxes, menus, DataGrid columns) and string ToolTip. Data-bound values, text boxes
-/// and ComboBoxItem content (read by the code as filter and profile keys) are left alone, and so
-/// are containers generated for data items.
+/// (tabs, group boxes, menus, DataGrid columns) and string ToolTip. Data-bound values, style and
+/// trigger values, text box input and ComboBoxItem content (read by the code as filter and profile
+/// keys) are left alone, and so are containers generated for data items.
 /// </summary>
 internal static class LocalizedWindowTexts
 {
@@ -191,7 +191,7 @@ internal static class LocalizedWindowTexts
                 break;
         }
 
-        if (node is FrameworkElement element and not System.Windows.Controls.Primitives.TextBoxBase) Apply(localization, element, FrameworkElement.ToolTipProperty);
+        if (node is FrameworkElement element) Apply(localization, element, FrameworkElement.ToolTipProperty);
     }
 
     /// <summary>
@@ -209,6 +209,11 @@ internal static class LocalizedWindowTexts
     private static void Apply(AppLocalizationService localization, DependencyObject target, DependencyProperty property)
     {
         if (BindingOperations.IsDataBound(target, property)) return;
+        // Only texts written on the element (or in its template) are translated. A local value
+        // written over a style or trigger value, such as the catalog buttons' "Detalles" and
+        // "Instalar", would stop the triggers from switching it.
+        var valueSource = DependencyPropertyHelper.GetValueSource(target, property);
+        if (valueSource.IsExpression || valueSource.BaseValueSource is not (BaseValueSource.Local or BaseValueSource.ParentTemplate)) return;
         if (target.GetValue(property) is not string current || string.IsNullOrWhiteSpace(current)) return;
 
         var records = Records.GetOrCreateValue(target);

@@ -46,7 +46,7 @@ public sealed class SafeChangeTransactionService
     /// </summary>
     internal Func<SafeChangeItem, Task<(bool Removed, string Detail)>> RemoveItemAsync { get; set; }
 
-    public async Task<SafeChangeTransaction> BeginAsync(SafeChangeRequest request, CancellationToken ct = default)
+    public async Task<SafeChangeTransaction> BeginAsync(SafeChangeRequest request)
     {
         // A game started after the caller's own check still defers the change, before any
         // transaction exists.
@@ -62,12 +62,11 @@ public sealed class SafeChangeTransactionService
             Module = request.Module,
             Action = request.Action,
             Description = request.Description,
-            RiskLevel = request.RiskLevel,
             Status = ChangeTransactionStatus.Preparing,
             Items = request.Items.ToList()
         };
         await SaveAsync(tx);
-        tx.Before = await _evidence.CaptureBeforeAsync(request, ct);
+        tx.Before = await _evidence.CaptureBeforeAsync(request);
         tx.Status = ChangeTransactionStatus.Running;
         tx.Message = tx.Before.Errors.Count == 0
             ? "Evidencia previa guardada."
@@ -277,9 +276,7 @@ public sealed class SafeChangeTransactionService
                 Kind = kind,
                 Title = title,
                 Summary = summary.Trim(),
-                Confidence = confidence,
-                Source = "PostFor · " + tx.Module,
-                RelatedId = tx.Id
+                Confidence = confidence
             });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -1,8 +1,8 @@
 namespace PostFor.Services;
 
 /// <summary>
-/// Downloads into the download workspace. The window only builds it and hands it to the download
-/// queue.
+/// The secure downloader over the download workspace. The window only builds it and hands it to
+/// the download queue; nothing downloads through it yet.
 /// </summary>
 public sealed class SecureDownloadService
 {

@@ -20,9 +20,9 @@ public sealed class SystemEvidenceService
         _driverRecovery = driverRecovery;
     }
 
-    public async Task<SystemEvidenceSnapshot> CaptureBeforeAsync(SafeChangeRequest request, CancellationToken ct = default)
+    public async Task<SystemEvidenceSnapshot> CaptureBeforeAsync(SafeChangeRequest request)
     {
-        var snapshot = new SystemEvidenceSnapshot { CapturedAt = DateTimeOffset.Now, RestorePointRequested = request.RequestRestorePoint };
+        var snapshot = new SystemEvidenceSnapshot();
         if (request.CaptureDriverSnapshot)
         {
             try
@@ -34,35 +34,31 @@ public sealed class SystemEvidenceService
                 snapshot.Errors.Add("Copia de drivers: " + ex.Message);
             }
         }
-        ct.ThrowIfCancellationRequested();
         if (request.RequestRestorePoint)
         {
             try
             {
                 var (created, detail) = await CreateRestorePointAsync("PostFor: " + request.Action);
-                snapshot.RestorePointCreated = created;
-                snapshot.RestorePointDetail = detail;
                 if (!created) snapshot.Errors.Add("Punto de restauración: " + detail);
             }
             catch (Exception ex)
             {
-                snapshot.RestorePointDetail = ex.Message;
                 snapshot.Errors.Add("Punto de restauración: " + ex.Message);
             }
         }
-        snapshot.Baseline = await CaptureBaselineAsync(ct);
+        snapshot.Baseline = await CaptureBaselineAsync();
         return snapshot;
     }
 
-    public async Task<SystemEvidenceSnapshot> CaptureAfterAsync(CancellationToken ct = default)
+    public async Task<SystemEvidenceSnapshot> CaptureAfterAsync()
     {
-        var baseline = await CaptureBaselineAsync(ct);
-        return new SystemEvidenceSnapshot { CapturedAt = DateTimeOffset.Now, Baseline = baseline };
+        var baseline = await CaptureBaselineAsync();
+        return new SystemEvidenceSnapshot { Baseline = baseline };
     }
 
-    public async Task<SystemBaseline> CaptureBaselineAsync(CancellationToken ct = default)
+    public async Task<SystemBaseline> CaptureBaselineAsync()
     {
-        var baseline = new SystemBaseline { CapturedAt = DateTimeOffset.Now };
+        var baseline = new SystemBaseline();
         const string query = """
 $since = (Get-Date).AddHours(-24)
 $devices = DeviceIssues
@@ -77,7 +73,6 @@ $devices = DeviceIssues
         try
         {
             var output = await ProcessService.RunPowerShellAsync(WindowsEventScripts.Functions + query, captureOutput: false, timeoutSeconds: 20);
-            ct.ThrowIfCancellationRequested();
             using var document = JsonDocument.Parse(ElevatedPowerShell.ExtractJsonObject(output));
             var root = document.RootElement;
             var devices = ReadCount(root, "DeviceIssueCount");
@@ -93,10 +88,6 @@ $devices = DeviceIssues
             }
             if (!root.TryGetProperty("PendingRestart", out _)) baseline.Errors.Add("Windows no devolvió datos de la comprobación.");
             baseline.IsComplete = devices.HasValue && display.HasValue && shutdowns.HasValue && baseline.Errors.Count == 0;
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
         }
         catch (Exception ex)
         {

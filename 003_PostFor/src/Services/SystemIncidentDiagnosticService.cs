@@ -19,15 +19,15 @@ public sealed class SystemIncidentDiagnosticService
     private const string ConnectivityHost = "www.msftconnecttest.com";
     private const string ConnectivityUrl = "http://www.msftconnecttest.com/connecttest.txt";
 
-    public async Task<List<SystemDiagnosticResult>> AnalyzeAsync(PcProfile profile, CancellationToken ct = default)
+    public async Task<List<SystemDiagnosticResult>> AnalyzeAsync(PcProfile profile)
     {
-        var networkTask = CheckNetworkAsync(profile, ct);
-        var results = await ReadEventRowsAsync(profile, ct);
+        var networkTask = CheckNetworkAsync(profile);
+        var results = await ReadEventRowsAsync(profile);
         results.Add(await networkTask);
         return results;
     }
 
-    private static async Task<List<SystemDiagnosticResult>> ReadEventRowsAsync(PcProfile profile, CancellationToken ct)
+    private static async Task<List<SystemDiagnosticResult>> ReadEventRowsAsync(PcProfile profile)
     {
         const string query = """
 $since = (Get-Date).AddDays(-7)
@@ -47,7 +47,6 @@ $since = (Get-Date).AddDays(-7)
         try
         {
             var output = await ProcessService.RunPowerShellAsync(script, captureOutput: false, timeoutSeconds: 10);
-            ct.ThrowIfCancellationRequested();
             using var document = JsonDocument.Parse(ElevatedPowerShell.ExtractJsonObject(output));
             var root = document.RootElement;
             if (!root.TryGetProperty("PendingRestart", out var pending))
@@ -202,7 +201,7 @@ $since = (Get-Date).AddDays(-7)
     /// Name resolution, then an HTTP request to Windows' own connectivity file, plus the speed of
     /// the active adapter. A failure offers to run the test again.
     /// </summary>
-    private static async Task<SystemDiagnosticResult> CheckNetworkAsync(PcProfile profile, CancellationToken ct)
+    private static async Task<SystemDiagnosticResult> CheckNetworkAsync(PcProfile profile)
     {
         var row = Row("network", "Red", "Conexión a internet", "assets/icons/system/network.svg");
         var evidence = new List<string>();
@@ -226,8 +225,7 @@ $since = (Get-Date).AddDays(-7)
             evidence.Add("Inventario: " + string.Join(", ", profile.Network.Select(device => device.Name).Take(3)));
         }
 
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeout.CancelAfter(TimeSpan.FromSeconds(8));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
         try
         {
             var started = System.Diagnostics.Stopwatch.StartNew();
