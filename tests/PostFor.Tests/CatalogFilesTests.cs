@@ -19,7 +19,7 @@ public sealed class CatalogFilesTests
     ];
 
     private static readonly string[] Apps =
-        ["chrome", "firefox", "brave", "steam", "discord", "epic", "riot", "battle-net", "spotify", "obs", "7zip", "vlc", "powertoys"];
+        ["chrome", "firefox", "brave", "steam", "discord", "epic", "riot", "battle-net", "spotify", "obs", "7zip", "vlc", "powertoys", "interception-driver"];
 
     private static readonly string[] Components =
     [
