@@ -173,10 +173,7 @@ $result | ConvertTo-Json -Depth 5 -Compress
             if (predict.Count > 0) snapshot.Sources.Add("MSStorageDriver_FailurePredictStatus");
             snapshot.StorageHealthSummary = BuildStorageHealthSummary(snapshot.DiskStates, snapshot.SmartPredictFailure);
 
-            snapshot.Errors.AddRange(SystemScanner.Items(SystemScanner.Child(root, "Errors"))
-                .Where(item => item.ValueKind == JsonValueKind.String)
-                .Select(item => item.GetString() ?? "")
-                .Where(item => item.Length > 0));
+            snapshot.Errors.AddRange(SystemScanner.Strings(root, "Errors"));
             return true;
         }
         catch (JsonException)

@@ -75,9 +75,9 @@ $devices = DeviceIssues
             var output = await ProcessService.RunPowerShellAsync(WindowsEventScripts.Functions + query, captureOutput: false, timeoutSeconds: 20);
             using var document = JsonDocument.Parse(ElevatedPowerShell.ExtractJsonObject(output));
             var root = document.RootElement;
-            var devices = ReadCount(root, "DeviceIssueCount");
-            var display = ReadCount(root, "DisplayRecoveryCount24Hours");
-            var shutdowns = ReadCount(root, "UnexpectedShutdownCount24Hours");
+            var devices = SystemScanner.OptionalInt(root, "DeviceIssueCount");
+            var display = SystemScanner.OptionalInt(root, "DisplayRecoveryCount24Hours");
+            var shutdowns = SystemScanner.OptionalInt(root, "UnexpectedShutdownCount24Hours");
             baseline.DeviceIssueCount = devices ?? 0;
             baseline.DisplayRecoveryCount24Hours = display ?? 0;
             baseline.UnexpectedShutdownCount24Hours = shutdowns ?? 0;
@@ -191,7 +191,4 @@ $last = Get-ComputerRestorePoint | Sort-Object CreationTime -Descending | Select
             return [];
         }
     }
-
-    private static int? ReadCount(JsonElement root, string name)
-        => root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var count) ? count : null;
 }

@@ -329,6 +329,21 @@ Get-CimInstance Win32_PnPSignedDriver |
         return (int)Math.Clamp(Number(element, property), int.MinValue, int.MaxValue);
     }
 
+    /// <summary>
+    /// A JSON int, or null when the property is missing or not a number.
+    /// </summary>
+    internal static int? OptionalInt(JsonElement element, string property) =>
+        element.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number) ? number : null;
+
+    /// <summary>
+    /// The non-empty strings of an array property; other items are skipped.
+    /// </summary>
+    internal static IEnumerable<string> Strings(JsonElement element, string property) =>
+        Items(Child(element, property))
+            .Where(item => item.ValueKind == JsonValueKind.String)
+            .Select(item => item.GetString() ?? "")
+            .Where(item => item.Length > 0);
+
     internal static string CleanName(string value)
     {
         // Collapses runs of spaces that WMI names often carry, e.g. "Intel(R)   Core" becomes
