@@ -157,6 +157,25 @@ public partial class MainWindow : Window
             if (preference?.InstallScope is "user" or "machine")
                 arguments += " --scope " + preference.InstallScope;
 
+            // Each install is a safe change, so the newest one confirmed here can be undone from
+            // the safety centre.
+            SafeChangeTransaction change;
+            try
+            {
+                change = await _safeChangeTransactionService.BeginAsync(new SafeChangeRequest
+                {
+                    Module = module,
+                    Action = "Instalar " + item.Name,
+                    Description = "Winget " + item.WingetId + ".",
+                    Items = [new SafeChangeItem { Id = item.Id, Name = item.Name, Kind = "WingetPackage", Source = "winget", SourceReference = item.WingetId, WasInstalledBefore = item.Status.StartsWith("Instalad", StringComparison.OrdinalIgnoreCase) }]
+                });
+            }
+            catch (Services.GameSafeModeOperationBlockedException)
+            {
+                results.Add($"{item.Name}: aplazado (juego en curso)");
+                break;
+            }
+
             int exitCode;
             string output;
             try
@@ -177,6 +196,14 @@ public partial class MainWindow : Window
                 installedCount++;
                 if (!isComponent) RecordApplicationInstalledByPostFor(item.Id);
             }
+
+            var installedItem = change.Items[0];
+            installedItem.InstalledAfter = installedItem.Verified = installed;
+            installedItem.InstalledVersion = installed ? item.InstalledVersion : "";
+            if (installed)
+                await _safeChangeTransactionService.CompleteAsync(change, change.Items);
+            else
+                await _safeChangeTransactionService.MarkFailedAsync(change, item.Name + " no aparece instalado después de Winget.", $"Código de salida {exitCode}.");
 
             var result = installed ? "Instalado" : exitCode == 0 ? "Pendiente de confirmar" : "Error";
             var tail = output.Trim();

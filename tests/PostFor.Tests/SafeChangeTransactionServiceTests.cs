@@ -107,16 +107,52 @@ public sealed class SafeChangeTransactionServiceTests : IDisposable
         Assert.Null(await _service.FindLatestRollbackCandidateAsync());
     }
 
-    [Fact]
-    public async Task ARemovalThatIsNotConfirmedLeavesTheRollbackFailed()
+    /// <summary>
+    /// The install is recorded as InstallCatalogItemsCoreAsync records a winget install.
+    /// </summary>
+    private async Task<SafeChangeTransaction> InstallAsync(string wingetId)
     {
-        _service.RemoveItemAsync = _ => Task.FromResult((false, "winget no confirmó la desinstalación"));
-        var tx = await _service.BeginAsync(Request(new SafeChangeItem { Id = "new", Kind = "DriverStorePackage", SourceReference = "oem42.inf", InstalledAfter = true, Verified = true }));
-        await _service.MarkAwaitingVerificationAsync(tx, "pendiente");
+        var tx = await _service.BeginAsync(new SafeChangeRequest
+        {
+            Module = "Aplicaciones",
+            Action = "Instalar " + wingetId,
+            Items = [new SafeChangeItem { Id = wingetId, Name = wingetId, Kind = "WingetPackage", Source = "winget", SourceReference = wingetId }]
+        });
+        tx.Items[0].InstalledAfter = tx.Items[0].Verified = true;
+        await _service.CompleteAsync(tx, tx.Items);
+        return tx;
+    }
 
-        var result = await _service.RollbackAsync((await _service.FindLatestRollbackCandidateAsync())!);
+    [Fact]
+    public async Task TheNewestWingetInstallIsUndoneAndAFailedUndoIsRetried()
+    {
+        var removed = new List<string>();
+        _service.RemoveItemAsync = item =>
+        {
+            removed.Add(item.SourceReference);
+            return Task.FromResult((false, "winget no confirmó la desinstalación"));
+        };
+        var recovery = new EmergencyRecoveryService(_service, _timeline, _evidence);
+        await InstallAsync("Vendor.Older");
+        var newest = await InstallAsync("Vendor.Newest");
 
-        Assert.False(result.Success);
+        var first = await recovery.RollbackLatestAsync();
+        var second = await recovery.RollbackLatestAsync();
+
+        Assert.False(first.Success);
+        Assert.False(second.Success);
+        Assert.Equal(["Vendor.Newest", "Vendor.Newest"], removed);
+        Assert.Equal(newest.Id, (await _service.FindLatestRollbackCandidateAsync())!.Id);
         Assert.Equal(ChangeTransactionStatus.RollbackFailed, (await _service.ReadRecentAsync(1)).Single().Status);
+    }
+
+    [Fact]
+    public async Task AWindowsCheckThatCouldNotReadWindowsFailsAfterRecordingIt()
+    {
+        var recovery = new EmergencyRecoveryService(_service, _timeline, _evidence);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(recovery.RunNativeCheckAsync);
+
+        Assert.StartsWith("Comprobación incompleta", (await _timeline.ReadRecentAsync(1)).Single().Summary);
     }
 }

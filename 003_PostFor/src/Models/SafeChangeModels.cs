@@ -44,8 +44,8 @@ public sealed class SafeChangeRequest
 }
 
 /// <summary>
-/// Kind is "OfficialDriverInstaller", "WingetPackage" or "DriverStorePackage". Only the last two
-/// carry an exact SourceReference (winget id, oemNN.inf) that a rollback can act on.
+/// Kind is "OfficialDriverInstaller" or "WingetPackage". Only the last carries an exact
+/// SourceReference (the winget id) that a rollback can act on.
 /// </summary>
 public sealed class SafeChangeItem
 {

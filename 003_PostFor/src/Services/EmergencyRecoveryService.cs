@@ -85,6 +85,8 @@ public sealed class EmergencyRecoveryService
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
         }
+        // A count that could not be read is not a zero: the caller shows its own failure message.
+        if (!baseline.IsComplete) throw new InvalidOperationException(summary);
         return baseline;
     }
 
@@ -97,7 +99,7 @@ public sealed class EmergencyRecoveryService
             {
                 Success = false,
                 Summary = "No hay un cambio compatible para deshacer",
-                Detail = "PostFor solo deshace paquetes nuevos que agregó con un identificador exacto (winget o almacén de drivers). " +
+                Detail = "PostFor solo deshace paquetes nuevos que agregó con un identificador exacto de winget. " +
                     "Para cambios de instaladores oficiales usa Restaurar sistema desde este mismo panel."
             };
         }

@@ -1,5 +1,4 @@
 using System.IO;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
@@ -143,11 +142,16 @@ public sealed class SafeChangeTransactionService
         return transactions.OrderByDescending(tx => tx.CreatedAt).Take(Math.Max(0, maxItems)).ToList();
     }
 
+    /// <summary>
+    /// A failed undo stays a candidate so the next one retries it; items it already removed are no
+    /// longer InstalledAfter and are skipped.
+    /// </summary>
     public async Task<SafeChangeTransaction?> FindLatestRollbackCandidateAsync()
     {
         var transactions = await ReadRecentAsync(int.MaxValue);
         return transactions.FirstOrDefault(tx =>
             tx.Status is ChangeTransactionStatus.Verified or ChangeTransactionStatus.PartiallyVerified or ChangeTransactionStatus.AwaitingVerification
+                or ChangeTransactionStatus.RollbackFailed
             && tx.Items.Any(IsRollbackable));
     }
 
@@ -226,38 +230,17 @@ public sealed class SafeChangeTransactionService
         => !item.WasInstalledBefore
            && item.InstalledAfter
            && !string.IsNullOrWhiteSpace(item.SourceReference)
-           && (item.Kind.Equals("WingetPackage", StringComparison.OrdinalIgnoreCase)
-               || (item.Kind.Equals("DriverStorePackage", StringComparison.OrdinalIgnoreCase)
-                   && item.SourceReference.StartsWith("oem", StringComparison.OrdinalIgnoreCase)
-                   && item.SourceReference.EndsWith(".inf", StringComparison.OrdinalIgnoreCase)));
+           && item.Kind.Equals("WingetPackage", StringComparison.OrdinalIgnoreCase);
 
     private static async Task<(bool Removed, string Detail)> RemoveFromWindowsAsync(SafeChangeItem item)
     {
-        if (item.Kind.Equals("WingetPackage", StringComparison.OrdinalIgnoreCase))
-        {
-            var id = item.SourceReference.Replace("\"", "");
-            await ProcessService.RunAsync("winget.exe", $"uninstall --id \"{id}\" --exact --silent --accept-source-agreements --disable-interactivity", 600);
-            var list = await ProcessService.RunAsync("winget.exe", $"list --id \"{id}\" --exact --accept-source-agreements --disable-interactivity", 60);
-            var stillInstalled = list.Contains(id, StringComparison.OrdinalIgnoreCase);
-            return stillInstalled
-                ? (false, "winget no confirmó la desinstalación de " + id + ".")
-                : (true, "winget ya no lista " + id + ".");
-        }
-
-        var inf = item.SourceReference;
-        try
-        {
-            var (exitCode, output) = await ElevatedPowerShell.RunAsync($"pnputil.exe /delete-driver {ElevatedPowerShell.Quote(inf)} /uninstall", 300);
-            var store = await ProcessService.RunAsync("pnputil.exe", "/enum-drivers", 60);
-            var stillPresent = store.Contains(inf, StringComparison.OrdinalIgnoreCase);
-            return stillPresent
-                ? (false, $"pnputil no retiró {inf} (código {exitCode}). {output.Trim()}")
-                : (true, inf + " ya no está en el almacén de drivers.");
-        }
-        catch (Win32Exception ex) when (ex.NativeErrorCode == ElevatedPowerShell.CancelledByUser)
-        {
-            return (false, "Se canceló el permiso de administrador. No se retiró " + inf + ".");
-        }
+        var id = item.SourceReference.Replace("\"", "");
+        await ProcessService.RunAsync("winget.exe", $"uninstall --id \"{id}\" --exact --silent --accept-source-agreements --disable-interactivity", 600);
+        var list = await ProcessService.RunAsync("winget.exe", $"list --id \"{id}\" --exact --accept-source-agreements --disable-interactivity", 60);
+        var stillInstalled = list.Contains(id, StringComparison.OrdinalIgnoreCase);
+        return stillInstalled
+            ? (false, "winget no confirmó la desinstalación de " + id + ".")
+            : (true, "winget ya no lista " + id + ".");
     }
 
     private static TimelineEventKind KindOf(SafeChangeTransaction tx)
