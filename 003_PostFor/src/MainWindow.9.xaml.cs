@@ -485,10 +485,11 @@ public partial class MainWindow : Window
     {
         var combined = source + " " + device;
         var escaped = Uri.EscapeDataString(device);
-        // Order matters: matching is by substring. "Logi" also catches "Logitech", and a Realtek
-        // device is routed to ASRock support when ASRock also appears in the text. Only the Intel
-        // and Realtek links carry the escaped device name.
-        if (combined.Contains("Logitech", StringComparison.OrdinalIgnoreCase) || combined.Contains("Logi", StringComparison.OrdinalIgnoreCase))
+        // Order matters: matching is by substring, but "Logi" only as a whole word, so "Cirrus
+        // Logic" and "Technologies" are not Logitech. A Realtek device is routed to ASRock support
+        // when ASRock also appears in the text. Only the Intel and Realtek links carry the escaped
+        // device name.
+        if (combined.Contains("Logitech", StringComparison.OrdinalIgnoreCase) || Regex.IsMatch(combined, @"\blogi\b", RegexOptions.IgnoreCase))
             return "https://support.logi.com/";
         if (combined.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase))
             return "https://www.nvidia.com/en-us/drivers/";

@@ -49,4 +49,12 @@ public sealed class BottleneckAnalysisServiceTests
 
         Assert.DoesNotContain(findings, item => item.Area == "Almacenamiento");
     }
+
+    [Fact]
+    public void AProfileWithoutHardwareDataIsNotCalledFine()
+    {
+        var findings = new BottleneckAnalysisService().Analyze(new PcProfile(), activeStartupApps: 0);
+
+        Assert.Equal("El PC aún no se ha analizado", Assert.Single(findings).Finding);
+    }
 }

@@ -1,4 +1,6 @@
+using System.Runtime.CompilerServices;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using PostFor.Models;
 using PostFor.Services;
 using Xunit;
@@ -98,6 +100,30 @@ public sealed class GameCrashIntelligenceServiceTests
         Assert.Equal("Baja", unreadable.Confidence);
         Assert.Equal(["Win32Exception: no se pudo iniciar"], unreadable.Evidence);
     }
+
+    [Fact]
+    public void AnApplicationErrorWithoutFieldNamesIsReadAtItsOwnPositions()
+    {
+        // Event 1000 as Windows 10 logs it, with no field names: application, version, time stamp,
+        // module, version, time stamp, exception, offset, process, start, application path, module path.
+        string[] values = ["dota2.exe", "7.35.0.0", "65a1b2c3", "engine2.dll", "1.0.0.0", "65a1b2c4", "c0000005", "00000000001a2b3c", "1f40",
+            "01db4b2f", @"D:\SteamLibrary\steamapps\common\dota 2 beta\game\bin\win64\dota2.exe", @"D:\SteamLibrary\steamapps\common\dota 2 beta\game\bin\win64\engine2.dll", "5e2f"];
+        // The evidence script's own fallback positions for event 1000.
+        var positions = Regex.Match(File.ReadAllText(ServiceSource()), @"\$ix = .* else \{ @\(([-\d,]+)\) \}").Groups[1].Value.Split(',').Select(int.Parse).ToArray();
+        string At(int index) => index >= 0 && index < values.Length ? values[index] : "";
+        var crash = Crash(At(positions[0]), At(positions[1]), At(positions[2]), At(positions[3]));
+        crash.EventName = At(positions[4]);
+        crash.ExceptionCode = At(positions[5]);
+
+        var report = GameCrashIntelligenceService.AnalyzeEvidence(Evidence(crash));
+
+        Assert.True(report.CrashDetected);
+        Assert.Equal("Steam", report.Launcher);
+        Assert.Equal("engine2.dll", crash.ModuleName);
+    }
+
+    private static string ServiceSource([CallerFilePath] string testFile = "")
+        => Path.Combine(Path.GetDirectoryName(testFile)!, "..", "..", "003_PostFor", "src", "Services", "GameCrashIntelligenceService.cs");
 
     private static GameCrashEvidenceSnapshot Evidence(params GameApplicationCrashEvidence[] crashes)
         => new() { ApplicationCrashes = crashes.ToList() };

@@ -96,15 +96,19 @@ public sealed class BottleneckAnalysisService
 
         if (findings.Count == 0)
         {
+            // An empty profile (before a scan, or after a failed one) has nothing inside the thresholds.
+            var analysed = profile.Ram.TotalBytes > 0 || profile.Volumes.Count > 0;
             return
             [
                 new DiagnosticFinding
                 {
                     Area = "General",
                     Severity = "Informativo",
-                    Finding = "Sin hallazgos",
-                    Evidence = "Espacio, memoria, pantallas e inicio dentro de los umbrales de PostFor.",
-                    Recommendation = "Sin acción."
+                    Finding = analysed ? "Sin hallazgos" : "El PC aún no se ha analizado",
+                    Evidence = analysed
+                        ? "Espacio, memoria, pantallas e inicio dentro de los umbrales de PostFor."
+                        : "PostFor todavía no tiene datos de hardware de este equipo.",
+                    Recommendation = analysed ? "Sin acción." : "Analiza el PC para generar el diagnóstico."
                 }
             ];
         }

@@ -492,7 +492,7 @@ $overlayCrashes = @()
 Get-WinEvent -FilterHashtable @{ LogName='Application'; StartTime=$since; Id=1000,1001,1002 } -MaxEvents 800 | ForEach-Object {
     $values = @($_.Properties | ForEach-Object { [string]$_.Value })
     $fields = EventFields $_
-    $ix = if($_.Id -eq 1001) { @(5,-1,8,-1,2,11) } elseif($_.Id -eq 1002) { @(0,5,-1,-1,-1,-1) } else { @(0,1,3,4,2,6) }
+    $ix = if($_.Id -eq 1001) { @(5,-1,8,-1,2,11) } elseif($_.Id -eq 1002) { @(0,5,-1,-1,-1,-1) } else { @(0,10,3,11,-1,6) }
     $app = FirstValue $fields @('AppName','FaultingApplicationName','P1') $values $ix[0]
     $path = FirstValue $fields @('AppPath','FaultingApplicationPath','P2') $values $ix[1]
     $module = FirstValue $fields @('ModuleName','FaultingModuleName','P4') $values $ix[2]
