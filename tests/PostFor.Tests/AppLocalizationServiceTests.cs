@@ -81,9 +81,16 @@ public sealed class AppLocalizationServiceTests : IDisposable
         var codeTexts = Directory.GetFiles(source, "*.cs", SearchOption.AllDirectories)
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), "(?:Translate|NavigateToTab)\\(\"([^\"]+)\"\\)"))
             .Select(match => match.Groups[1].Value);
+        // The literal message and title of every dialog, "a" + "b" joined and \n resolved; $"..." and other expressions are skipped.
+        string Literal(string group) => $@"""(?<{group}>(?:[^""\\]|\\.)*)""(?:\s*\+\s*""(?<{group}>(?:[^""\\]|\\.)*)"")*\s*[,)]";
+        var dialogTexts = Directory.GetFiles(source, "*.cs", SearchOption.AllDirectories)
+            .SelectMany(file => Regex.Matches(File.ReadAllText(file), $@"(?:PostForDialog\.Show|new PostForDialogWindow)\((?=\s*{Literal("message")})?(?=(?:""(?:[^""\\]|\\.)*""|(?<open>\()|(?<-open>\))|[^""();])*?(?(open)(?!)),\s*{Literal("title")})?"))
+            .SelectMany(match => new[] { match.Groups["message"], match.Groups["title"] })
+            .Where(group => group.Success)
+            .Select(group => Regex.Unescape(string.Concat(group.Captures)));
         // Names and words that English writes the same way.
-        string[] sameInEnglish = ["No", "PostFor", "OneDrive", "Audio", "Bluetooth", "Gaming", "Multimedia", "Streaming", "Total"];
-        var texts = windowTexts.Concat(codeTexts).Except(sameInEnglish).Distinct().ToList();
+        string[] sameInEnglish = ["No", "PostFor", "OneDrive", "Audio", "Bluetooth", "Gaming", "Multimedia", "Streaming", "Total", "AMD Chipset Driver"];
+        var texts = windowTexts.Concat(codeTexts).Concat(dialogTexts).Except(sameInEnglish).Distinct().ToList();
 
         Assert.DoesNotContain(texts, text => localization.Translate(text) == text);
     }
