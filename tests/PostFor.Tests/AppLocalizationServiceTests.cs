@@ -13,7 +13,7 @@ public sealed class AppLocalizationServiceTests : IDisposable
     /// <summary>
     /// 003_PostFor in the source tree, found from this file's own path.
     /// </summary>
-    private static readonly string ProductFolder = FindProductFolder();
+    internal static readonly string ProductFolder = FindProductFolder();
 
     /// <summary>
     /// The table shipped with the app, 003_PostFor/Localization/en-US.json.

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using PostFor.Models;
@@ -109,7 +108,7 @@ public sealed class GameCrashIntelligenceServiceTests
         string[] values = ["dota2.exe", "7.35.0.0", "65a1b2c3", "engine2.dll", "1.0.0.0", "65a1b2c4", "c0000005", "00000000001a2b3c", "1f40",
             "01db4b2f", @"D:\SteamLibrary\steamapps\common\dota 2 beta\game\bin\win64\dota2.exe", @"D:\SteamLibrary\steamapps\common\dota 2 beta\game\bin\win64\engine2.dll", "5e2f"];
         // The evidence script's own fallback positions for event 1000.
-        var positions = Regex.Match(File.ReadAllText(ServiceSource()), @"\$ix = .* else \{ @\(([-\d,]+)\) \}").Groups[1].Value.Split(',').Select(int.Parse).ToArray();
+        var positions = Regex.Match(File.ReadAllText(Path.Combine(AppLocalizationServiceTests.ProductFolder, "src", "Services", "GameCrashIntelligenceService.cs")), @"\$ix = .* else \{ @\(([-\d,]+)\) \}").Groups[1].Value.Split(',').Select(int.Parse).ToArray();
         string At(int index) => index >= 0 && index < values.Length ? values[index] : "";
         var crash = Crash(At(positions[0]), At(positions[1]), At(positions[2]), At(positions[3]));
         crash.EventName = At(positions[4]);
@@ -121,9 +120,6 @@ public sealed class GameCrashIntelligenceServiceTests
         Assert.Equal("Steam", report.Launcher);
         Assert.Equal("engine2.dll", crash.ModuleName);
     }
-
-    private static string ServiceSource([CallerFilePath] string testFile = "")
-        => Path.Combine(Path.GetDirectoryName(testFile)!, "..", "..", "003_PostFor", "src", "Services", "GameCrashIntelligenceService.cs");
 
     private static GameCrashEvidenceSnapshot Evidence(params GameApplicationCrashEvidence[] crashes)
         => new() { ApplicationCrashes = crashes.ToList() };

@@ -73,7 +73,7 @@ public sealed class SafeChangeTransactionService
         await SaveAsync(tx);
         await AppendTimelineAsync(
             tx,
-            tx.Module.Equals("Drivers", StringComparison.OrdinalIgnoreCase) ? TimelineEventKind.DriverChange : TimelineEventKind.Installation,
+            KindOf(tx),
             tx.Action,
             tx.Description + " " + tx.Message,
             "Media");
