@@ -107,6 +107,7 @@ internal sealed class LaptopPreviewControl : Control {
             }
             // The clip is restored inside the using block while imagePath is still alive.
             e.Graphics.Clip = oldClip;
+            oldClip.Dispose();
         }
         using (SolidBrush cameraDot = new SolidBrush(Color.FromArgb(104, 118, 143))) {
             e.Graphics.FillEllipse(cameraDot, Width / 2 - 2, displayOuter.Top + 4, 4, 4);
@@ -290,11 +291,14 @@ internal sealed class StepRow : Control {
         }
         // Complete steps show a check mark instead of their number.
         string marker = complete ? "✓" : _number.ToString();
-        // A new Font is created on every paint and is not disposed here.
-        TextRenderer.DrawText(e.Graphics, marker, new Font("Segoe UI Variable Text", complete ? 12f : 11f, FontStyle.Bold), dot, complete ? Color.FromArgb(39, 211, 132) : Color.FromArgb(225, 233, 244), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+        using (Font markerFont = new Font("Segoe UI Variable Text", complete ? 12f : 11f, FontStyle.Bold)) {
+            TextRenderer.DrawText(e.Graphics, marker, markerFont, dot, complete ? Color.FromArgb(39, 211, 132) : Color.FromArgb(225, 233, 244), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+        }
 
         Rectangle textBounds = new Rectangle(64, 7, Width - 70, Height - 14);
-        TextRenderer.DrawText(e.Graphics, _text, new Font("Segoe UI Variable Text", 10.5f, active ? FontStyle.Bold : FontStyle.Regular), textBounds, active ? Color.White : complete ? Color.FromArgb(211, 222, 237) : Color.FromArgb(145, 160, 182), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+        using (Font textFont = new Font("Segoe UI Variable Text", 10.5f, active ? FontStyle.Bold : FontStyle.Regular)) {
+            TextRenderer.DrawText(e.Graphics, _text, textFont, textBounds, active ? Color.White : complete ? Color.FromArgb(211, 222, 237) : Color.FromArgb(145, 160, 182), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+        }
     }
 }
 

@@ -28,7 +28,7 @@ namespace PostFor;
 
 public partial class MainWindow : Window
 {
-    private async Task VerifySteamGamesAsync(
+    private async Task<bool> VerifySteamGamesAsync(
         string actionData,
         bool confirmationAlreadyShown = false,
         string? gameName = null)
@@ -49,7 +49,7 @@ public partial class MainWindow : Window
                 "Verificación de juegos",
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
-            return;
+            return false;
         }
 
         var appIds = actionData
@@ -65,7 +65,7 @@ public partial class MainWindow : Window
                 "Verificación de juegos",
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
-            return;
+            return false;
         }
 
         // The supplied game name is only used when exactly one AppId remains; otherwise each id is
@@ -85,7 +85,7 @@ public partial class MainWindow : Window
                 MessageBoxButton.OKCancel,
                 MessageBoxImage.Information) != MessageBoxResult.OK)
         {
-            return;
+            return false;
         }
 
         try
@@ -102,6 +102,7 @@ public partial class MainWindow : Window
 
             WriteHistory("Salud", "Comprobar juegos", "Iniciado", string.Join(", ", names));
             StatusText.Text = "Steam está comprobando los juegos seleccionados";
+            return true;
         }
         catch (Exception detail)
         {
@@ -111,6 +112,7 @@ public partial class MainWindow : Window
                 StartupValueName,
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
+            return false;
         }
     }
 
@@ -261,11 +263,13 @@ public partial class MainWindow : Window
                     !string.IsNullOrWhiteSpace(plan.LauncherId) &&
                     plan.LauncherId.All(char.IsDigit))
                 {
-                    // Any failure inside VerifySteamGamesAsync is handled and reported there, so
-                    // this step is still recorded as completed.
-                    await VerifySteamGamesAsync(plan.LauncherId, confirmationAlreadyShown: true, gameName: plan.GameName);
-                    opensLauncherRepair = true;
-                    completed.Add("Steam abrió la comprobación oficial de archivos.");
+                    // Any failure inside VerifySteamGamesAsync is handled and reported there, and
+                    // the step is recorded as completed only when Steam was opened.
+                    if (await VerifySteamGamesAsync(plan.LauncherId, confirmationAlreadyShown: true, gameName: plan.GameName))
+                    {
+                        opensLauncherRepair = true;
+                        completed.Add("Steam abrió la comprobación oficial de archivos.");
+                    }
                 }
                 else if (TryOpenOfficialLauncherForRepair(plan, out var launcherMessage))
                 {
@@ -355,9 +359,10 @@ public partial class MainWindow : Window
         // since the diagnosis is never closed.
         foreach (var target in plan.ProcessTargets)
         {
+            Process? process = null;
             try
             {
-                var process = Process.GetProcessById(target.ProcessId);
+                process = Process.GetProcessById(target.ProcessId);
                 var sameProcess =
                     process.ProcessName.Equals(target.Name, StringComparison.OrdinalIgnoreCase) &&
                     (target.StartedAt is null ||
@@ -389,6 +394,7 @@ public partial class MainWindow : Window
             }
             catch
             {
+                process?.Dispose();
             }
         }
 

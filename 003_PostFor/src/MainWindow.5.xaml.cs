@@ -43,13 +43,14 @@ public partial class MainWindow : Window
     private static InstalledAppInfo? FindWebView2Runtime()
     {
         // The per-user key is read before the machine keys. Keys that do not exist are skipped,
-        // and the first client whose name contains "WebView" is returned.
-        foreach (var rootKey in new[]
+        // and the first client whose name contains "WebView" is returned. Each key is opened only
+        // when its turn comes, so an early return leaves none of them open.
+        foreach (var rootKey in new Func<RegistryKey?>[]
         {
-            Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\EdgeUpdate\Clients"),
-            Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\EdgeUpdate\Clients"),
-            Registry.LocalMachine.OpenSubKey(@"Software\WOW6432Node\Microsoft\EdgeUpdate\Clients")
-        }.Where(key => key != null))
+            () => Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\EdgeUpdate\Clients"),
+            () => Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\EdgeUpdate\Clients"),
+            () => Registry.LocalMachine.OpenSubKey(@"Software\WOW6432Node\Microsoft\EdgeUpdate\Clients")
+        }.Select(open => open()).Where(key => key != null))
         {
             // Takes ownership of each opened root key so it is disposed after its subkeys have
             // been read.

@@ -415,11 +415,12 @@ public partial class MainWindow : Window
         using var doc = JsonDocument.Parse(ExtractJsonPayload(json, "[]"));
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // The sort order decides which duplicate survives the dedup below. Rows with a known
-        // version come first, then signed rows, then the highest version by ordinal text. Under
-        // ordinal text "9.0" sorts above "10.0", so the order is not numeric.
+        // version come first, then signed rows, then the highest version compared numerically,
+        // so "10.0" sorts above "9.0"; versions that do not parse fall back to ordinal text.
         var rows = Items(doc.RootElement)
             .OrderByDescending(item => Text(item, "DriverVersion", "-") != "-")
             .ThenByDescending(item => Text(item, "IsSigned", "False").Equals("True", StringComparison.OrdinalIgnoreCase))
+            .ThenByDescending(item => System.Version.TryParse(Text(item, "DriverVersion", "-"), out var version) ? version : null)
             .ThenByDescending(item => Text(item, "DriverVersion", "-"), StringComparer.OrdinalIgnoreCase)
             .ToList();
         // The profile keeps every driver row, including those the view filters out below.

@@ -221,12 +221,14 @@ namespace PostFor
                         continue;
                     }
 
+                    // An even first byte (0x02, 0x06) records the app as enabled, an odd one (0x03,
+                    // 0x07) as disabled.
                     entries.Add(new StartupAppItem
                     {
                         Name = NormalizeStartupDisplayName(valueName, ""),
                         AppKey = ResolveStartupAppKey(valueName, ""),
                         Command = "Estado aprobado por Windows",
-                        Enabled = state.Length > 0 && state[0] == 0x02,
+                        Enabled = state.Length > 0 && (state[0] & 0x01) == 0,
                         Source = source,
                         SourceKind = "StartupApproved",
                         SourcePath = path,
@@ -276,12 +278,13 @@ namespace PostFor
         }
 
         /// <summary>
-        /// Matches an approval to an entry by value name, ignoring case, and by the location family
-        /// the approval key covers.
+        /// Matches an approval to an entry by value name, ignoring case, by hive (RequiresAdmin is
+        /// set for HKLM and the common folder) and by the location family the approval key covers.
         /// </summary>
         private static bool ApprovalMatchesEntry(StartupAppItem approval, StartupAppItem entry)
         {
-            if (!approval.ValueName.Equals(entry.ValueName, StringComparison.OrdinalIgnoreCase))
+            if (!approval.ValueName.Equals(entry.ValueName, StringComparison.OrdinalIgnoreCase) ||
+                approval.RequiresAdmin != entry.RequiresAdmin)
                 return false;
 
             // StartupFolder approvals match startup folder files by file name, since ValueName
@@ -296,11 +299,12 @@ namespace PostFor
                     entry.SourcePath.Contains("WOW6432Node", StringComparison.OrdinalIgnoreCase);
             }
 
-            // Plain Run approvals only apply to non-WOW6432Node registry entries. Policy entries
-            // carry SourceKind "Policy" and StartupTasks paths end with neither suffix, so neither
-            // ever matches here.
+            // Plain Run approvals only apply to non-WOW6432Node Run entries, not RunOnce. Policy
+            // entries carry SourceKind "Policy" and StartupTasks paths end with neither suffix, so
+            // neither ever matches here.
             return approval.SourcePath.EndsWith("Run", StringComparison.OrdinalIgnoreCase) &&
                 entry.SourceKind == "Registry" &&
+                entry.SourcePath.EndsWith("Run", StringComparison.OrdinalIgnoreCase) &&
                 !entry.SourcePath.Contains("WOW6432Node", StringComparison.OrdinalIgnoreCase);
         }
 

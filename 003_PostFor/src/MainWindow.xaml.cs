@@ -334,9 +334,11 @@ namespace PostFor
         {
             var source = e.OriginalSource as DependencyObject;
             // When the wheel is over the tab strip itself, falling back to the active tab's scroll
-            // viewer is skipped so the header area does not scroll page content.
+            // viewer is skipped so the header area does not scroll page content. IsAncestorOf throws
+            // for content elements such as Run, so only visuals are passed to it.
             var isTabScroll = source is not null &&
-                              (ReferenceEquals(source, MainTabs) || MainTabs.IsAncestorOf(source));
+                              (ReferenceEquals(source, MainTabs) ||
+                               (source is Visual or System.Windows.Media.Media3D.Visual3D && MainTabs.IsAncestorOf(source)));
             var scrollViewer = FindScrollableParent(source, e.Delta);
             if (scrollViewer is null && !isTabScroll)
             {
@@ -404,8 +406,8 @@ namespace PostFor
                 GpuText.Text,
                 BoardText.Text,
                 NetworkText.Text,
-                $"audio driver {BoardText.Text}",
-                $"bluetooth driver {BoardText.Text}"
+                string.IsNullOrWhiteSpace(BoardText.Text) ? "" : $"audio driver {BoardText.Text}",
+                string.IsNullOrWhiteSpace(BoardText.Text) ? "" : $"bluetooth driver {BoardText.Text}"
             }.Where(text => !string.IsNullOrWhiteSpace(text) && !text.Contains("Pendiente", StringComparison.OrdinalIgnoreCase))
              .Take(5);
 

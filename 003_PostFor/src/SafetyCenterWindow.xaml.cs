@@ -13,6 +13,7 @@ public partial class SafetyCenterWindow : Window
     private readonly ChangeTimelineService _timelineService;
     private readonly Action<string>? _log;
     private bool _busy;
+    private int _timelineLookup;
 
     public SafetyCenterWindow(
         EmergencyRecoveryService recoveryService,
@@ -83,6 +84,7 @@ public partial class SafetyCenterWindow : Window
     private async void ToggleRecording_Click(object sender, RoutedEventArgs e)
     {
         if (_busy) return;
+        SetBusy(true);
         try
         {
             if (_sessionMonitor.IsRecording)
@@ -95,9 +97,6 @@ public partial class SafetyCenterWindow : Window
                 _sessionMonitor.Start("diagnóstico manual");
                 NativeCheckResultText.Text = "Registro iniciado. Reproduce el problema y vuelve aquí para detenerlo.";
             }
-            // No busy flag is set in this handler, so this refresh can run; the recording label
-            // and button caption are rebuilt from IsRecording here rather than set directly.
-            await RefreshSnapshotAsync();
         }
         catch (Exception ex)
         {
@@ -105,6 +104,13 @@ public partial class SafetyCenterWindow : Window
             TechnicalErrorQueue.EnqueueException(ex, "safety_center", "session-recording", "error");
             NativeCheckResultText.Text = "No se pudo cambiar el registro. El diagnóstico quedó guardado.";
         }
+        finally
+        {
+            SetBusy(false);
+        }
+        // Runs after the busy flag is cleared, as in the native check; the recording label and
+        // button caption are rebuilt from IsRecording here rather than set directly.
+        await RefreshSnapshotAsync();
     }
 
     private async void RunNativeCheck_Click(object sender, RoutedEventArgs e)
@@ -140,6 +146,7 @@ public partial class SafetyCenterWindow : Window
 
     private async void Rollback_Click(object sender, RoutedEventArgs e)
     {
+        if (_busy) return;
         var confirm = PostForDialog.Show(
             "PostFor solo retirará paquetes nuevos que haya agregado mediante una fuente exacta. " +
             "No eliminará drivers ni componentes anteriores por suposición.\n\n¿Continuar?",
@@ -194,12 +201,16 @@ public partial class SafetyCenterWindow : Window
         // Null or foreign selections, such as the reset caused by a new ItemsSource, leave the
         // detail panel unchanged.
         if (TimelineGrid.SelectedItem is not TimelineEntry selected) return;
+        // Only the newest selection's lookup writes the detail, so a slower earlier one cannot
+        // overwrite it.
+        var lookup = ++_timelineLookup;
         try
         {
             TimelineDetailTitle.Text = selected.KindDisplay + ": " + selected.Title;
             // Window of 90 minutes, matching the wording of the empty-result message below; both
             // must change together.
             var nearby = await _timelineService.FindNearAsync(selected.Timestamp, TimeSpan.FromMinutes(90));
+            if (lookup != _timelineLookup) return;
             // The selected entry is removed by Id before taking four, so a result with five items,
             // one of them the selection, still shows four others.
             var nearbyOthers = nearby.Where(item => item.Id != selected.Id).Take(4).ToList();
@@ -219,8 +230,8 @@ public partial class SafetyCenterWindow : Window
     }
 
     /// <summary>
-    /// Covers only the check and recording buttons. Refresh and rollback rely on the _busy flag or
-    /// on the confirmation dialog instead.
+    /// Covers only the check and recording buttons. Refresh and rollback rely on the _busy flag
+    /// instead.
     /// </summary>
     private void SetBusy(bool busy)
     {

@@ -160,8 +160,9 @@ public sealed class SvgIcon : Viewbox
         if (string.IsNullOrWhiteSpace(data)) return;
 
         // Geometry.Parse throws on malformed data; that escapes to RenderIcon and blanks the whole
-        // icon.
-        var geometry = GeometryCache.GetOrAdd(data, value =>
+        // icon. Path markup fills even-odd unless it starts with F1, and SVG's default is nonzero.
+        var fillRule = node.Attribute("fill-rule")?.Value == "evenodd" ? "F0 " : "F1 ";
+        var geometry = GeometryCache.GetOrAdd(fillRule + data, value =>
         {
             var parsed = Geometry.Parse(value);
             if (parsed.CanFreeze) parsed.Freeze();
@@ -283,7 +284,7 @@ public sealed class SvgIcon : Viewbox
         var textBlock = new TextBlock
         {
             Text = text,
-            Foreground = ReadPaint(node, "fill", IconBrush) ?? IconBrush,
+            Foreground = ReadPaint(node, "fill", IconBrush),
             FontSize = fontSize,
             FontFamily = new FontFamily(node.Attribute("font-family")?.Value?.Split(',')[0].Trim() ?? "Arial"),
             FontWeight = (node.Attribute("font-weight")?.Value ?? "").Contains("700", StringComparison.OrdinalIgnoreCase)

@@ -66,8 +66,8 @@ public partial class UpdateAvailableWindow : Window
     {
         var state = await _updateService.DownloadUpdateAsync(background: true);
         // The dialog closes only once a background download finishes; otherwise it stays open
-        // showing the resulting state.
-        if (state.Phase == AppUpdatePhase.Downloaded) DialogResult = false;
+        // showing the resulting state. A dialog the user already closed is left alone.
+        if (state.Phase == AppUpdatePhase.Downloaded && IsVisible) DialogResult = false;
     }
 
     private void CancelDownload_Click(object sender, RoutedEventArgs e)

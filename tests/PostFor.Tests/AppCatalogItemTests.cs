@@ -51,6 +51,20 @@ public sealed class AppCatalogItemTests
     }
 
     [Fact]
+    public void DotnetRuntimesAreOfferedByTheGamingAndMaximumProfiles()
+    {
+        var desktop = new AppCatalogItem { Id = "dotnet-desktop", IsComponentCatalog = true };
+        var runtime = new AppCatalogItem { Id = "dotnet-runtime", IsComponentCatalog = true };
+        var profiles = new ComponentProfileService();
+
+        profiles.ApplyProfile([desktop], "Gaming");
+        profiles.ApplyProfile([runtime], "Máxima compatibilidad");
+
+        Assert.Equal(("Para juegos", true), (desktop.Status, desktop.RecommendedByProfile));
+        Assert.Equal(("Opcional", true), (runtime.Status, runtime.Optional));
+    }
+
+    [Fact]
     public void CanInstallNeedsAWingetSourceAndACompatibleCatalogEntry()
     {
         Assert.False(new AppCatalogItem { Id = "riot" }.CanInstall);

@@ -40,4 +40,27 @@ public sealed class LocalPreferencesServiceTests : IDisposable
         Assert.Equal("es-CL", preferences.Language);
         Assert.False(string.IsNullOrWhiteSpace(preferences.DownloadRoot));
     }
+
+    [Fact]
+    public void LoadedPreferencesSurviveAFailedRewrite()
+    {
+        Directory.CreateDirectory(Path.Combine(_folder, "preferences.json.tmp"));
+        File.WriteAllText(Path.Combine(_folder, "preferences.json"), """{ "Language": "en-US", "ApplicationInstallPreferences": { "firefox": { "InstallScope": "User" } } }""");
+
+        var preferences = new LocalPreferencesService(_folder).Preferences;
+
+        Assert.Equal("en-US", preferences.Language);
+        Assert.Equal("auto", preferences.ApplicationInstallPreferences["firefox"].InstallScope);
+    }
+
+    [Fact]
+    public void DownloadWorkspaceStartsOnAnUnusableSavedRoot()
+    {
+        Directory.CreateDirectory(_folder);
+        File.WriteAllText(Path.Combine(_folder, "preferences.json"), """{ "DownloadRoot": "bad\u0000root" }""");
+
+        var workspace = new DownloadWorkspaceService(new LocalPreferencesService(_folder));
+
+        Assert.Throws<ArgumentException>(() => workspace.Root);
+    }
 }

@@ -31,4 +31,12 @@ public class PcHealthServiceTests
         Assert.Equal((1, 6), (categories.Single(item => item.Name == "Hardware").VerifiedMetrics, categories.Single(item => item.Name == "Seguridad").UnavailableMetrics));
         Assert.Equal(0, categories.Single(item => item.Name == "Rendimiento").VerifiedMetrics);
     }
+
+    [Fact]
+    public void QuickStatus_MouseAccelerationOff_IsTheGoodState()
+    {
+        var quickStatus = Build<List<HealthStatusItem>>("BuildQuickStatus", new HealthProbeSnapshot { MouseAccelerationEnabled = false }, new HealthHardwareProbeSnapshot(), 0);
+
+        Assert.Equal("Good", quickStatus.Single(item => item.Name == "Aceleración del mouse").Status);
+    }
 }

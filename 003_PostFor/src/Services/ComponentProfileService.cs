@@ -124,7 +124,7 @@ public sealed class ComponentProfileService
     private static bool IsRecommendedForProfile(string id, string profile) => profile switch
     {
         "Uso normal" => IsCurrentVisualCpp(id) || IsExact(id, "dotnet-desktop", "webview2"),
-        "Gaming" => IsCurrentVisualCpp(id) || IsExact(id, "vcredist-2013-x64", "vcredist-2013-x86", "directx", "webview2"),
+        "Gaming" => IsCurrentVisualCpp(id) || IsExact(id, "dotnet-desktop", "vcredist-2013-x64", "vcredist-2013-x86", "directx", "webview2"),
         "Juegos antiguos" => IsExact(id,
             "directx", "openal", "xna", "physx-legacy",
             "vcredist-2013-x64", "vcredist-2013-x86",
@@ -143,7 +143,7 @@ public sealed class ComponentProfileService
         "Juegos antiguos" => IsCurrentVisualCpp(id) || IsExact(id, "physx", "webview2"),
         "Diseño / edición" => IsExact(id, "dotnet-runtime", "aspnet-runtime"),
         "Desarrollo" => IsCurrentVisualCpp(id) || IsExact(id, "webview2"),
-        "Máxima compatibilidad" => IsExact(id, "java-jdk", "aspnet-runtime", "dotnet-sdk"),
+        "Máxima compatibilidad" => IsExact(id, "java-jdk", "aspnet-runtime", "dotnet-sdk", "dotnet-runtime"),
         _ => false
     };
 

@@ -15,7 +15,13 @@ public sealed class DownloadWorkspaceService
         _preferences = preferences;
         // Folders are created eagerly, and failures are swallowed so a bad saved path does not
         // stop construction.
-        EnsureFolders();
+        try
+        {
+            EnsureFolders();
+        }
+        catch (ArgumentException)
+        {
+        }
     }
 
     /// <summary>

@@ -101,9 +101,9 @@ public sealed class GameStabilityDiagnosticService
             });
         }
         var slowdown = await _postGameSlowdown.AnalyzeAsync(evidence, report);
-        // When a slowdown is flagged, the crash row is demoted to informational so only one row
-        // asks for action.
-        if (slowdown.IsProblem)
+        // When a slowdown is flagged after a detected crash, the crash row is demoted to
+        // informational so only one row asks for action. A healthy or unchecked row keeps its own.
+        if (slowdown.IsProblem && report.CrashDetected && report.Status != "Información insuficiente")
         {
             foreach (var crashItem in diagnostics.Where(item => item.Id == "game-stability"))
             {

@@ -29,9 +29,9 @@ namespace PostFor.Services
                 || exception is JsonException
             )
             {
-                // Reached when the directory or write fails; the defaults are kept in memory only
-                // and are not written.
-                Preferences = new UserPreferences();
+                // Reached when the directory or write fails; preferences already loaded are kept,
+                // otherwise the defaults are. Either stays in memory only and is not written.
+                Preferences ??= new UserPreferences();
                 Normalize();
             }
         }

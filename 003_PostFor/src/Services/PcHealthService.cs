@@ -245,7 +245,7 @@ public sealed class PcHealthService
             Status("Mantenimiento SSD", BooleanStatus(probe.TrimEnabled, "Activo", "Revisar"), BooleanColor(probe.TrimEnabled)),
             Status("Modo Juego", BooleanStatus(probe.GameModeEnabled, "Activo", "Desactivado"), probe.GameModeEnabled == false ? "Good" : probe.GameModeEnabled.GetValueOrDefault() ? "Warning" : "Unavailable"),
             Status("Canales de RAM", hardware.RamChannelStatus, RamChannelColor(hardware)),
-            Status("Aceleración del mouse", BooleanStatus(probe.MouseAccelerationEnabled, "Activa", "Desactivada"), probe.MouseAccelerationEnabled.GetValueOrDefault() ? "Warning" : BooleanColor(probe.MouseAccelerationEnabled)),
+            Status("Aceleración del mouse", BooleanStatus(probe.MouseAccelerationEnabled, "Activa", "Desactivada"), probe.MouseAccelerationEnabled is null ? "Unavailable" : probe.MouseAccelerationEnabled.Value ? "Warning" : "Good"),
             Status("Memoria virtual", PageFileStatus(probe), probe.PageFileEnabled == false ? "Danger" : BooleanColor(probe.PageFileEnabled)),
             Status("Integridad de memoria", BooleanStatus(probe.MemoryIntegrityEnabled, "Activa", "Desactivada"), probe.MemoryIntegrityEnabled == false ? "Warning" : BooleanColor(probe.MemoryIntegrityEnabled)),
             Status("Salud interna del disco", hardware.StorageHealthSummary, hardware.SmartPredictFailure == true || hardware.StorageHealthSummary == "Revisar discos" ? "Danger" : hardware.StorageHealthSummary == "Windows advierte sobre un disco" ? "Warning" : hardware.StorageHealthSummary == "Discos correctos según Windows" ? "Good" : "Unavailable"),

@@ -117,11 +117,12 @@ $temps = Get-CimInstance -Namespace root/wmi -ClassName MSAcpi_ThermalZoneTemper
   Where-Object { $_.CurrentTemperature -gt 0 } |
   ForEach-Object { [math]::Round(($_.CurrentTemperature / 10) - 273.15, 1) } |
   Where-Object { $_ -gt 0 -and $_ -lt 125 }
-if ($temps) { ($temps | Measure-Object -Average).Average }
+if ($temps) { ($temps | Measure-Object -Average).Average.ToString([Globalization.CultureInfo]::InvariantCulture) }
 """, false, 5);
 
-            // Invariant culture matches the dot decimal that PowerShell prints. Empty output,
-            // meaning no valid zone, fails the parse and gives null.
+            // The script prints the average in the invariant culture, with a dot decimal in any
+            // Windows locale, which the invariant parse reads. Empty output, meaning no valid
+            // zone, fails the parse and gives null.
             return double.TryParse(output.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var value)
                 ? value
                 : null;
