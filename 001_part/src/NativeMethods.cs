@@ -1,8 +1,5 @@
 using System;
-using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 /// <summary>
 /// Win32 entry points used for window dragging, rounded window regions and DPI awareness.
