@@ -228,8 +228,7 @@ internal sealed class UpdateProgressForm : Form
         {
             string prefix = "Actualizando a la versión ";
             graphics.DrawString(prefix, normalFont, mutedBrush, textX, lineTop);
-            SizeF prefixSize = graphics.MeasureString(prefix, normalFont);
-            float prefixWidth = prefixSize.Width;
+            float prefixWidth = graphics.MeasureString(prefix, normalFont).Width;
             // The small negative offsets pull the pieces together. MeasureString adds padding
             // around each string.
             graphics.DrawString(_targetVersion, normalFont, versionBrush, textX + prefixWidth - (3f * scale), lineTop);
@@ -293,7 +292,7 @@ internal sealed class UpdateProgressForm : Form
         // The shine sweeps from 80 px left of the bar start to the fill's end, then wraps.
         // Math.Max(1) keeps the modulo divisor nonzero.
         float shineX = bounds.X + (_animationOffset % Math.Max(1f, fillWidth + shineWidth)) - shineWidth;
-        RectangleF shine = new RectangleF(shineX, bounds.Y - (4f), shineWidth, bounds.Height + (8f));
+        RectangleF shine = new RectangleF(shineX, bounds.Y - 4f, shineWidth, bounds.Height + 8f);
         // Clipping to the fill path keeps the shine on the filled part only. The previous clip is
         // restored afterwards.
         using (GraphicsPath fillPath = RoundedRectangle(fill, bounds.Height / 2f))
