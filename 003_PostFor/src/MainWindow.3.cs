@@ -227,7 +227,7 @@ namespace PostFor
                 // RefreshDiagnostics.
                 int startupCount = _startupApps.Count(item => item.Enabled && item.AppKey != "empty");
                 int driversNeeded = _drivers.Count(driver => driver.Status.Equals("Necesario", StringComparison.OrdinalIgnoreCase));
-                int recommendedUpdateCount = _components.Count(component => component.RecommendedByProfile && component.CanInstall);
+                int recommendedComponentCount = _components.Count(component => component.RecommendedByProfile && component.CanInstall);
                 List<AppCatalogItem> manufacturerApps = _apps
                     .Where(app => app.Category.Equals("Herramienta de fabricante", StringComparison.OrdinalIgnoreCase)
                         && app.CompatibilityStatus.Equals("Compatible", StringComparison.OrdinalIgnoreCase)
@@ -240,7 +240,7 @@ namespace PostFor
                     startupCount,
                     driversNeeded,
                     _drivers.Count,
-                    recommendedUpdateCount,
+                    recommendedComponentCount,
                     manufacturerApps.Count,
                     manufacturerApps.Count == 0
                         ? "Sin herramientas pendientes"
