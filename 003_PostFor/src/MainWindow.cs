@@ -475,7 +475,7 @@ public partial class MainWindow : Window
         // Cleared first so the prompt is shown at most once per run, even if this method is
         // reached again.
         _telemetryConsentNeedsRenewal = false;
-        var autoriza = PostForDialog.Show(
+        var answer = PostForDialog.Show(
             "¿Quieres que este equipo aparezca de forma anónima en las estadísticas de PostFor? Esto nos permite saber qué versiones y configuraciones necesitan atención.\n\n" +
             "PostFor también puede adjuntar diagnósticos técnicos anonimizados para detectar cierres y bloqueos.\n\n" +
             "Incluye el tipo y mensaje del error, nombre de la aplicación afectada cuando Windows lo informa, una traza técnica abreviada sin rutas personales, versión actual y anterior de PostFor, sección activa, operación, tiempo de uso y memoria aproximada.\n\n" +
@@ -486,9 +486,9 @@ public partial class MainWindow : Window
         // The checkbox is synced under the flag so setting it does not run the user-toggle logic a
         // second time.
         _syncingAnonymousStatistics = true;
-        AnonymousStatisticsCheck.IsChecked = autoriza == MessageBoxResult.Yes;
+        AnonymousStatisticsCheck.IsChecked = answer == MessageBoxResult.Yes;
         _syncingAnonymousStatistics = false;
-        if (autoriza == MessageBoxResult.Yes)
+        if (answer == MessageBoxResult.Yes)
         {
             _anonymousTelemetryService.Enable();
             // Without a usable hardware profile only a heartbeat is sent; the hardware report
