@@ -66,7 +66,7 @@ public partial class MainWindow : Window
             // Installer consent is applied only when it names exactly this consent version,
             // compared ordinally. A file with another or missing version is logged and left on
             // disk, so it is checked again on every call.
-            if (!string.Equals(version, "2026-10-01-errors", StringComparison.Ordinal))
+            if (!string.Equals(version, AnonymousTelemetryService.ConsentVersion, StringComparison.Ordinal))
             {
                 WriteLog("[Privacidad] El registro de autorización del instalador no coincide con la versión vigente.");
                 return;

@@ -170,16 +170,16 @@ public partial class MainWindow : Window
         // A user who enabled statistics under the current consent text but has no recorded
         // decision is treated as having decided, so they are not prompted again.
         if (localPreferences.AnonymousStatisticsEnabled &&
-            string.Equals(localPreferences.AnonymousConsentVersion, "2026-10-01-errors", StringComparison.Ordinal) &&
+            string.Equals(localPreferences.AnonymousConsentVersion, Services.AnonymousTelemetryService.ConsentVersion, StringComparison.Ordinal) &&
             string.IsNullOrWhiteSpace(localPreferences.AnonymousConsentDecisionVersion))
         {
-            localPreferences.AnonymousConsentDecisionVersion = "2026-10-01-errors";
+            localPreferences.AnonymousConsentDecisionVersion = Services.AnonymousTelemetryService.ConsentVersion;
         }
         // Any decision version other than the current one, including an empty one, forces a new
         // consent prompt after the window is shown.
         _telemetryConsentNeedsRenewal = !string.Equals(
             localPreferences.AnonymousConsentDecisionVersion,
-            "2026-10-01-errors",
+            Services.AnonymousTelemetryService.ConsentVersion,
             StringComparison.Ordinal);
         // Collection is switched off until the user answers again; consent given for an older
         // description does not carry over.
@@ -510,7 +510,7 @@ public partial class MainWindow : Window
             var preferences = _localPreferencesService.Preferences;
             preferences.AnonymousStatisticsEnabled = false;
             preferences.AnonymousConsentVersion = "";
-            preferences.AnonymousConsentDecisionVersion = "2026-10-01-errors";
+            preferences.AnonymousConsentDecisionVersion = Services.AnonymousTelemetryService.ConsentVersion;
             preferences.AnonymousConsentGrantedUtc = null;
             _localPreferencesService.SavePreferences(preferences);
             Services.TechnicalErrorQueue.DeleteAll();
