@@ -2,9 +2,7 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using PostFor.Services;
-using WpfMessageBox = System.Windows.MessageBox;
 using WpfFolderDialog = Microsoft.Win32.OpenFolderDialog;
-using WpfWindow = System.Windows.Window;
 using WpfSelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
 
 namespace PostFor;

@@ -17,7 +17,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using PostFor.Models;
 using PostFor.Services;
-using WpfMouseButton = System.Windows.Input.MouseButton;
 using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using WpfMouseWheelEventArgs = System.Windows.Input.MouseWheelEventArgs;
 
