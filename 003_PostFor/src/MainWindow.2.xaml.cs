@@ -162,8 +162,8 @@ public partial class MainWindow : Window
                 return true;
 
             // Items that are neither installed nor automatically installable are hidden from this
-            // grid. They appear in the manual installations list instead, where the condition at
-            // line 222 is the complement of this one.
+            // grid. They appear in the manual installations list instead, where the condition in
+            // RefreshManualInstallations is the complement of this one.
             if (!component.Status.StartsWith("Instalad", StringComparison.OrdinalIgnoreCase)
                 && !component.HasAutomaticSource)
                 return false;
