@@ -345,7 +345,7 @@ public partial class MainWindow : Window
             // compared ignoring case, and the first catalog entry wins.
             string key = string.IsNullOrWhiteSpace(app.Id) ? NormalizeName(app.Name) : app.Id.Trim();
             if (!seenApps.Add(key)) continue;
-            var installed = ResolveInstalledApp(app); app.ApplyInstalledInfo(installed); ApplyCompatibility(app); ApplyCatalogSourceTrust(app);
+            app.ApplyInstalledInfo(ResolveInstalledApp(app)); ApplyCompatibility(app); ApplyCatalogSourceTrust(app);
             // The manual-install list gets apps that aren't installed and have no automatic
             // source. Apps marked compatible-only are added only when they are "Compatible". This
             // is decided before the visibility check, so hidden apps can still appear here.
@@ -366,7 +366,7 @@ public partial class MainWindow : Window
             string key = string.IsNullOrWhiteSpace(component.Id) ? NormalizeName(component.Name + "|" + component.WingetId) : component.Id.Trim();
             if (!seenComponents.Add(key)) continue;
             component.Selected = false; component.IsComponentCatalog = true;
-            var installed = FindInstalledComponent(component); component.ApplyInstalledInfo(installed); ApplyCatalogSourceTrust(component); _components.Add(component);
+            component.ApplyInstalledInfo(FindInstalledComponent(component)); ApplyCatalogSourceTrust(component); _components.Add(component);
         }
 
         // This must run after the catalog components are loaded and matched to installed software,

@@ -344,8 +344,7 @@ public partial class MainWindow : Window
                 return false;
 
             var term = ManualInstallationSearchBox?.Text?.Trim() ?? "";
-            var selectedCategory = ManualInstallationCategoryFilter?.SelectedItem as ComboBoxItem;
-            var category = selectedCategory?.Content?.ToString() ?? "Todos";
+            var category = (ManualInstallationCategoryFilter?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Todos";
             // StartsWith lets the "Drivers" category match both "Drivers" and "Drivers avanzados".
             var categoryMatches = category.Equals("Todos", StringComparison.OrdinalIgnoreCase) || installation.Group.StartsWith(category, StringComparison.OrdinalIgnoreCase);
             var matchesText = string.IsNullOrWhiteSpace(term)
