@@ -162,8 +162,8 @@ public partial class MainWindow : Window
                 return true;
 
             // Items that are neither installed nor automatically installable are hidden from this
-            // grid. They appear in the manual installations list instead, where the condition at
-            // line 222 is the complement of this one.
+            // grid. They appear in the manual installations list instead, where the condition in
+            // RefreshManualInstallations is the complement of this one.
             if (!component.Status.StartsWith("Instalad", StringComparison.OrdinalIgnoreCase)
                 && !component.HasAutomaticSource)
                 return false;
@@ -344,8 +344,7 @@ public partial class MainWindow : Window
                 return false;
 
             var term = ManualInstallationSearchBox?.Text?.Trim() ?? "";
-            var selectedCategory = ManualInstallationCategoryFilter?.SelectedItem as ComboBoxItem;
-            var category = selectedCategory?.Content?.ToString() ?? "Todos";
+            var category = (ManualInstallationCategoryFilter?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Todos";
             // StartsWith lets the "Drivers" category match both "Drivers" and "Drivers avanzados".
             var categoryMatches = category.Equals("Todos", StringComparison.OrdinalIgnoreCase) || installation.Group.StartsWith(category, StringComparison.OrdinalIgnoreCase);
             var matchesText = string.IsNullOrWhiteSpace(term)

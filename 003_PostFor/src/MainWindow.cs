@@ -17,51 +17,9 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using PostFor.Models;
-using Button = System.Windows.Controls.Button;
-using MessageBox = System.Windows.MessageBox;
-using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using ComboBox = System.Windows.Controls.ComboBox;
-using CheckBox = System.Windows.Controls.CheckBox;
-using Application = System.Windows.Application;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using Binding = System.Windows.Data.Binding;
-using Brushes = System.Windows.Media.Brushes;
-using Clipboard = System.Windows.Clipboard;
-using Color = System.Windows.Media.Color;
-using ColumnDefinition = System.Windows.Controls.ColumnDefinition;
-using ContextMenu = System.Windows.Controls.ContextMenu;
-using Cursors = System.Windows.Input.Cursors;
-using Cursor = System.Windows.Input.Cursor;
-using DataGridLength = System.Windows.Controls.DataGridLength;
-using DataGridTemplateColumn = System.Windows.Controls.DataGridTemplateColumn;
-using Control = System.Windows.Controls.Control;
-using DragDrop = System.Windows.DragDrop;
-using DragDropEffects = System.Windows.DragDropEffects;
-using DragEventArgs = System.Windows.DragEventArgs;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using Key = System.Windows.Input.Key;
-using Keyboard = System.Windows.Input.Keyboard;
-using Mouse = System.Windows.Input.Mouse;
-using MouseButton = System.Windows.Input.MouseButton;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using MouseWheelEventArgs = System.Windows.Input.MouseWheelEventArgs;
-using Thickness = System.Windows.Thickness;
-using VerticalAlignment = System.Windows.VerticalAlignment;
 using Window = System.Windows.Window;
-using Label = System.Windows.Controls.Label;
-using ListBoxItem = System.Windows.Controls.ListBoxItem;
-using ListView = System.Windows.Controls.ListView;
-using ListViewItem = System.Windows.Controls.ListViewItem;
-using MenuItem = System.Windows.Controls.MenuItem;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
-using ProgressBar = System.Windows.Controls.ProgressBar;
-using ScrollChangedEventArgs = System.Windows.Controls.ScrollChangedEventArgs;
-using Size = System.Windows.Size;
-using StackPanel = System.Windows.Controls.StackPanel;
-using TabItem = System.Windows.Controls.TabItem;
-using TabControl = System.Windows.Controls.TabControl;
-using TextBox = System.Windows.Controls.TextBox;
 using Services = PostFor.Services;
 
 namespace PostFor;
@@ -170,16 +128,16 @@ public partial class MainWindow : Window
         // A user who enabled statistics under the current consent text but has no recorded
         // decision is treated as having decided, so they are not prompted again.
         if (localPreferences.AnonymousStatisticsEnabled &&
-            string.Equals(localPreferences.AnonymousConsentVersion, "2026-10-01-errors", StringComparison.Ordinal) &&
+            string.Equals(localPreferences.AnonymousConsentVersion, Services.AnonymousTelemetryService.ConsentVersion, StringComparison.Ordinal) &&
             string.IsNullOrWhiteSpace(localPreferences.AnonymousConsentDecisionVersion))
         {
-            localPreferences.AnonymousConsentDecisionVersion = "2026-10-01-errors";
+            localPreferences.AnonymousConsentDecisionVersion = Services.AnonymousTelemetryService.ConsentVersion;
         }
         // Any decision version other than the current one, including an empty one, forces a new
         // consent prompt after the window is shown.
         _telemetryConsentNeedsRenewal = !string.Equals(
             localPreferences.AnonymousConsentDecisionVersion,
-            "2026-10-01-errors",
+            Services.AnonymousTelemetryService.ConsentVersion,
             StringComparison.Ordinal);
         // Collection is switched off until the user answers again; consent given for an older
         // description does not carry over.
@@ -475,7 +433,7 @@ public partial class MainWindow : Window
         // Cleared first so the prompt is shown at most once per run, even if this method is
         // reached again.
         _telemetryConsentNeedsRenewal = false;
-        var autoriza = PostForDialog.Show(
+        var answer = PostForDialog.Show(
             "¿Quieres que este equipo aparezca de forma anónima en las estadísticas de PostFor? Esto nos permite saber qué versiones y configuraciones necesitan atención.\n\n" +
             "PostFor también puede adjuntar diagnósticos técnicos anonimizados para detectar cierres y bloqueos.\n\n" +
             "Incluye el tipo y mensaje del error, nombre de la aplicación afectada cuando Windows lo informa, una traza técnica abreviada sin rutas personales, versión actual y anterior de PostFor, sección activa, operación, tiempo de uso y memoria aproximada.\n\n" +
@@ -486,9 +444,9 @@ public partial class MainWindow : Window
         // The checkbox is synced under the flag so setting it does not run the user-toggle logic a
         // second time.
         _syncingAnonymousStatistics = true;
-        AnonymousStatisticsCheck.IsChecked = autoriza == MessageBoxResult.Yes;
+        AnonymousStatisticsCheck.IsChecked = answer == MessageBoxResult.Yes;
         _syncingAnonymousStatistics = false;
-        if (autoriza == MessageBoxResult.Yes)
+        if (answer == MessageBoxResult.Yes)
         {
             _anonymousTelemetryService.Enable();
             // Without a usable hardware profile only a heartbeat is sent; the hardware report
@@ -510,7 +468,7 @@ public partial class MainWindow : Window
             var preferences = _localPreferencesService.Preferences;
             preferences.AnonymousStatisticsEnabled = false;
             preferences.AnonymousConsentVersion = "";
-            preferences.AnonymousConsentDecisionVersion = "2026-10-01-errors";
+            preferences.AnonymousConsentDecisionVersion = Services.AnonymousTelemetryService.ConsentVersion;
             preferences.AnonymousConsentGrantedUtc = null;
             _localPreferencesService.SavePreferences(preferences);
             Services.TechnicalErrorQueue.DeleteAll();
