@@ -1,28 +1,7 @@
-using Microsoft.Win32;
 using PostFor.Models;
 using PostFor.Services;
 using System.Diagnostics;
-using System.IO;
-using System.Net.Http;
-using System.Security.Principal;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media.Animation;
-using Velopack;
-using Velopack.Sources;
-using WpfApp = System.Windows.Application;
-using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfDataGrid = System.Windows.Controls.DataGrid;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using WpfMouseWheelEventArgs = System.Windows.Input.MouseWheelEventArgs;
-using WpfNavigationFailedEventArgs = System.Windows.Navigation.NavigationFailedEventArgs;
-using WpfPoint = System.Windows.Point;
-using WpfTextBox = System.Windows.Controls.TextBox;
 
 namespace PostFor;
 

@@ -1,18 +1,5 @@
-using System.Collections.Concurrent;
-using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using Microsoft.Win32;
-using System.Net.NetworkInformation;
-using System.Media;
 using System.Windows;
-using System.Windows.Controls;
-using WinForms = System.Windows.Forms;
-using WinFormsPanel = System.Windows.Forms.Panel;
 using PostFor.Models;
 using PostFor.Services;
 

@@ -1,29 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Json;
 using System.Globalization;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Threading;
 using Microsoft.Win32;
-
-using System.Runtime.CompilerServices;
-using Velopack;
-using Forms = System.Windows.Forms;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 
 namespace PostFor;
 

@@ -1,18 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using Velopack;
-using Velopack.Locators;
-using Velopack.Sources;
 using PostFor.Models;
 using PostFor.Services;
 

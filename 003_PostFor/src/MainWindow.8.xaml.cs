@@ -1,24 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.IO.Compression;
-using System.Linq;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.ConstrainedExecution;
-using System.Runtime.Versioning;
-using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
-using Velopack;
-using WinForms = System.Windows.Forms;
-using WpfApplication = System.Windows.Application;
-using WpfClipboard = System.Windows.Clipboard;
 
 
 namespace PostFor;
