@@ -83,9 +83,9 @@ public partial class MainWindow : Window
             StatusText.Text = "Steam está comprobando los juegos seleccionados";
             return true;
         }
-        catch (Exception detail)
+        catch (Exception ex)
         {
-            WriteLog($"[Games] No se pudo abrir la verificación de Steam: {detail}");
+            WriteLog($"[Games] No se pudo abrir la verificación de Steam: {ex}");
             PostForDialog.Show(
                 "No se pudo iniciar la comprobación desde Steam. No se modificó ningún archivo.",
                 StartupValueName,
@@ -307,9 +307,9 @@ public partial class MainWindow : Window
             PostForDialog.Show(message, "Recuperación preparada", MessageBoxButton.OK, MessageBoxImage.Information);
             StatusText.Text = "Recuperación preparada para " + plan.GameName;
         }
-        catch (Exception detail)
+        catch (Exception ex)
         {
-            WriteLog($"[Games] Falló el plan universal de recuperación: {detail}");
+            WriteLog($"[Games] Falló el plan universal de recuperación: {ex}");
             PostForDialog.Show(
                 "No se completaron todos los pasos. PostFor conservó el driver y no usó descargas alternativas.",
                 "Recuperación incompleta",
@@ -515,7 +515,7 @@ public partial class MainWindow : Window
             StatusText.Text = "Rendimiento comprobado después del bloqueo";
             await RefreshHealthAsync(false);
         }
-        catch (Exception detail)
+        catch (Exception ex)
         {
             // Disposing again here covers processes the loop never reached; those already disposed
             // in the loop's finally are disposed a second time.
@@ -524,7 +524,7 @@ public partial class MainWindow : Window
                 process.Dispose();
             }
 
-            WriteLog($"[Health] No se completó la recuperación posterior al juego: {detail}");
+            WriteLog($"[Health] No se completó la recuperación posterior al juego: {ex}");
             PostForDialog.Show(
                 "No se pudo completar la recuperación. PostFor no modificó drivers ni servicios. Ejecuta Analizar PC para volver a comprobar el estado.",
                 "Recuperación incompleta",
@@ -714,9 +714,9 @@ public partial class MainWindow : Window
 
             StatusText.Text = "Estado de los controladores guardado";
         }
-        catch (Exception detail)
+        catch (Exception ex)
         {
-            WriteLog($"[Drivers] No se pudo guardar el estado previo: {detail}");
+            WriteLog($"[Drivers] No se pudo guardar el estado previo: {ex}");
             PostForDialog.Show(
                 "No se pudo guardar el estado actual de los controladores. No se realizó ningún cambio.",
                 StartupValueName,
