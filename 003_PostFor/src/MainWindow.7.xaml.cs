@@ -201,17 +201,17 @@ namespace PostFor
             // Each module's slot is DeviceLocator, falling back to BankLabel and then "No
             // disponible".
             pc.Ram = new() { TotalBytes = (long)ramBytes, ModuleCount = ram.Count, MemoryType = ResolveRamMemoryType(ram) ?? "", ReportedSpeedMhz = UniformRamSpeed(ram, "Speed"), ConfiguredSpeedMhz = UniformRamSpeed(ram, "ConfiguredClockSpeed"), Modules = ram.Select(i => new RamModuleInfo { Manufacturer = Text(i, "Manufacturer", "No disponible"), PartNumber = Text(i, "PartNumber", "No disponible"), CapacityBytes = (long)Number(i, "Capacity"), MemoryType = ResolveRamMemoryType(new[] { i }) ?? "", SpeedMhz = NullableInt(Text(i, "Speed", "")), ConfiguredClockSpeedMhz = NullableInt(Text(i, "ConfiguredClockSpeed", "")), Slot = Text(i, "DeviceLocator", Text(i, "BankLabel", "No disponible")) }).ToList() };
-            foreach (JsonElement disk in volumes)
+            foreach (JsonElement volume in volumes)
             {
-                long total = (long)Number(disk, "Size");
+                long total = (long)Number(volume, "Size");
                 // A FreeSpace that is absent or null is recorded as -1, meaning unknown, which
                 // keeps it apart from a real 0 bytes free.
-                bool hasFreeSpace = disk.ValueKind == JsonValueKind.Object && disk.TryGetProperty("FreeSpace", out JsonElement freeElement) && freeElement.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined);
-                long free = hasFreeSpace ? (long)Number(disk, "FreeSpace") : -1;
-                string drive = Text(disk, "DeviceID", "").Trim();
+                bool hasFreeSpace = volume.ValueKind == JsonValueKind.Object && volume.TryGetProperty("FreeSpace", out JsonElement freeElement) && freeElement.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined);
+                long free = hasFreeSpace ? (long)Number(volume, "FreeSpace") : -1;
+                string drive = Text(volume, "DeviceID", "").Trim();
                 // Volumes with no drive ID or no size are skipped. Known free space is clamped to
                 // [0, size], so a reported free value above the size is stored as the size.
-                if (!string.IsNullOrWhiteSpace(drive) && total > 0) pc.Volumes.Add(new VolumeInfo { DriveLetter = drive, Label = Text(disk, "VolumeName", ""), SizeBytes = total, FreeBytes = free < 0 ? -1 : Math.Clamp(free, 0L, total), DriveType = IntValue(disk, "DriveType") });
+                if (!string.IsNullOrWhiteSpace(drive) && total > 0) pc.Volumes.Add(new VolumeInfo { DriveLetter = drive, Label = Text(volume, "VolumeName", ""), SizeBytes = total, FreeBytes = free < 0 ? -1 : Math.Clamp(free, 0L, total), DriveType = IntValue(volume, "DriveType") });
             }
             foreach (JsonElement disk in disks)
             {
