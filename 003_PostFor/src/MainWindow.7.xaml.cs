@@ -174,9 +174,6 @@ namespace PostFor
             List<JsonElement> disks = Items(Child(root, "Disks")).Where(item => Number(item, "Size") > 0).ToList();
             List<JsonElement> volumes = Items(Child(root, "Volumes")).ToList();
             List<JsonElement> monitorsDetailed = Items(Child(root, "MonitorsDetailed")).ToList();
-            // The "DisplayConfig" items are enumerated and discarded; the monitor details below
-            // read "DisplayConfig" separately through First.
-            _ = Items(Child(root, "DisplayConfig")).ToList();
             List<JsonElement> peripherals = Items(Child(root, "Peripherals")).ToList();
             List<JsonElement> installedApps = Items(Child(root, "InstalledApps")).ToList();
             double ramBytes = ram.Sum(i => Number(i, "Capacity"));
