@@ -112,8 +112,7 @@ public partial class MainWindow : Window
                         // Subkeys without a DisplayName, such as component or patch records, are
                         // left out of the inventory.
                         if (string.IsNullOrWhiteSpace(name)) continue;
-                        var iconPaths = key?.GetValue("DisplayIcon")?.ToString() ?? string.Empty;
-                        var iconPath = CleanDisplayIconPath(iconPaths);
+                        var iconPath = CleanDisplayIconPath(key?.GetValue("DisplayIcon")?.ToString() ?? string.Empty);
                         var installLocation = key?.GetValue("InstallLocation")?.ToString() ?? string.Empty;
                         // The icon is kept only when the cleaned path exists and passes the
                         // executable check; otherwise the entry has no icon source.

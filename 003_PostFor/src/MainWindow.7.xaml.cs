@@ -51,8 +51,7 @@ namespace PostFor
             JsonElement displayConfig = First(Child(root, "DisplayConfig"));
             List<JsonElement> peripherals = Items(Child(root, "Peripherals")).ToList();
 
-            string osDetected = CleanDetectedValue(Text(os, "Caption"), "Sistema Operativo");
-            OsText.Text = osDetected;
+            OsText.Text = CleanDetectedValue(Text(os, "Caption"), "Sistema Operativo");
             BuildText.Text = BuildDetectedSubText(Text(os, "OSArchitecture"), Text(os, "BuildNumber"), "Build");
 
             // With several processors the names are joined and de-duplicated case-insensitively,

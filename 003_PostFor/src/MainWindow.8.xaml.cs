@@ -462,13 +462,12 @@ public partial class MainWindow : Window
             if (!seen.Add(key)) continue;
 
             var software = DetectDriverSoftwareCoverage(devMfg, cleanDevice);
-            var displayMfg = devMfg;
-            var source = ResolveDriverSource(displayMfg, category, cleanDevice, sourceName);
+            var source = ResolveDriverSource(devMfg, category, cleanDevice, sourceName);
             var sourceOfficial = IsAllowedOfficialDriverUrl(source.DisplayedSourceUrl);
             // Automatic install needs both an allowed official URL and an exact installer.
             // CanAutoInstall further limits this to the four actionable decisions.
             var autoInstall = sourceOfficial && source.HasExactInstaller;
-            var useCases = PostFor.Services.DriverIntelligenceService.ResolveUseCases(category, cleanDevice, displayMfg);
+            var useCases = PostFor.Services.DriverIntelligenceService.ResolveUseCases(category, cleanDevice, devMfg);
             var usefulPriority = PostFor.Services.DriverIntelligenceService.ResolvePriority(category, hasConfirmedProblem, isPrincipal, isAdvanced, software.IsCovered);
             var decision = DetermineDriverStatus(
                 hasConfirmedProblem,
@@ -480,7 +479,7 @@ public partial class MainWindow : Window
                 isAdvanced,
                 autoInstall,
                 useCases);
-            var explanation = BuildDriverExplanation(cleanDevice, displayMfg, category, decision, software, source);
+            var explanation = BuildDriverExplanation(cleanDevice, devMfg, category, decision, software, source);
             var autoInstallBlockReason = autoInstall
                 ? ""
                 : BuildDriverAutoInstallBlockReason(source, sourceOfficial, decision, isAdvanced, software);
@@ -489,7 +488,7 @@ public partial class MainWindow : Window
             {
                 DeviceName = explanation.FriendlyName,
                 TechnicalDeviceName = cleanDevice,
-                Manufacturer = displayMfg,
+                Manufacturer = devMfg,
                 Category = category,
                 DriverName = string.IsNullOrWhiteSpace(provider) ? "No disponible" : provider,
                 CurrentVersion = Text(item, "DriverVersion", "-"),
@@ -528,7 +527,7 @@ public partial class MainWindow : Window
                 ReasonCannotAutoInstall = autoInstall ? "" : autoInstallBlockReason,
                 Priority = usefulPriority,
                 UseCases = string.Join(", ", useCases),
-                Benefit = PostFor.Services.DriverIntelligenceService.BuildBenefit(category, displayMfg, useCases),
+                Benefit = PostFor.Services.DriverIntelligenceService.BuildBenefit(category, devMfg, useCases),
                 RecommendationKind = PostFor.Services.DriverIntelligenceService.BuildRecommendationKind(decision, useCases)
             });
         }

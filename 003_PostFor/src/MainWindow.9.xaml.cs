@@ -33,8 +33,7 @@ public partial class MainWindow : Window
 
     private void LoadStartupApps()
     {
-        var found = ScanStartupEntries();
-        PopulateStartupApps(found);
+        PopulateStartupApps(ScanStartupEntries());
     }
 
     private async Task LoadStartupAppsAsync()
