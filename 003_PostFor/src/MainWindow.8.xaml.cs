@@ -17,20 +17,20 @@ public partial class MainWindow : Window
         // Primary displays sort first, so the "Pantalla principal" card always comes before the
         // secondary ones. Among the rest, order follows the name, case-insensitive in the current
         // culture.
-        var monitorsFromPnP = BuildMonitorDetails(monitorsDetailed, monitor, displayConfig)
+        var monitorDetails = BuildMonitorDetails(monitorsDetailed, monitor, displayConfig)
             .OrderByDescending(item => item.IsPrimaryDisplay)
             .ThenBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
 
-        if (monitorsFromPnP.Count > 0)
+        if (monitorDetails.Count > 0)
         {
             var displayIndex = 0;
             // Numbering is used only when there are two or more secondary displays. Example: with
             // one primary and two secondaries the titles are "Pantalla principal", "Pantalla
             // secundaria 1" and "Pantalla secundaria 2". With a single secondary the title has no
             // number.
-            var extendedCount = monitorsFromPnP.Count(item => !item.IsPrimaryDisplay);
-            foreach (var item in monitorsFromPnP)
+            var extendedCount = monitorDetails.Count(item => !item.IsPrimaryDisplay);
+            foreach (var item in monitorDetails)
             {
                 var cardTitle = item.IsPrimaryDisplay
                     ? "Pantalla principal"
