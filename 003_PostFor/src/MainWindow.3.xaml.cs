@@ -486,7 +486,7 @@ public partial class MainWindow : Window
             await Task.Delay(1200);
             var runtimeAfter = await RuntimeUsageService.ReadAsync();
 
-            var runtimeBefore =
+            var runtimeBeforeText =
                 $"Antes: CPU {FormatRuntimePercent(plan.CpuBefore)}, RAM {FormatRuntimePercent(plan.RamBefore)}, disco {FormatRuntimePercent(plan.DiskBefore)}";
             var runtimeAfterText =
                 $"Después: CPU {FormatRuntimePercent(runtimeAfter.CpuUsagePercent)}, RAM {FormatRuntimePercent(runtimeAfter.RamUsagePercent)}, disco {FormatRuntimePercent(runtimeAfter.DiskUsagePercent)}";
@@ -502,11 +502,11 @@ public partial class MainWindow : Window
 
             WriteLog(
                 $"[Health] Recuperación posterior a juego. Juego={plan.GameName}; cerrados={string.Join(",", closed)}; " +
-                $"{runtimeBefore}; {runtimeAfterText}");
+                $"{runtimeBeforeText}; {runtimeAfterText}");
             WriteHistory("Salud", "Recuperar rendimiento después de un juego", "Completado", detail);
 
             PostForDialog.Show(
-                $"{detail}\n\n{runtimeBefore}\n{runtimeAfterText}\n\n" +
+                $"{detail}\n\n{runtimeBeforeText}\n{runtimeAfterText}\n\n" +
                 "PostFor no cambió drivers ni configuraciones. Si el equipo sigue lento, ejecuta Analizar PC nuevamente para correlacionar la carga restante.",
                 "Recuperación completada",
                 MessageBoxButton.OK,
