@@ -99,19 +99,19 @@ public partial class MainWindow : Window
     {
         // The first all-digit entry is treated as a Steam AppId; when none exists the launcher is
         // unknown and file verification is left off.
-        var launcher = actionData
+        var steamAppId = actionData
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .FirstOrDefault(value => value.All(char.IsDigit)) ?? "";
 
         var plan = new GameRecoveryPlan
         {
             GameName = "Juego afectado",
-            Launcher = string.IsNullOrWhiteSpace(launcher) ? "Desconocido" : "Steam",
-            LauncherId = launcher,
+            Launcher = string.IsNullOrWhiteSpace(steamAppId) ? "Desconocido" : "Steam",
+            LauncherId = steamAppId,
             CauseSummary = "Conflicto con una superposición",
             StopConflictingOverlays = true,
             CaptureDriverSnapshot = true,
-            VerifyOfficialGameFiles = !string.IsNullOrWhiteSpace(launcher),
+            VerifyOfficialGameFiles = !string.IsNullOrWhiteSpace(steamAppId),
             Steps = new List<string>
             {
                 "Cerrar temporalmente las superposiciones activas.",
