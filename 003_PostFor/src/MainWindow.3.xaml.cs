@@ -1,28 +1,7 @@
-using Microsoft.Win32;
 using PostFor.Models;
 using PostFor.Services;
 using System.Diagnostics;
-using System.IO;
-using System.Net.Http;
-using System.Security.Principal;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media.Animation;
-using Velopack;
-using Velopack.Sources;
-using WpfApp = System.Windows.Application;
-using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfDataGrid = System.Windows.Controls.DataGrid;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using WpfMouseWheelEventArgs = System.Windows.Input.MouseWheelEventArgs;
-using WpfNavigationFailedEventArgs = System.Windows.Navigation.NavigationFailedEventArgs;
-using WpfPoint = System.Windows.Point;
-using WpfTextBox = System.Windows.Controls.TextBox;
 
 namespace PostFor;
 
@@ -104,9 +83,9 @@ public partial class MainWindow : Window
             StatusText.Text = "Steam está comprobando los juegos seleccionados";
             return true;
         }
-        catch (Exception detail)
+        catch (Exception ex)
         {
-            WriteLog($"[Games] No se pudo abrir la verificación de Steam: {detail}");
+            WriteLog($"[Games] No se pudo abrir la verificación de Steam: {ex}");
             PostForDialog.Show(
                 "No se pudo iniciar la comprobación desde Steam. No se modificó ningún archivo.",
                 StartupValueName,
@@ -120,19 +99,19 @@ public partial class MainWindow : Window
     {
         // The first all-digit entry is treated as a Steam AppId; when none exists the launcher is
         // unknown and file verification is left off.
-        var launcher = actionData
+        var steamAppId = actionData
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .FirstOrDefault(value => value.All(char.IsDigit)) ?? "";
 
         var plan = new GameRecoveryPlan
         {
             GameName = "Juego afectado",
-            Launcher = string.IsNullOrWhiteSpace(launcher) ? "Desconocido" : "Steam",
-            LauncherId = launcher,
+            Launcher = string.IsNullOrWhiteSpace(steamAppId) ? "Desconocido" : "Steam",
+            LauncherId = steamAppId,
             CauseSummary = "Conflicto con una superposición",
             StopConflictingOverlays = true,
             CaptureDriverSnapshot = true,
-            VerifyOfficialGameFiles = !string.IsNullOrWhiteSpace(launcher),
+            VerifyOfficialGameFiles = !string.IsNullOrWhiteSpace(steamAppId),
             Steps = new List<string>
             {
                 "Cerrar temporalmente las superposiciones activas.",
@@ -328,9 +307,9 @@ public partial class MainWindow : Window
             PostForDialog.Show(message, "Recuperación preparada", MessageBoxButton.OK, MessageBoxImage.Information);
             StatusText.Text = "Recuperación preparada para " + plan.GameName;
         }
-        catch (Exception detail)
+        catch (Exception ex)
         {
-            WriteLog($"[Games] Falló el plan universal de recuperación: {detail}");
+            WriteLog($"[Games] Falló el plan universal de recuperación: {ex}");
             PostForDialog.Show(
                 "No se completaron todos los pasos. PostFor conservó el driver y no usó descargas alternativas.",
                 "Recuperación incompleta",
@@ -507,7 +486,7 @@ public partial class MainWindow : Window
             await Task.Delay(1200);
             var runtimeAfter = await RuntimeUsageService.ReadAsync();
 
-            var runtimeBefore =
+            var runtimeBeforeText =
                 $"Antes: CPU {FormatRuntimePercent(plan.CpuBefore)}, RAM {FormatRuntimePercent(plan.RamBefore)}, disco {FormatRuntimePercent(plan.DiskBefore)}";
             var runtimeAfterText =
                 $"Después: CPU {FormatRuntimePercent(runtimeAfter.CpuUsagePercent)}, RAM {FormatRuntimePercent(runtimeAfter.RamUsagePercent)}, disco {FormatRuntimePercent(runtimeAfter.DiskUsagePercent)}";
@@ -523,11 +502,11 @@ public partial class MainWindow : Window
 
             WriteLog(
                 $"[Health] Recuperación posterior a juego. Juego={plan.GameName}; cerrados={string.Join(",", closed)}; " +
-                $"{runtimeBefore}; {runtimeAfterText}");
+                $"{runtimeBeforeText}; {runtimeAfterText}");
             WriteHistory("Salud", "Recuperar rendimiento después de un juego", "Completado", detail);
 
             PostForDialog.Show(
-                $"{detail}\n\n{runtimeBefore}\n{runtimeAfterText}\n\n" +
+                $"{detail}\n\n{runtimeBeforeText}\n{runtimeAfterText}\n\n" +
                 "PostFor no cambió drivers ni configuraciones. Si el equipo sigue lento, ejecuta Analizar PC nuevamente para correlacionar la carga restante.",
                 "Recuperación completada",
                 MessageBoxButton.OK,
@@ -536,7 +515,7 @@ public partial class MainWindow : Window
             StatusText.Text = "Rendimiento comprobado después del bloqueo";
             await RefreshHealthAsync(false);
         }
-        catch (Exception detail)
+        catch (Exception ex)
         {
             // Disposing again here covers processes the loop never reached; those already disposed
             // in the loop's finally are disposed a second time.
@@ -545,7 +524,7 @@ public partial class MainWindow : Window
                 process.Dispose();
             }
 
-            WriteLog($"[Health] No se completó la recuperación posterior al juego: {detail}");
+            WriteLog($"[Health] No se completó la recuperación posterior al juego: {ex}");
             PostForDialog.Show(
                 "No se pudo completar la recuperación. PostFor no modificó drivers ni servicios. Ejecuta Analizar PC para volver a comprobar el estado.",
                 "Recuperación incompleta",
@@ -735,9 +714,9 @@ public partial class MainWindow : Window
 
             StatusText.Text = "Estado de los controladores guardado";
         }
-        catch (Exception detail)
+        catch (Exception ex)
         {
-            WriteLog($"[Drivers] No se pudo guardar el estado previo: {detail}");
+            WriteLog($"[Drivers] No se pudo guardar el estado previo: {ex}");
             PostForDialog.Show(
                 "No se pudo guardar el estado actual de los controladores. No se realizó ningún cambio.",
                 StartupValueName,

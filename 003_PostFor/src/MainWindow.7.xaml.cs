@@ -1,18 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using Velopack;
-using Velopack.Locators;
-using Velopack.Sources;
 using PostFor.Models;
 using PostFor.Services;
 
@@ -63,8 +51,7 @@ namespace PostFor
             JsonElement displayConfig = First(Child(root, "DisplayConfig"));
             List<JsonElement> peripherals = Items(Child(root, "Peripherals")).ToList();
 
-            string osDetected = CleanDetectedValue(Text(os, "Caption"), "Sistema Operativo");
-            OsText.Text = osDetected;
+            OsText.Text = CleanDetectedValue(Text(os, "Caption"), "Sistema Operativo");
             BuildText.Text = BuildDetectedSubText(Text(os, "OSArchitecture"), Text(os, "BuildNumber"), "Build");
 
             // With several processors the names are joined and de-duplicated case-insensitively,
@@ -186,9 +173,6 @@ namespace PostFor
             List<JsonElement> disks = Items(Child(root, "Disks")).Where(item => Number(item, "Size") > 0).ToList();
             List<JsonElement> volumes = Items(Child(root, "Volumes")).ToList();
             List<JsonElement> monitorsDetailed = Items(Child(root, "MonitorsDetailed")).ToList();
-            // The "DisplayConfig" items are enumerated and discarded; the monitor details below
-            // read "DisplayConfig" separately through First.
-            _ = Items(Child(root, "DisplayConfig")).ToList();
             List<JsonElement> peripherals = Items(Child(root, "Peripherals")).ToList();
             List<JsonElement> installedApps = Items(Child(root, "InstalledApps")).ToList();
             double ramBytes = ram.Sum(i => Number(i, "Capacity"));
@@ -213,17 +197,17 @@ namespace PostFor
             // Each module's slot is DeviceLocator, falling back to BankLabel and then "No
             // disponible".
             pc.Ram = new() { TotalBytes = (long)ramBytes, ModuleCount = ram.Count, MemoryType = ResolveRamMemoryType(ram) ?? "", ReportedSpeedMhz = UniformRamSpeed(ram, "Speed"), ConfiguredSpeedMhz = UniformRamSpeed(ram, "ConfiguredClockSpeed"), Modules = ram.Select(i => new RamModuleInfo { Manufacturer = Text(i, "Manufacturer", "No disponible"), PartNumber = Text(i, "PartNumber", "No disponible"), CapacityBytes = (long)Number(i, "Capacity"), MemoryType = ResolveRamMemoryType(new[] { i }) ?? "", SpeedMhz = NullableInt(Text(i, "Speed", "")), ConfiguredClockSpeedMhz = NullableInt(Text(i, "ConfiguredClockSpeed", "")), Slot = Text(i, "DeviceLocator", Text(i, "BankLabel", "No disponible")) }).ToList() };
-            foreach (JsonElement disk in volumes)
+            foreach (JsonElement volume in volumes)
             {
-                long total = (long)Number(disk, "Size");
+                long total = (long)Number(volume, "Size");
                 // A FreeSpace that is absent or null is recorded as -1, meaning unknown, which
                 // keeps it apart from a real 0 bytes free.
-                bool hasFreeSpace = disk.ValueKind == JsonValueKind.Object && disk.TryGetProperty("FreeSpace", out JsonElement freeElement) && freeElement.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined);
-                long free = hasFreeSpace ? (long)Number(disk, "FreeSpace") : -1;
-                string drive = Text(disk, "DeviceID", "").Trim();
+                bool hasFreeSpace = volume.ValueKind == JsonValueKind.Object && volume.TryGetProperty("FreeSpace", out JsonElement freeElement) && freeElement.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined);
+                long free = hasFreeSpace ? (long)Number(volume, "FreeSpace") : -1;
+                string drive = Text(volume, "DeviceID", "").Trim();
                 // Volumes with no drive ID or no size are skipped. Known free space is clamped to
                 // [0, size], so a reported free value above the size is stored as the size.
-                if (!string.IsNullOrWhiteSpace(drive) && total > 0) pc.Volumes.Add(new VolumeInfo { DriveLetter = drive, Label = Text(disk, "VolumeName", ""), SizeBytes = total, FreeBytes = free < 0 ? -1 : Math.Clamp(free, 0L, total), DriveType = IntValue(disk, "DriveType") });
+                if (!string.IsNullOrWhiteSpace(drive) && total > 0) pc.Volumes.Add(new VolumeInfo { DriveLetter = drive, Label = Text(volume, "VolumeName", ""), SizeBytes = total, FreeBytes = free < 0 ? -1 : Math.Clamp(free, 0L, total), DriveType = IntValue(volume, "DriveType") });
             }
             foreach (JsonElement disk in disks)
             {

@@ -1,24 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.IO.Compression;
-using System.Linq;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.ConstrainedExecution;
-using System.Runtime.Versioning;
-using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
-using Velopack;
-using WinForms = System.Windows.Forms;
-using WpfApplication = System.Windows.Application;
-using WpfClipboard = System.Windows.Clipboard;
 
 
 namespace PostFor;
@@ -34,20 +17,20 @@ public partial class MainWindow : Window
         // Primary displays sort first, so the "Pantalla principal" card always comes before the
         // secondary ones. Among the rest, order follows the name, case-insensitive in the current
         // culture.
-        var monitorsFromPnP = BuildMonitorDetails(monitorsDetailed, monitor, displayConfig)
+        var monitorDetails = BuildMonitorDetails(monitorsDetailed, monitor, displayConfig)
             .OrderByDescending(item => item.IsPrimaryDisplay)
             .ThenBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
 
-        if (monitorsFromPnP.Count > 0)
+        if (monitorDetails.Count > 0)
         {
             var displayIndex = 0;
             // Numbering is used only when there are two or more secondary displays. Example: with
             // one primary and two secondaries the titles are "Pantalla principal", "Pantalla
             // secundaria 1" and "Pantalla secundaria 2". With a single secondary the title has no
             // number.
-            var extendedCount = monitorsFromPnP.Count(item => !item.IsPrimaryDisplay);
-            foreach (var item in monitorsFromPnP)
+            var extendedCount = monitorDetails.Count(item => !item.IsPrimaryDisplay);
+            foreach (var item in monitorDetails)
             {
                 var cardTitle = item.IsPrimaryDisplay
                     ? "Pantalla principal"
@@ -479,13 +462,12 @@ public partial class MainWindow : Window
             if (!seen.Add(key)) continue;
 
             var software = DetectDriverSoftwareCoverage(devMfg, cleanDevice);
-            var displayMfg = devMfg;
-            var source = ResolveDriverSource(displayMfg, category, cleanDevice, sourceName);
+            var source = ResolveDriverSource(devMfg, category, cleanDevice, sourceName);
             var sourceOfficial = IsAllowedOfficialDriverUrl(source.DisplayedSourceUrl);
             // Automatic install needs both an allowed official URL and an exact installer.
             // CanAutoInstall further limits this to the four actionable decisions.
             var autoInstall = sourceOfficial && source.HasExactInstaller;
-            var useCases = PostFor.Services.DriverIntelligenceService.ResolveUseCases(category, cleanDevice, displayMfg);
+            var useCases = PostFor.Services.DriverIntelligenceService.ResolveUseCases(category, cleanDevice, devMfg);
             var usefulPriority = PostFor.Services.DriverIntelligenceService.ResolvePriority(category, hasConfirmedProblem, isPrincipal, isAdvanced, software.IsCovered);
             var decision = DetermineDriverStatus(
                 hasConfirmedProblem,
@@ -497,7 +479,7 @@ public partial class MainWindow : Window
                 isAdvanced,
                 autoInstall,
                 useCases);
-            var explanation = BuildDriverExplanation(cleanDevice, displayMfg, category, decision, software, source);
+            var explanation = BuildDriverExplanation(cleanDevice, devMfg, category, decision, software, source);
             var autoInstallBlockReason = autoInstall
                 ? ""
                 : BuildDriverAutoInstallBlockReason(source, sourceOfficial, decision, isAdvanced, software);
@@ -506,7 +488,7 @@ public partial class MainWindow : Window
             {
                 DeviceName = explanation.FriendlyName,
                 TechnicalDeviceName = cleanDevice,
-                Manufacturer = displayMfg,
+                Manufacturer = devMfg,
                 Category = category,
                 DriverName = string.IsNullOrWhiteSpace(provider) ? "No disponible" : provider,
                 CurrentVersion = Text(item, "DriverVersion", "-"),
@@ -545,7 +527,7 @@ public partial class MainWindow : Window
                 ReasonCannotAutoInstall = autoInstall ? "" : autoInstallBlockReason,
                 Priority = usefulPriority,
                 UseCases = string.Join(", ", useCases),
-                Benefit = PostFor.Services.DriverIntelligenceService.BuildBenefit(category, displayMfg, useCases),
+                Benefit = PostFor.Services.DriverIntelligenceService.BuildBenefit(category, devMfg, useCases),
                 RecommendationKind = PostFor.Services.DriverIntelligenceService.BuildRecommendationKind(decision, useCases)
             });
         }

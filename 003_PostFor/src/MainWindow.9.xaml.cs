@@ -1,11 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Windows.Controls.Primitives;
 using PostFor.Services;
 
 namespace PostFor;
@@ -36,8 +33,7 @@ public partial class MainWindow : Window
 
     private void LoadStartupApps()
     {
-        var found = ScanStartupEntries();
-        PopulateStartupApps(found);
+        PopulateStartupApps(ScanStartupEntries());
     }
 
     private async Task LoadStartupAppsAsync()
