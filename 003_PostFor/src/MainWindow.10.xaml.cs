@@ -1,31 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing;
-using System.IO.Compression;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Threading;
-using Microsoft.Win32;
-using PostFor.Models;
-using Velopack;
-using Forms = System.Windows.Forms;
-using DrawingColor = System.Drawing.Color;
-using DrawingFont = System.Drawing.Font;
-using DrawingSize = System.Drawing.Size;
-using DrawingPoint = System.Drawing.Point;
-using DrawingFontStyle = System.Drawing.FontStyle;
 
 namespace PostFor;
 

@@ -1,9 +1,7 @@
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using PostFor.Models;
-using PostFor.Services;
 
 namespace PostFor;
 

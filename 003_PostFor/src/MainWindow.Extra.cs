@@ -1,6 +1,4 @@
 using System.Data;
-using System.Diagnostics;
-using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;

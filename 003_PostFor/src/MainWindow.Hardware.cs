@@ -1,38 +1,5 @@
-using PostFor.Services;
 using PostFor.Models;
-using System.IO;
-using System.Net.Http;
-using System.Text;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfColor = System.Windows.Media.Color;
-using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfControl = System.Windows.Controls.Control;
-using WpfCursors = System.Windows.Input.Cursors;
-using WpfDragEventArgs = System.Windows.DragEventArgs;
-using WpfDoubleAnimation = System.Windows.Media.Animation.DoubleAnimation;
-using WpfEventManager = System.Windows.EventManager;
-using WpfFontFamily = System.Windows.Media.FontFamily;
-using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using WpfKey = System.Windows.Input.Key;
-using WpfListView = System.Windows.Controls.ListView;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using WpfOrientation = System.Windows.Controls.Orientation;
-using WpfMenu = System.Windows.Controls.Menu;
-using WpfMenuItem = System.Windows.Controls.MenuItem;
-using WpfScrollViewer = System.Windows.Controls.ScrollViewer;
-using WpfSelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
-using WpfStackPanel = System.Windows.Controls.StackPanel;
-using WpfTabControl = System.Windows.Controls.TabControl;
-using WpfTabItem = System.Windows.Controls.TabItem;
-using WpfTextBoxBase = System.Windows.Controls.Primitives.TextBoxBase;
-using WpfTextChangedEventArgs = System.Windows.Controls.TextChangedEventArgs;
-using WpfTimeSpan = System.TimeSpan;
-using WpfWindow = System.Windows.Window;
 
 namespace PostFor;
 

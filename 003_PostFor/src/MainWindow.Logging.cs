@@ -1,14 +1,11 @@
 using System.Globalization;
-using System.IO;
 using System.Text;
 using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using PostFor.Models;
-using Services = PostFor.Services;
 
 namespace PostFor;
 

@@ -1,13 +1,8 @@
 using PostFor.Models;
 using PostFor.Services;
-using System;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 
 namespace PostFor;
 

@@ -1,36 +1,8 @@
-using System.Collections.Generic;
-using System;
-using System.Collections.Concurrent;
-using System.Collections;
-using System.ComponentModel;
-using System.Linq;
 using System.Text;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Interop;
-using System.Windows.Shapes;
-using Velopack;
-using System.IO;
-using System.Security.Principal;
 using PostFor.Services;
-using PostFor.Models;
 using Microsoft.Win32;
-using System.Net.NetworkInformation;
-using System.Net.Http;
-using System.Net.Http.Json;
 using System.Text.Json;
-using System.Windows.Controls.Primitives;
-using MessageBox = System.Windows.MessageBox;
 using Window = System.Windows.Window;
-using Button = System.Windows.Controls.Button;
-using ComboBox = System.Windows.Controls.ComboBox;
-using TextBox = System.Windows.Controls.TextBox;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ListBox = System.Windows.Controls.ListBox;
-using TabControl = System.Windows.Controls.TabControl;
-using RadioButton = System.Windows.Controls.RadioButton;
 using Path = System.IO.Path;
 
 namespace PostFor

@@ -1,10 +1,6 @@
-using System;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
-using Forms = System.Windows.Forms;
 
 namespace PostFor;
 
