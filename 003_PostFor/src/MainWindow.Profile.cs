@@ -82,7 +82,7 @@ public partial class MainWindow
             StatusText.Text = "Instalación aplazada durante " + ex.State.ProtectionName;
             WriteLog("[Drivers] AMD Chipset pausado por modo juego seguro: " + ex.State.ProtectionName + ".");
         }
-        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
+        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == ElevatedPowerShell.CancelledByUser)
         {
             StatusText.Text = "Permiso de administrador cancelado";
             WriteLog("[Drivers] El usuario canceló la elevación para AMD Chipset.");
