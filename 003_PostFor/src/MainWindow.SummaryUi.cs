@@ -467,13 +467,13 @@ public partial class MainWindow
             HealthMainPanel.Margin = new Thickness(0, 0, 14, 0);
         }
 
-        // The main card only consumes its own width. Subtract the sidebar and the
-        // outer shell gutters so the report no longer waits for the full window.
-        var leftSidebarWidth = singleColumn ? 0 : 340 + 14;
+        // The main card only consumes its own width. Subtract the side panel and the
+        // outer shell gutters so the report is not sized to the full window.
+        var sidePanelWidth = singleColumn ? 0 : 340 + 14;
         // The 32 subtracted here stands for the shell gutters around the card; the floor of 360
         // keeps the derived widths positive on very narrow windows. Example: pageWidth 1400 gives
         // 1400 - 354 - 32 = 1014.
-        var contentWidth = Math.Max(360, pageWidth - leftSidebarWidth - 32);
+        var contentWidth = Math.Max(360, pageWidth - sidePanelWidth - 32);
         // Tag carries a per-item width for the diagnostics list, one item across below 760 and two
         // side by side above it. Example: contentWidth 1014 gives (1014 - 30) / 2 = 492.
         HealthDiagnosticsList.Tag = contentWidth < 760
