@@ -1,13 +1,8 @@
 using PostFor.Models;
 using PostFor.Services;
-using System;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 
 namespace PostFor;
 
@@ -87,7 +82,7 @@ public partial class MainWindow
             StatusText.Text = "Instalación aplazada durante " + ex.State.ProtectionName;
             WriteLog("[Drivers] AMD Chipset pausado por modo juego seguro: " + ex.State.ProtectionName + ".");
         }
-        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
+        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == ElevatedPowerShell.CancelledByUser)
         {
             StatusText.Text = "Permiso de administrador cancelado";
             WriteLog("[Drivers] El usuario canceló la elevación para AMD Chipset.");
