@@ -70,10 +70,10 @@ public partial class GameCrashAssistantWindow : Window
         LikelyOriginText.Text = report.LikelyOrigin;
         OriginExplanationText.Text = report.OriginExplanation;
         // A detected crash selects the amber badge; no crash selects green.
-        var high = report.CrashDetected;
-        ReportStatusBadge.Background = new System.Windows.Media.SolidColorBrush(high ? System.Windows.Media.Color.FromRgb(64, 44, 18) : System.Windows.Media.Color.FromRgb(16, 53, 40));
-        ReportStatusBadge.BorderBrush = new System.Windows.Media.SolidColorBrush(high ? System.Windows.Media.Color.FromRgb(146, 103, 31) : System.Windows.Media.Color.FromRgb(31, 118, 87));
-        ReportStatusText.Foreground = new System.Windows.Media.SolidColorBrush(high ? System.Windows.Media.Color.FromRgb(255, 198, 77) : System.Windows.Media.Color.FromRgb(105, 230, 163));
+        var crashDetected = report.CrashDetected;
+        ReportStatusBadge.Background = new System.Windows.Media.SolidColorBrush(crashDetected ? System.Windows.Media.Color.FromRgb(64, 44, 18) : System.Windows.Media.Color.FromRgb(16, 53, 40));
+        ReportStatusBadge.BorderBrush = new System.Windows.Media.SolidColorBrush(crashDetected ? System.Windows.Media.Color.FromRgb(146, 103, 31) : System.Windows.Media.Color.FromRgb(31, 118, 87));
+        ReportStatusText.Foreground = new System.Windows.Media.SolidColorBrush(crashDetected ? System.Windows.Media.Color.FromRgb(255, 198, 77) : System.Windows.Media.Color.FromRgb(105, 230, 163));
 
         // Causes are projected into a private record so the template binds one ready-made
         // confidence label, e.g. "Posible · Alta".
