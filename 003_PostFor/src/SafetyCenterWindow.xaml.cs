@@ -51,7 +51,7 @@ public partial class SafetyCenterWindow : Window
             ProtectionStatusText.Text = snapshot.ProtectionStatus;
             ProtectionSummaryText.Text = snapshot.ProtectionSummary;
             // Recording state is read live from the monitor, not from the snapshot, so the label
-            // and the button caption at 157 always agree with each other.
+            // and the button caption always agree with each other.
             RecordingStatusText.Text = _sessionMonitor.IsRecording ? "Activo y local" : "Detenido";
             RecordingSummaryText.Text = snapshot.RecordingSummary;
             EvidenceStatusText.Text = snapshot.EvidenceStatus;
