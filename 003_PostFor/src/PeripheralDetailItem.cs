@@ -1,5 +1,3 @@
-using PostFor.Services;
-
 namespace PostFor
 {
     /// <summary>
