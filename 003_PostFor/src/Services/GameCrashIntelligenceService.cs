@@ -368,8 +368,8 @@ public sealed class GameCrashIntelligenceService
     {
         // An explicit path, executable or name match always wins. Time proximity is used only when
         // the crashing process is a crash reporter, which does not name the game.
-        var explicit_match = games.FirstOrDefault(game => MatchesGame(crash, game));
-        if (explicit_match is not null) return explicit_match;
+        var explicitMatch = games.FirstOrDefault(game => MatchesGame(crash, game));
+        if (explicitMatch is not null) return explicitMatch;
         if (!IsCrashReporter(crash.AppName, crash.EventName)) return null;
 
         // Only games played within 2 days before the crash time, or at any later time, qualify.
