@@ -118,7 +118,7 @@ public sealed class AnonymousTelemetryService
 
         await SendAsync(
             hardwareChanged ? (hardware, hardwareHash, profile.OperatingSystem.Name, profile.OperatingSystem.Build) : null,
-            applicationsChanged ? ((object)anonymousApps!, applicationsHash) : null,
+            applicationsChanged ? (anonymousApps!, applicationsHash) : null,
             TechnicalErrorQueue.ReadPending(25),
             cancellationToken);
     }
