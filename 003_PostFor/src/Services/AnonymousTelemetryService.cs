@@ -1,11 +1,9 @@
-using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using PostFor.Models;
 
 namespace PostFor.Services;

@@ -1,8 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
-using PostFor.Models;
-
 namespace PostFor.Services;
 
 public sealed class AppLanguageOption

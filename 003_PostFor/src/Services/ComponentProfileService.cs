@@ -1,5 +1,3 @@
-using PostFor.Models;
-
 namespace PostFor.Services;
 
 /// <summary>

@@ -1,6 +1,4 @@
 using System.IO;
-using System.Text.Json;
-using PostFor.Models;
 
 namespace PostFor.Services;
 

@@ -1,9 +1,7 @@
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Text;
 using System.Text.Json;
-using PostFor.Models;
 
 namespace PostFor.Services;
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.Json;
 using PostFor.Models;
 
 namespace PostFor.Services;
