@@ -1,11 +1,9 @@
-using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using PostFor.Models;
 
 namespace PostFor.Services;
@@ -118,7 +116,7 @@ public sealed class AnonymousTelemetryService
 
         await SendAsync(
             hardwareChanged ? (hardware, hardwareHash, profile.OperatingSystem.Name, profile.OperatingSystem.Build) : null,
-            applicationsChanged ? ((object)anonymousApps!, applicationsHash) : null,
+            applicationsChanged ? (anonymousApps!, applicationsHash) : null,
             TechnicalErrorQueue.ReadPending(25),
             cancellationToken);
     }
