@@ -365,7 +365,7 @@ namespace PostFor.Services
         {
             try
             {
-                var candidate = NetworkInterface.GetAllNetworkInterfaces()
+                var candidates = NetworkInterface.GetAllNetworkInterfaces()
                     .Where(item => item.OperationalStatus == OperationalStatus.Up)
                     .Where(item => item.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                     .Where(item => item.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
@@ -374,7 +374,7 @@ namespace PostFor.Services
                     .ThenByDescending(item => item.Speed)
                     .ToList();
 
-                foreach (var item in candidate)
+                foreach (var item in candidates)
                 {
                     try
                     {
