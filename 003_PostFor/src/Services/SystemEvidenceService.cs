@@ -52,8 +52,7 @@ public sealed class SystemEvidenceService
 
     public async Task<SystemEvidenceSnapshot> CaptureAfterAsync()
     {
-        var baseline = await CaptureBaselineAsync();
-        return new SystemEvidenceSnapshot { Baseline = baseline };
+        return new SystemEvidenceSnapshot { Baseline = await CaptureBaselineAsync() };
     }
 
     public async Task<SystemBaseline> CaptureBaselineAsync()

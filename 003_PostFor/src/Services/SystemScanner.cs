@@ -39,8 +39,7 @@ $ErrorActionPreference = 'SilentlyContinue'
 """;
         // The output may carry warnings or banner text around the JSON, so parsing goes through
         // ExtractJsonPayload rather than the raw string.
-        var raw = await ProcessService.RunPowerShellAsync(script, timeoutSeconds: 30);
-        return ParseHardware(raw);
+        return ParseHardware(await ProcessService.RunPowerShellAsync(script, timeoutSeconds: 30));
     }
 
     public async Task<List<DriverReviewItem>> ScanDriversAsync()
@@ -54,8 +53,7 @@ Get-CimInstance Win32_PnPSignedDriver |
   Sort-Object DeviceName |
   ConvertTo-Json -Depth 4
 """;
-        var raw = await ProcessService.RunPowerShellAsync(script, timeoutSeconds: 30);
-        return ParseDrivers(raw);
+        return ParseDrivers(await ProcessService.RunPowerShellAsync(script, timeoutSeconds: 30));
     }
 
     private HardwareSnapshot ParseHardware(string rawJson)
@@ -180,7 +178,6 @@ Get-CimInstance Win32_PnPSignedDriver |
                                        manufacturer.Contains("Standard", StringComparison.OrdinalIgnoreCase) ||
                                        manufacturer.Contains("Generic", StringComparison.OrdinalIgnoreCase) ||
                                        !signed;
-                string status = genericProvider ? "Revisar" : "Correcto";
                 result.Add(new DriverReviewItem
                 {
                     DeviceName = name,
@@ -190,7 +187,7 @@ Get-CimInstance Win32_PnPSignedDriver |
                     Source = string.IsNullOrWhiteSpace(source) ? "Fabricante no detectado" : source,
                     OfficialUrl = FindOfficialUrl(source, name),
                     Signature = signed ? "Firmado" : "No verificado",
-                    Status = status
+                    Status = genericProvider ? "Revisar" : "Correcto"
                 });
             }
             return result;
