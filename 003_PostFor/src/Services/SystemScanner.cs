@@ -174,20 +174,20 @@ Get-CimInstance Win32_PnPSignedDriver |
                 bool signed = Text(item, "IsSigned", "False").Equals("True", StringComparison.OrdinalIgnoreCase);
                 // Microsoft-provided, "Standard"/"Generic" manufacturer, or unsigned drivers are
                 // all flagged for manual review; any one condition is enough.
-                bool genericProvider = provider.Contains("Microsoft", StringComparison.OrdinalIgnoreCase) ||
-                                       manufacturer.Contains("Standard", StringComparison.OrdinalIgnoreCase) ||
-                                       manufacturer.Contains("Generic", StringComparison.OrdinalIgnoreCase) ||
-                                       !signed;
+                bool needsReview = provider.Contains("Microsoft", StringComparison.OrdinalIgnoreCase) ||
+                                   manufacturer.Contains("Standard", StringComparison.OrdinalIgnoreCase) ||
+                                   manufacturer.Contains("Generic", StringComparison.OrdinalIgnoreCase) ||
+                                   !signed;
                 result.Add(new DriverReviewItem
                 {
                     DeviceName = name,
                     Category = GuessCategory(name),
                     CurrentVersion = Text(item, "DriverVersion", "-"),
-                    RecommendedVersion = genericProvider ? "Revisar manualmente" : "Actual",
+                    RecommendedVersion = needsReview ? "Revisar manualmente" : "Actual",
                     Source = string.IsNullOrWhiteSpace(source) ? "Fabricante no detectado" : source,
                     OfficialUrl = FindOfficialUrl(source, name),
                     Signature = signed ? "Firmado" : "No verificado",
-                    Status = genericProvider ? "Revisar" : "Correcto"
+                    Status = needsReview ? "Revisar" : "Correcto"
                 });
             }
             return result;
