@@ -39,8 +39,7 @@ $ErrorActionPreference = 'SilentlyContinue'
 """;
         // The output may carry warnings or banner text around the JSON, so parsing goes through
         // ExtractJsonPayload rather than the raw string.
-        var raw = await ProcessService.RunPowerShellAsync(script, timeoutSeconds: 30);
-        return ParseHardware(raw);
+        return ParseHardware(await ProcessService.RunPowerShellAsync(script, timeoutSeconds: 30));
     }
 
     public async Task<List<DriverReviewItem>> ScanDriversAsync()
@@ -54,8 +53,7 @@ Get-CimInstance Win32_PnPSignedDriver |
   Sort-Object DeviceName |
   ConvertTo-Json -Depth 4
 """;
-        var raw = await ProcessService.RunPowerShellAsync(script, timeoutSeconds: 30);
-        return ParseDrivers(raw);
+        return ParseDrivers(await ProcessService.RunPowerShellAsync(script, timeoutSeconds: 30));
     }
 
     private HardwareSnapshot ParseHardware(string rawJson)
@@ -176,21 +174,20 @@ Get-CimInstance Win32_PnPSignedDriver |
                 bool signed = Text(item, "IsSigned", "False").Equals("True", StringComparison.OrdinalIgnoreCase);
                 // Microsoft-provided, "Standard"/"Generic" manufacturer, or unsigned drivers are
                 // all flagged for manual review; any one condition is enough.
-                bool genericProvider = provider.Contains("Microsoft", StringComparison.OrdinalIgnoreCase) ||
-                                       manufacturer.Contains("Standard", StringComparison.OrdinalIgnoreCase) ||
-                                       manufacturer.Contains("Generic", StringComparison.OrdinalIgnoreCase) ||
-                                       !signed;
-                string status = genericProvider ? "Revisar" : "Correcto";
+                bool needsReview = provider.Contains("Microsoft", StringComparison.OrdinalIgnoreCase) ||
+                                   manufacturer.Contains("Standard", StringComparison.OrdinalIgnoreCase) ||
+                                   manufacturer.Contains("Generic", StringComparison.OrdinalIgnoreCase) ||
+                                   !signed;
                 result.Add(new DriverReviewItem
                 {
                     DeviceName = name,
                     Category = GuessCategory(name),
                     CurrentVersion = Text(item, "DriverVersion", "-"),
-                    RecommendedVersion = genericProvider ? "Revisar manualmente" : "Actual",
+                    RecommendedVersion = needsReview ? "Revisar manualmente" : "Actual",
                     Source = string.IsNullOrWhiteSpace(source) ? "Fabricante no detectado" : source,
                     OfficialUrl = FindOfficialUrl(source, name),
                     Signature = signed ? "Firmado" : "No verificado",
-                    Status = status
+                    Status = needsReview ? "Revisar" : "Correcto"
                 });
             }
             return result;
