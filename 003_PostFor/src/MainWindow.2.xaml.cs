@@ -457,7 +457,7 @@ public partial class MainWindow : Window
             // empty install run.
             if (selected.Count == 0)
             {
-                PostForDialog.Show("No hay aplicaciones pendientes para este perfil. Puede que ya estén instaladas o que no sean compatibles con este PC.", StartupValueName, MessageBoxButton.OK, MessageBoxImage.Information);
+                PostForDialog.Show("No hay aplicaciones pendientes para este perfil. Puede que ya estén instaladas o que no sean compatibles con este PC.", AppName, MessageBoxButton.OK, MessageBoxImage.Information);
                 WriteHistory("Perfiles", $"Ejecutar perfil {profile.Name}", "Sin cambios", "No había apps pendientes o compatibles.");
                 return;
             }
@@ -473,7 +473,7 @@ public partial class MainWindow : Window
             var appIds = _apps.Where(a => a.Selected).Select(a => a.Id).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (appIds.Count == 0)
             {
-                PostForDialog.Show("Selecciona aplicaciones en la sección Aplicaciones antes de guardar un perfil.", StartupValueName, MessageBoxButton.OK, MessageBoxImage.Information);
+                PostForDialog.Show("Selecciona aplicaciones en la sección Aplicaciones antes de guardar un perfil.", AppName, MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 

@@ -377,7 +377,7 @@ namespace PostFor
                 {
                     PostForDialog.Show(
                         "No se pudo completar todo el análisis de salud. La aplicación sigue disponible y el diagnóstico quedó guardado localmente.",
-                        StartupValueName,
+                        AppName,
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning);
                 }

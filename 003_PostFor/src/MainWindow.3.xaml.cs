@@ -88,7 +88,7 @@ public partial class MainWindow : Window
             WriteLog($"[Games] No se pudo abrir la verificación de Steam: {ex}");
             PostForDialog.Show(
                 "No se pudo iniciar la comprobación desde Steam. No se modificó ningún archivo.",
-                StartupValueName,
+                AppName,
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
             return false;
@@ -719,7 +719,7 @@ public partial class MainWindow : Window
             WriteLog($"[Drivers] No se pudo guardar el estado previo: {ex}");
             PostForDialog.Show(
                 "No se pudo guardar el estado actual de los controladores. No se realizó ningún cambio.",
-                StartupValueName,
+                AppName,
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
         }

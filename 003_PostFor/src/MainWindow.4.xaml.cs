@@ -11,7 +11,7 @@ public partial class MainWindow : Window
     {
         if (_currentHealthReport is null)
         {
-            PostForDialog.Show("Actualiza Salud antes de exportar el reporte.", StartupValueName, MessageBoxButton.OK, MessageBoxImage.Information);
+            PostForDialog.Show("Actualiza Salud antes de exportar el reporte.", AppName, MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
@@ -71,7 +71,7 @@ public partial class MainWindow : Window
         var exportMessage = advancedReport
             ? "Incluye el diagnóstico técnico completo."
             : "Incluye un resumen claro del estado del equipo.";
-        PostForDialog.Show("Reporte de salud exportado:\n" + path + "\n\n" + exportMessage, StartupValueName, MessageBoxButton.OK, MessageBoxImage.Information);
+        PostForDialog.Show("Reporte de salud exportado:\n" + path + "\n\n" + exportMessage, AppName, MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     private async void RunQuickBenchmark_Click(object sender, RoutedEventArgs e)
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         // No dialog is shown if the service is missing or the export returns no path.
         if (!string.IsNullOrWhiteSpace(path))
         {
-            PostForDialog.Show("Historial exportado:\n" + path, StartupValueName, MessageBoxButton.OK, MessageBoxImage.Information);
+            PostForDialog.Show("Historial exportado:\n" + path, AppName, MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
     private HardwareProfile ToHardwareProfile(PcProfile profile)

@@ -222,7 +222,7 @@ namespace PostFor
                 // rate are parsed from the detail text.
                 DisplayModeInfo? mode = displayModes.FirstOrDefault(item => item.DeviceName.Equals(monitor.InstanceId, StringComparison.OrdinalIgnoreCase));
                 // The primary flag is the one BuildMonitorDetails resolved for the monitor.
-                pc.Monitors.Add(new MonitorInfo { Name = monitor.Name, Manufacturer = monitor.Manufacturer, DeviceName = monitor.InstanceId, Width = mode?.Width ?? ExtractFirstNumber(monitor.Detail), Height = mode?.Height ?? ExtractSecondNumber(monitor.Detail), RefreshRate = mode?.CurrentRefreshRate ?? ExtractRefreshRate(monitor.Detail), MaxRefreshRateAtCurrentResolution = mode?.MaxRefreshRateAtCurrentResolution ?? 0, IsPrimary = monitor.IsPrimaryDisplay });
+                pc.Monitors.Add(new MonitorInfo { Name = monitor.Name, Manufacturer = monitor.Manufacturer, DeviceName = monitor.InstanceId, Width = mode?.Width ?? ExtractResolutionWidth(monitor.Detail), Height = mode?.Height ?? ExtractResolutionHeight(monitor.Detail), RefreshRate = mode?.CurrentRefreshRate ?? ExtractRefreshRate(monitor.Detail), MaxRefreshRateAtCurrentResolution = mode?.MaxRefreshRateAtCurrentResolution ?? 0, IsPrimary = monitor.IsPrimaryDisplay });
             }
             foreach (JsonElement item in peripherals)
             {

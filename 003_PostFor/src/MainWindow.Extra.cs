@@ -24,7 +24,7 @@ public partial class MainWindow
 
         if (drivers.Count == 0)
         {
-            PostForDialog.Show("No hay controladores seleccionados que puedan instalarse de forma segura.", StartupValueName, MessageBoxButton.OK, MessageBoxImage.Information);
+            PostForDialog.Show("No hay controladores seleccionados que puedan instalarse de forma segura.", AppName, MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
@@ -548,7 +548,7 @@ public partial class MainWindow
         Directory.CreateDirectory(_downloadWorkspaceService.ReportsRoot);
         var path = Path.Combine(_downloadWorkspaceService.ReportsRoot, $"postfor-inicio-{DateTime.Now:yyyy-MM-dd-HHmmss}.txt");
         File.WriteAllText(path, BuildStartupReport(), System.Text.Encoding.UTF8);
-        PostForDialog.Show("Reporte exportado:\n" + path, StartupValueName, MessageBoxButton.OK, MessageBoxImage.Information);
+        PostForDialog.Show("Reporte exportado:\n" + path, AppName, MessageBoxButton.OK, MessageBoxImage.Information);
         WriteLog("[StartupManager] Reporte exportado: " + path);
         WriteHistory("Panel de Control", "Exportar reporte de inicio", "Completado", path);
     }

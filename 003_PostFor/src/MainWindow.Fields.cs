@@ -11,7 +11,7 @@ public partial class MainWindow : Window
     /// Name of the per-user data folder, of the HKCU Run value and the title of PostFor's dialogs.
     /// Services/StartupManager.cs keeps its own copy with the same value.
     /// </summary>
-    private const string StartupValueName = "PostFor";
+    private const string AppName = "PostFor";
 
     private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
 

@@ -100,7 +100,7 @@ public partial class MainWindow : Window
     {
         if (items.Count == 0)
         {
-            PostForDialog.Show("No hay elementos seleccionados que puedan instalarse.", StartupValueName, MessageBoxButton.OK, MessageBoxImage.Information);
+            PostForDialog.Show("No hay elementos seleccionados que puedan instalarse.", AppName, MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 

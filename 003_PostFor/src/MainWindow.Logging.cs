@@ -127,7 +127,7 @@ public partial class MainWindow : Window
             StatusText.Text = "No se pudo completar la acción.";
             PostForDialog.Show(
                 "No se pudo completar la acción. El diagnóstico quedó guardado y puedes seguir usando PostFor.\n\nDetalle: " + ex.Message,
-                StartupValueName,
+                AppName,
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
         }

@@ -226,12 +226,12 @@ public partial class MainWindow : Window
     /// <summary>
     /// Width from a monitor detail such as "1920 × 1080 · 144 Hz"; 0 when there is no resolution.
     /// </summary>
-    private static int ExtractFirstNumber(string text) => ResolutionNumber(text, 1);
+    private static int ExtractResolutionWidth(string text) => ResolutionNumber(text, 1);
 
     /// <summary>
     /// Height from a monitor detail such as "1920 × 1080 · 144 Hz"; 0 when there is no resolution.
     /// </summary>
-    private static int ExtractSecondNumber(string text) => ResolutionNumber(text, 2);
+    private static int ExtractResolutionHeight(string text) => ResolutionNumber(text, 2);
 
     private static int ResolutionNumber(string text, int group)
     {

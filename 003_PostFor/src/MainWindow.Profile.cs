@@ -422,8 +422,8 @@ public partial class MainWindow
         catch (Exception ex)
         {
             WriteLog("[Games] No se pudo programar el reinicio: " + ex);
-            // StartupValueName is used as the dialog title.
-            PostForDialog.Show("No se pudo programar el reinicio. No se realizó ningún cambio.", StartupValueName, MessageBoxButton.OK, MessageBoxImage.Warning);
+            // AppName is used as the dialog title.
+            PostForDialog.Show("No se pudo programar el reinicio. No se realizó ningún cambio.", AppName, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 }

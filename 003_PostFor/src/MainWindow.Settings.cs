@@ -149,7 +149,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             WriteLog("[Inicio] No se pudo cambiar el inicio automático de PostFor: " + ex);
-            PostForDialog.Show("No se pudo cambiar el inicio automático de PostFor.", StartupValueName, MessageBoxButton.OK, MessageBoxImage.Warning);
+            PostForDialog.Show("No se pudo cambiar el inicio automático de PostFor.", AppName, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         // Both toggles are re-read from the registry, so they show what Windows really has.

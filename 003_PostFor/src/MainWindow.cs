@@ -106,9 +106,9 @@ public partial class MainWindow : Window
         };
         Activated += MainWindow_Activated;
 
-        // All per-user data, logs and preferences live under a folder named after StartupValueName
+        // All per-user data, logs and preferences live under a folder named after AppName
         // in local app data; catalogs and update settings are read from beside the executable.
-        _appData = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), StartupValueName);
+        _appData = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), AppName);
         _logDir = Path.Combine(_appData, "logs");
         // The log file name carries the date of launch, so a session that runs past midnight keeps
         // writing to the first day's file.
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
         WriteLog($"[Game] Cambio aplazado durante {gameState.ProtectionName}: {action}.");
         PostForDialog.Show(
             Services.AppLocalizationService.Current.Translate("Puedes analizar el PC mientras juegas. Las instalaciones y los cambios del sistema estarán disponibles al cerrar el juego."),
-            StartupValueName,
+            AppName,
             MessageBoxButton.OK,
             MessageBoxImage.Information);
         // False means the caller must skip the change; analysis is still allowed while a game

@@ -573,7 +573,7 @@ foreach($entry in @(
         {
             // The 28-second timeout covers the event log queries and the library scans together.
             // Any exception becomes a collection error instead of propagating.
-            var output = await ProcessService.RunPowerShellAsync(script, captureOutput: false, timeoutSeconds: 28);
+            var output = await ProcessService.RunPowerShellAsync(script, includeErrors: false, timeoutSeconds: 28);
             // The output is trimmed to the outermost braces so stray text printed before or after
             // the compressed JSON does not break deserialization. If there is no brace pair, the
             // raw text (up to 1200 characters) is reported as a collection error.

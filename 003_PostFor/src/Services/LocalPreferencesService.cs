@@ -66,7 +66,7 @@ namespace PostFor.Services
                 Preferences,
                 new JsonSerializerOptions { WriteIndented = true }
             );
-            // BOM を含まない UTF-8 で書き込み、クリーンなテキストファイルを保つ。
+            // UTF-8 without a BOM keeps the file a clean text file.
             File.WriteAllText(temporaryPath, json, new UTF8Encoding(false));
             // Writing to a temporary file first and then moving it over the target means a failed
             // write leaves the previous preferences.json intact rather than truncated.

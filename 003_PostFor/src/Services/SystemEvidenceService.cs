@@ -71,7 +71,7 @@ $devices = DeviceIssues
 """;
         try
         {
-            var output = await ProcessService.RunPowerShellAsync(WindowsEventScripts.Functions + query, captureOutput: false, timeoutSeconds: 20);
+            var output = await ProcessService.RunPowerShellAsync(WindowsEventScripts.Functions + query, includeErrors: false, timeoutSeconds: 20);
             using var document = JsonDocument.Parse(ElevatedPowerShell.ExtractJsonObject(output));
             var root = document.RootElement;
             var devices = SystemScanner.OptionalInt(root, "DeviceIssueCount");
@@ -152,7 +152,7 @@ $last = Get-ComputerRestorePoint | Sort-Object CreationTime -Descending | Select
 """;
         try
         {
-            var output = await ProcessService.RunPowerShellAsync(script, captureOutput: false, timeoutSeconds: 20);
+            var output = await ProcessService.RunPowerShellAsync(script, includeErrors: false, timeoutSeconds: 20);
             using var document = JsonDocument.Parse(ElevatedPowerShell.ExtractJsonObject(output));
             var root = document.RootElement;
             var protection = root.TryGetProperty("ProtectionRaw", out var raw) ? raw.ToString() : "";

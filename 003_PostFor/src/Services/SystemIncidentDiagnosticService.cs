@@ -46,7 +46,7 @@ $since = (Get-Date).AddDays(-7)
             .Replace("__STORAGE__", WindowsEventScripts.StorageProviders);
         try
         {
-            var output = await ProcessService.RunPowerShellAsync(script, captureOutput: false, timeoutSeconds: 10);
+            var output = await ProcessService.RunPowerShellAsync(script, includeErrors: false, timeoutSeconds: 10);
             using var document = JsonDocument.Parse(ElevatedPowerShell.ExtractJsonObject(output));
             var root = document.RootElement;
             if (!root.TryGetProperty("PendingRestart", out var pending))
