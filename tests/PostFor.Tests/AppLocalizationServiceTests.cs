@@ -11,12 +11,12 @@ public sealed class AppLocalizationServiceTests : IDisposable
     private readonly string _appData = Path.Combine(Path.GetTempPath(), "postfor-lang-" + Guid.NewGuid().ToString("N"));
 
     /// <summary>
-    /// 003_PostFor in the source tree, found from this file's own path.
+    /// PostFor in the source tree, found from this file's own path.
     /// </summary>
     internal static readonly string ProductFolder = FindProductFolder();
 
     /// <summary>
-    /// The table shipped with the app, 003_PostFor/Localization/en-US.json.
+    /// The table shipped with the app, PostFor/Localization/en-US.json.
     /// </summary>
     private static readonly string ShippedTables = Path.Combine(ProductFolder, "Localization");
 
@@ -96,5 +96,5 @@ public sealed class AppLocalizationServiceTests : IDisposable
     }
 
     private static string FindProductFolder([CallerFilePath] string testFile = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(testFile)!, "..", "..", "003_PostFor"));
+        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(testFile)!, "..", "..", "PostFor"));
 }
